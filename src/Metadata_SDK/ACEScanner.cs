@@ -280,7 +280,7 @@ namespace Metadata_SDK
             DeriveModelType();
 
             // Extract Model Type
-            for (int i = 0; i < _modeltypeexists.Length; i++)
+            for (int i = 0; _modeltypeexists != null && i < _modeltypeexists.Length; i++)
             {
                 if (_modeltypeexists[i])
                     CreateFieldNode(_attributesNode, "model-purpose", modeltypedisplay[i]);
@@ -835,7 +835,7 @@ namespace Metadata_SDK
             XmlNodeList oldnodes = taxroot.SelectNodes("taxon:" + element, nsmgr);
             if (oldnodes.Count == 0)
             {
-                beforenode = taxroot.SelectSingleNode("taxon:element[@name=" + MetadataSDK.XmlUtility.GetXPathString(element) + "]", nsmgr);
+                beforenode = taxroot.SelectSingleNode("taxon:element[@name=" + global::MetadataSDK.XmlUtility.GetXPathString(element) + "]", nsmgr);
                 if (beforenode == null)
                 {
                     return null;
@@ -856,7 +856,7 @@ namespace Metadata_SDK
                 if (AspenPlusMapping == null)
                 {
                     AspenPlusMapping = new Dictionary<string, string>();
-                    string mapping = MetadataSDK.Properties.Resources.AspenPlusObjectMapping;
+                    string mapping = global::MetadataSDK.Properties.Resources.AspenPlusObjectMapping;
                     MemoryStream stream = new MemoryStream();
                     StreamWriter sw = new StreamWriter(stream);
                     sw.Write(mapping);

@@ -920,12 +920,12 @@ namespace Metadata_SDK
 
         protected void ScanResults()
         {
+            String line;
             if (!_bSummarySection)
             {
                 var isInTemplateSection = false;
                 var stringBuilder = new StringBuilder();
 
-                string line;
                 while ((line = _reader.ReadLine()) != null)
                 {
                     if (isInTemplateSection)
@@ -958,8 +958,6 @@ namespace Metadata_SDK
 
             XmlElement oResultElement = CreateElement("Results", "");
             _xmlDoc.DocumentElement.AppendChild(oResultElement);
-
-            String line;
 
             while ((line = _reader.ReadLine()) != null)
             {
@@ -1558,7 +1556,7 @@ namespace Metadata_SDK
                     {
                         string cname;
                         var componentID = componentformat.GetItem(j, out cname);
-                        var componentIdXpath = MetadataSDK.XmlUtility.GetXPathString(componentID);
+                        var componentIdXpath = global::MetadataSDK.XmlUtility.GetXPathString(componentID);
 
                         string finalValue = string.Empty;
                         var xpath = "/Root/COMPONENTS/MAIN/COMPONENTS/Element[CID=" + componentIdXpath + "]/DBNAME1/text()";
@@ -2023,8 +2021,7 @@ namespace Metadata_SDK
 
                 if (word == delimiter)
                 {
-                    if (count == 0)
-                        break;
+                    break;
                 }
                 else
                 {

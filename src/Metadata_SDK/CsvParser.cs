@@ -78,9 +78,8 @@ namespace Metadata_SDK
 
 			XmlElement	element = _xmlDoc.CreateElement("row");
 			int			n = items.Length;
-			int			i;
 
-			for(i=0; i<n; i++)
+			for(int i=0; i<n; i++)
 			{
 				if(items[i] == "") continue;
 

@@ -3,13 +3,15 @@ using System.Linq;
 using System.Text;
 using System.Xml;
 using pfslib;
-using pfslib.Connection;
+using MetadataSDK;
+using MetadataSDK.pfslib;
 using HysysPfdExtractor;
 using System.Globalization;
 using System.Reflection;
 
 namespace Metadata_SDK
 {
+    using pfsicon = global::MetadataSDK.pfsicon;
     public class HscPfdReader : PfdReader
     {
         protected bool bLoaded;

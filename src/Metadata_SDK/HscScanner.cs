@@ -16,8 +16,6 @@ using System.Globalization;
 using System.Linq;
 using System.Runtime.InteropServices;
 
-using MetadataSDK.DataMining;
-using MetadataSDK.Interfaces;
 using MetadataSDK;
 
 namespace Metadata_SDK

@@ -31,7 +31,7 @@ namespace Metadata_SDK
        private XmlDocument _xmlDoc;
        private XmlDocument _atmvoDoc;
        /// <summary>
-       /// Assigned only by Initialize(string); stream and text input leave it null, so Extractaspfd
+       /// Assigned by the Initialize overloads that take a path; stream and text input leave it null, so Extractaspfd
        /// falls through to the stream branch.
        /// </summary>
        private string _filename;
@@ -132,6 +132,7 @@ namespace Metadata_SDK
        /// <param name="taxonomydata"></param>
        public void Initialize(string filename,string taxonomydata)
        {
+           _filename = filename;
            // The taxonomy is replaced before the support check, so it changes even when this call
            // then throws.
            _taxonomy = new ACETaxonomy(taxonomydata);

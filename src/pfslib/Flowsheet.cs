@@ -361,9 +361,13 @@ namespace pfslib
                                     string[] stNames = n.InnerText.Split(new string[] { " " }, StringSplitOptions.RemoveEmptyEntries);
                                     for (int i = 0; i < stNames.Length; i += 2)
                                     {
-                                        Stream newStream = new Stream();
-                                        newStream.m_ID = stNames[i];
-                                        m_objects.Add(newStream);
+                                        Stream newStream = (Stream)SearchBlock(stNames[i], ObjectTypeEnum.Stream);
+                                        if (newStream == null)
+                                        {
+                                            newStream = new Stream();
+                                            newStream.m_ID = stNames[i];
+                                            m_objects.Add(newStream);
+                                        }
                                         newBlock.m_inletstreams.Add(newStream);
                                     }
                                 }
@@ -377,9 +381,13 @@ namespace pfslib
                                     string[] stNames = n.InnerText.Split(new string[] { " " }, StringSplitOptions.RemoveEmptyEntries);
                                     for (int i = 0; i < stNames.Length; i += 2)
                                     {
-                                        Stream newStream = new Stream();
-                                        newStream.m_ID = stNames[i];
-                                        m_objects.Add(newStream);
+                                        Stream newStream = (Stream)SearchBlock(stNames[i], ObjectTypeEnum.Stream);
+                                        if (newStream == null)
+                                        {
+                                            newStream = new Stream();
+                                            newStream.m_ID = stNames[i];
+                                            m_objects.Add(newStream);
+                                        }
                                         newBlock.m_outletstreams.Add(newStream);
                                     }
                                 }
@@ -2401,6 +2409,10 @@ namespace pfslib
 
         private void AddTerminal(Stream stream)
         {
+            if (stream.m_Route[0].Count == 0)
+            {
+                return;
+            }
             for (int i = (int)Side.Feed; i <= (int)Side.Prod; i++)
             {
                 if ((stream.m_nTerminal & i) > 0)

@@ -159,8 +159,8 @@ namespace pfslib
 				    // horizontally bound
 				    m_xl = m_minx - margin;
 				    m_xr = m_maxx + margin;
-				    m_yb = m_miny - h2 + (m_maxy - m_miny)*0.5F;
-				    m_yt = m_yb + h2 + h2;
+				    m_yb = m_miny - w2 + (m_maxy - m_miny)*0.5F;
+				    m_yt = m_yb + w2 + w2;
                     m_scale = h2;
 			    }
 		    }

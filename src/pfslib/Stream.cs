@@ -12,6 +12,13 @@ using System.Linq;
 namespace pfslib { 
 
 public class Stream : Block {     
+  public const int CLASS_ENERGY = 1;
+  public const int CLASS_WORK = 2;
+  public const int PHASE_UNKNOWN = 0;
+  public const int PHASE_VAPOR = 1;
+  public const int PHASE_LIQUID = 2;
+  public const int PHASE_MIXED = 3;
+  public const int PHASE_INPUT = 4;
   public int m_nStrClass;   
   private int m_nIndex;     
   private int m_nFlowSheet; 
