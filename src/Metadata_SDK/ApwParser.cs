@@ -19,6 +19,7 @@ namespace Metadata_SDK
                 _xmlDoc.LoadXml("<Root></Root>");
                 Scan();
                 ScanResults();
+                PostProcessModelTables();
             }
             return _xmlDoc;
         }

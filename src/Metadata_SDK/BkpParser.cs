@@ -76,6 +76,7 @@ namespace Metadata_SDK
                 _xmlDoc.LoadXml("<Root></Root>");
                 Scan();
                 ScanResults();
+                PostProcessModelTables();
 
                 if (_unitreader != null)
                     _unitreader.Dispose();
@@ -94,6 +95,7 @@ namespace Metadata_SDK
             _xmlDoc.LoadXml("<Root></Root>");
             Scan();
             ScanResults();
+            PostProcessModelTables();
 
             if (_unitreader != null)
                 _unitreader.Dispose();
