@@ -19,8 +19,8 @@ namespace Metadata_SDK
     {
         protected bool isParsed = false;
         /// <summary>
-        /// Shared by both loading routes: Open replaces its content with LoadXml, while LoadXmlData
-        /// appends the imported PFD node to it.
+        /// Shared by both loading routes: Open replaces its content with LoadXml, and LoadXmlData
+        /// with the imported PFD node.
         /// </summary>
         protected XmlDocument hysyspfd = new XmlDocument();
         protected string _fileTemplates;
@@ -175,6 +175,7 @@ namespace Metadata_SDK
 
             XmlNode pfd = XmlContent.SelectSingleNode("/Root/PFD");
             XmlNode pfdclone = hysyspfd.ImportNode(pfd.FirstChild, true);
+            hysyspfd.RemoveAll();
             hysyspfd.AppendChild(pfdclone);
 
             XmlNode fileTemplates = XmlContent.SelectSingleNode("/Root/Metadata/CaseDefinition/ModelSummaryTemplates/Value");

@@ -61,10 +61,10 @@ namespace Metadata_SDK
 		private XmlDocument XmlContent;
 
 		/// <summary>
-		/// Set after the first file parse and never cleared here, so later ExtractData calls on
-		/// this instance skip file parsing.
+		/// Set after the case is parsed, so later ExtractData calls on this instance skip parsing;
+		/// each Initialization of a new case clears it.
 		/// </summary>
-		private bool _isDataExtracted;
+		protected bool _isDataExtracted;
 
 		public XmlDocument HysysPFD
 		{
@@ -172,6 +172,7 @@ namespace Metadata_SDK
 			else
 			{
 				fullfilename = filename;
+				_isDataExtracted = false;
 				int index = filename.LastIndexOf('\\');
 				_filename = filename.Substring(index+1);
 				if(parser == null)
@@ -243,6 +244,7 @@ namespace Metadata_SDK
 		public override XmlDocument Initialization(Stream file, string name)
 		{
 			useStream = true;
+			_isDataExtracted = false;
 			if (parser == null)
 			{
 				parser = new HscParser();
@@ -280,6 +282,7 @@ namespace Metadata_SDK
 				parser = new HscParser();
 			}
 			_filename = fileName;
+			_isDataExtracted = false;
 			XmlContent = new XmlDocument();
 			XmlContent.LoadXml(content);
 			_xmlDoc = new XmlDocument();
@@ -287,20 +290,23 @@ namespace Metadata_SDK
 		}
 
 		/// <summary>
-		/// Both flags are ignored. XML text is parsed again on every call because no flag guards
-		/// that branch, while a file is parsed only once.
+		/// Both flags are ignored. XML text or the file is parsed once per case.
 		/// </summary>
 		public override void ExtractData(bool bMetadata, bool bPFD)
 		{
+			if (_isDataExtracted)
+			{
+				return;
+			}
 			if (XmlContent != null && XmlContent.HasChildNodes)
 			{
 				parser.Open(_xmlDoc, XmlContent);
 			}
-			else if(!_isDataExtracted)
+			else
 			{
 				parser.Open(_xmlDoc, fullfilename);
-				_isDataExtracted = true;
 			}
+			_isDataExtracted = true;
 		}
 
 		public override string RootElement()
@@ -451,8 +457,8 @@ namespace Metadata_SDK
 		/// <summary>
 		/// Only Path values that contain ".FlowSheetObjects.Streams." are handled. For
 		/// "X.FlowSheetObjects.Streams.Feed.Temperature" the stream name is "Feed" and the variable
-		/// is "Temperature". The stream is found as any child of /Process/Stream whose text equals
-		/// the name. A new MvoVar element is appended there, and it copies root's TagName
+		/// is "Temperature". The stream is found as any child of /Process/Stream, in the result's
+		/// namespace, whose text equals the name. A new MvoVar element is appended there, and it copies root's TagName
 		/// attribute, which root must therefore carry.
 		/// </summary>
 		public override void SaveMvoVar(XmlDocument result, XmlNode root)
@@ -471,8 +477,10 @@ namespace Metadata_SDK
 				string stmname = path.Substring(0, pos);
 				stmname = XmlUtility.GetXPathString(stmname);
 				string varname = path.Substring(pos + 1);
-				string xpath = "/Process/Stream/*[text()=" + stmname + "]";
-				XmlNode streamnode = result.SelectSingleNode(xpath);
+				XmlNamespaceManager ns = new XmlNamespaceManager(result.NameTable);
+				ns.AddNamespace("x", rooturi);
+				string xpath = "/x:Process/x:Stream/*[text()=" + stmname + "]";
+				XmlNode streamnode = result.SelectSingleNode(xpath, ns);
 				if (streamnode != null)
 				{
 					XmlNode mvovarnode = result.CreateElement("MvoVar");
@@ -608,7 +616,9 @@ namespace Metadata_SDK
 			{
 				ExtractAndCreateDCNode(taxroot, "title", "/CaseDefinition/CaseDescription/CaseName");
 				ExtractAndCreateDCNode(taxroot, "description", "/CaseDefinition/CaseProperties/Notes/Value");
-				ExtractFileModifiedTimeNode(taxroot, "modified", fullfilename);
+				// XML text has no file, so no modified time.
+				if (fullfilename != null)
+					ExtractFileModifiedTimeNode(taxroot, "modified", fullfilename);
 			}
 			ExtractAndCreateFieldNode(null, _attributesNode, "file-product-version", "CaseDescription/HscFileRevision", false, 0, 21);
 			ExtractAndCreateComponentsNode(_attributesNode, "components", "//Composition/component");

@@ -116,6 +116,7 @@ namespace Metadata_SDK
             int i = filename.LastIndexOf('\\');
             _filename = filename.Substring(i + 1);
             parser = new HscV84Parser();
+            _isDataExtracted = false;
             _xmlDoc = new XmlDocument();
             return _xmlDoc;
         }
@@ -302,11 +303,13 @@ namespace Metadata_SDK
                 int index = pathstr.IndexOf('.');
                 string streamName = global::MetadataSDK.XmlUtility.GetXPathString(pathstr.Substring(0, index));
                 string streamvar = pathstr.Substring(index + 1);
-                // Matches any child of a /Process/Stream element whose text equals the name, so
+                // Matches any child of a /Process/Stream element, in the result's namespace, whose text equals the name, so
                 // the MvoVar is appended under that child entry rather than under Stream itself.
                 // Only the first match is used, and an unknown stream adds nothing.
-                string StreamExpression = "/Process/Stream/*[text()=" + streamName + "]";
-                XmlNode streamNode = result.SelectSingleNode(StreamExpression);
+                XmlNamespaceManager ns = new XmlNamespaceManager(result.NameTable);
+                ns.AddNamespace("x", rooturi);
+                string StreamExpression = "/x:Process/x:Stream/*[text()=" + streamName + "]";
+                XmlNode streamNode = result.SelectSingleNode(StreamExpression, ns);
                 if (streamNode != null)
                 {
                     XmlNode MvoVarNode = result.CreateElement("MvoVar");
