@@ -30,7 +30,7 @@ namespace MetadataSDK.Example
                 {
                     string mainSvg, svg;
                     written = sdk.ExtractSvg(output, out mainSvg, out svg);
-                    File.WriteAllText(output, svg);
+                    File.WriteAllText(output, mainSvg);
                 }
                 else if (extension == ".aspfd")
                     File.WriteAllText(output, sdk.Extractaspfd(1024, 768));

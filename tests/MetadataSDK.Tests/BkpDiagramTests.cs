@@ -132,6 +132,29 @@ namespace MetadataSDK.Tests
             }
         }
 
+        [Fact]
+        public void AHierarchyIsDrawnFromItsOwnGraphics()
+        {
+            // H1's section comes after the main one's, so it starts a FLOWSHEET element of its own.
+            string model = Taxonomy.CopyToTemp("column.bkp");
+            string text = File.ReadAllText(model)
+                .Replace("GRAPHICS_BACKUP", "? FLOWSHEET H1 ?\r\n\\ BLOCK BLKID = M1 BLKTYPE = PUMP IN = \"S9 F(IN)\" OUT = \"S10 P(OUT)\" \\\r\nGRAPHICS_BACKUP")
+                .Replace("ENDAX\r\n", "ENDAX\r\n#HIERPFSVDATA\r\nH1\r\n# of PFS Objects = 1\r\nBLOCK\r\nID: M1\r\nVersion: 2\r\nICON: \"ICON1\"\r\n"
+                    + "Flag 0\r\nSection GENERAL\r\nAt 1 1\r\nLabel At 0 -0.9\r\nScale 1 Modifier 0\r\n");
+            File.WriteAllText(model, text);
+            using (SDK sdk = Load(model))
+            {
+                XmlDocument aspfd = new XmlDocument();
+                aspfd.LoadXml(sdk.Extractaspfd(600, 400));
+                XmlNode sub = aspfd.SelectSingleNode("/Root/FlowSheet/Subflowsheets/*");
+                Assert.Equal(new[] { "M1" }, sub.SelectNodes(".//Vessel/@ID").Cast<XmlNode>().Select(n => n.Value).ToArray());
+                Assert.Null(aspfd.SelectSingleNode("/Root/FlowSheet/Vessels/Vessel[@ID='M1']"));
+                string mainSvg, svg;
+                sdk.ExtractSvg("x.svg", out mainSvg, out svg);
+                Assert.Contains("<g id=\"pathH1\"", svg);
+            }
+        }
+
         /// <summary>Reaches the loaded flowsheet, to call pfslib's view methods on it.</summary>
         private class ViewReader : BkpPfdReader
         {
