@@ -13,15 +13,10 @@ namespace Metadata_SDK
     {
         public override XmlDocument Open(String filename)
         {
-            using (_reader = new StreamReader(filename))
+            using (FileStream file = File.OpenRead(filename))
             {
-                _xmlDoc = new XmlDocument();
-                _xmlDoc.LoadXml("<Root></Root>");
-                Scan();
-                ScanResults();
-                PostProcessModelTables();
+                return Open(file);
             }
-            return _xmlDoc;
         }
     }
 }
