@@ -32,10 +32,13 @@ namespace Metadata_SDK
         /// <summary>Reads the caller's stream from its start and leaves it open.</summary>
         public override void Open(System.IO.Stream file, XmlDocument xmldoc)
         {
-            MemoryStream copy = new MemoryStream();
-            file.Position = 0;
-            file.CopyTo(copy);
-            Load(copy.ToArray(), xmldoc, "xaml");
+            Load(() =>
+            {
+                MemoryStream copy = new MemoryStream();
+                file.Position = 0;
+                file.CopyTo(copy);
+                return copy.ToArray();
+            }, xmldoc, "xaml");
         }
 
         public override void Open(string filename, XmlDocument xmldoc)
@@ -45,14 +48,16 @@ namespace Metadata_SDK
 
         public override void Open(string filename, XmlDocument xmldoc, string filetype)
         {
-            Load(File.ReadAllBytes(filename), xmldoc, filetype);
+            Load(() => File.ReadAllBytes(filename), xmldoc, filetype);
         }
 
-        private void Load(byte[] data, XmlDocument xmldoc, string filetype)
+        /// <summary>Reads the model's text only when the diagram is not loaded yet with the same icons.</summary>
+        private void Load(Func<byte[]> read, XmlDocument xmldoc, string filetype)
         {
             bool svg = string.Equals(filetype, "svg", StringComparison.OrdinalIgnoreCase);
             if (m_flowsheet != null && svg == bSvgIcons)
                 return;
+            byte[] data = read();
             bSvgIcons = svg;
             m_flowsheet = new Flowsheet();
             using (System.IO.Stream icons = typeof(BkpPfdReader).Assembly.GetManifestResourceStream(svg ? "MetadataSDK.AspenPlus-Svg.xml" : "MetadataSDK.AspenPlus-Xaml.xml"))

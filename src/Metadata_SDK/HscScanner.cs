@@ -458,8 +458,8 @@ namespace Metadata_SDK
 		/// Only Path values that contain ".FlowSheetObjects.Streams." are handled. For
 		/// "X.FlowSheetObjects.Streams.Feed.Temperature" the stream name is "Feed" and the variable
 		/// is "Temperature". The stream is found as any child of /Process/Stream, in the result's
-		/// namespace, whose text equals the name. A new MvoVar element is appended there, and it copies root's TagName
-		/// attribute, which root must therefore carry.
+		/// namespace, whose text equals the name. A new MvoVar element is appended there, and it
+		/// copies root's TagName attribute, which root must therefore carry.
 		/// </summary>
 		public override void SaveMvoVar(XmlDocument result, XmlNode root)
 		{

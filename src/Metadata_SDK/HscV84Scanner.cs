@@ -303,8 +303,9 @@ namespace Metadata_SDK
                 int index = pathstr.IndexOf('.');
                 string streamName = global::MetadataSDK.XmlUtility.GetXPathString(pathstr.Substring(0, index));
                 string streamvar = pathstr.Substring(index + 1);
-                // Matches any child of a /Process/Stream element, in the result's namespace, whose text equals the name, so
-                // the MvoVar is appended under that child entry rather than under Stream itself.
+                // Matches any child of a /Process/Stream element, in the result's namespace, whose
+                // text equals the name, so the MvoVar is appended under that child entry rather than
+                // under Stream itself.
                 // Only the first match is used, and an unknown stream adds nothing.
                 XmlNamespaceManager ns = new XmlNamespaceManager(result.NameTable);
                 ns.AddNamespace("x", rooturi);

@@ -31,8 +31,8 @@ namespace Metadata_SDK
        private XmlDocument _xmlDoc;
        private XmlDocument _atmvoDoc;
        /// <summary>
-       /// Assigned by the Initialize overloads that take a path; stream and text input leave it null, so Extractaspfd
-       /// falls through to the stream branch.
+       /// Assigned by the Initialize overloads that take a path; stream and text input leave it
+       /// null, so Extractaspfd falls through to the stream branch.
        /// </summary>
        private string _filename;
        private bool _disposed;
