@@ -33,10 +33,13 @@ namespace MetadataSDK.Example
                     File.WriteAllText(output, mainSvg);
                 }
                 else if (extension == ".aspfd")
-                    File.WriteAllText(output, sdk.Extractaspfd(1024, 768));
+                {
+                    string aspfd = sdk.Extractaspfd(1024, 768);
+                    written = aspfd != "";
+                    File.WriteAllText(output, aspfd);
+                }
                 else
                     written = sdk.ExtractPFD(1024, 768, output);
-                Console.Error.WriteLine(written ? "diagram written to " + output : "no diagram for this file");
                 return written ? 0 : 1;
             }
         }

@@ -604,7 +604,8 @@ namespace Metadata_SDK
 		
 		/// <summary>
 		/// The dublin title, description and modified fields are written only when an x:dublin node
-		/// exists. The others go under _attributesNode. The Equipment loop reads each type name
+		/// exists, the modified time only for a case read from a file. The others go under
+		/// _attributesNode. The Equipment loop reads each type name
 		/// from the Equipment element's text, writes its display type and any utility name, then
 		/// walks that same element's EquipmentID children to write IDs and per-block results.
 		/// Stream IDs come from the text of every child of each x:Stream.
