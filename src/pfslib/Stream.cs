@@ -893,7 +893,7 @@ set {
       DrawLabelBox0(g, env, m_nIndex);
       Brush brush = env.UseBrush(0);
       string text = m_DisplayName != null ? m_DisplayName : m_ID;
-      g.DrawString(text, env.m_curFont, brush, x, y, env.m_curFormat);
+      g.DrawString(text, env.m_curFont, brush, x + m_labelBox[m_nIndex].Width / 2, y, env.m_curFormat);
     }   
   private void LabelBox(Graphics g, Pfsenv env, int cx, int cy) {
       float pw, ph;
