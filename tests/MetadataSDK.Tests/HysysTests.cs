@@ -71,7 +71,7 @@ namespace MetadataSDK.Tests
                 CheckCase(t);
                 Assert.Equal("Aspen HYSYS V9.0", sdk.FileProductVersion());
                 Assert.Equal(extractionRoute ? new[] { "DT-1" } : new string[0], t.Field("modeltable-id"));
-                Assert.Equal(extractionRoute ? new string[0] : new[] { "Property Table" }, t.Field("utility"));
+                Assert.Equal(new[] { "Property Table" }, t.Field("utility"));
                 XmlNode tag = t.Doc.SelectSingleNode("//x:MaterialStream[normalize-space(text())='2']/MvoVar", t.Ns);
                 Assert.Equal("FI-101", tag.SelectSingleNode("TagName").InnerText);
                 Assert.Equal("MassFlow", tag.SelectSingleNode("Description").InnerText);

@@ -164,6 +164,7 @@
   <Blocks>
     <Block><Type>Pump</Type><TaggedName>P-100</TaggedName><CurveActive>true</CurveActive></Block>
     <Block><Type>Heater</Type><TaggedName>E-100</TaggedName></Block>
+    <Block><Type>PropertyTable</Type><TaggedName>PT-1</TaggedName></Block>
   </Blocks>
   <FlowSheets><FlowSheet><Type>Main</Type></FlowSheet></FlowSheets>
   <TabbedSummaryGridTemplateCol><Template Name="Streams" /></TabbedSummaryGridTemplateCol>
