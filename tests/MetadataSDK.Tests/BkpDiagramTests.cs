@@ -133,6 +133,30 @@ namespace MetadataSDK.Tests
         }
 
         [Fact]
+        public void RotationsAndMirrorsReachTheIcons()
+        {
+            // P1 turned (modifier 3), V1 mirrored (modifier 1), BTMS leaving downwards.
+            string model = Taxonomy.CopyToTemp("column.bkp");
+            string text = File.ReadAllText(model);
+            int p1 = text.IndexOf("ID: P1"), v1 = text.IndexOf("ID: V1");
+            text = text.Substring(0, p1) + new Regex("Modifier 0").Replace(text.Substring(p1), "Modifier 3", 1);
+            text = text.Substring(0, v1) + new Regex("Modifier 0").Replace(text.Substring(v1), "Modifier 1", 1);
+            File.WriteAllText(model, text.Replace("x 0 8 -0.6 0", "x 0 8 -2 0"));
+            using (SDK sdk = Load(model))
+            {
+                XmlDocument aspfd = new XmlDocument();
+                aspfd.LoadXml(sdk.Extractaspfd(600, 400));
+                System.Func<string, XmlElement> icon = id => (XmlElement)aspfd.SelectSingleNode("//Vessel[@ID='" + id + "']/Icon");
+                Assert.Equal("270", icon("P1").GetAttribute("Angle"));
+                Assert.Equal("0", icon("V1").GetAttribute("Angle"));
+                Assert.StartsWith("-", icon("V1").GetAttribute("ScaleX"));
+                Assert.Equal("0", icon("FEED").GetAttribute("Angle"));
+                Assert.Equal("90", icon("BTMS").GetAttribute("Angle"));
+                Assert.Equal("0", icon("DIST").GetAttribute("Angle"));
+            }
+        }
+
+        [Fact]
         public void AHierarchyIsDrawnFromItsOwnGraphics()
         {
             // H1's section comes after the main one's, so it starts a FLOWSHEET element of its own.
