@@ -29,8 +29,13 @@ namespace Metadata_SDK
             bNoGraphics = false;
         }
 
-        /// <summary>Reads the caller's stream from its start and leaves it open.</summary>
         public override void Open(System.IO.Stream file, XmlDocument xmldoc)
+        {
+            Open(file, xmldoc, "xaml");
+        }
+
+        /// <summary>Reads the caller's stream from its start and leaves it open.</summary>
+        public override void Open(System.IO.Stream file, XmlDocument xmldoc, string filetype)
         {
             Load(() =>
             {
@@ -38,7 +43,7 @@ namespace Metadata_SDK
                 file.Position = 0;
                 file.CopyTo(copy);
                 return copy.ToArray();
-            }, xmldoc, "xaml");
+            }, xmldoc, filetype);
         }
 
         public override void Open(string filename, XmlDocument xmldoc)

@@ -32,7 +32,7 @@ namespace Metadata_SDK
        private XmlDocument _atmvoDoc;
        /// <summary>
        /// Assigned by the Initialize overloads that take a path; stream and text input leave it
-       /// null, so Extractaspfd falls through to the stream branch.
+       /// null, so Extractaspfd, ExtractPFD and ExtractSvg fall through to the stream branch.
        /// </summary>
        private string _filename;
        private bool _disposed;
@@ -223,7 +223,11 @@ namespace Metadata_SDK
            // and the whole name becomes the type.
            int pos = imagefilename.LastIndexOf('.');
            string imagetype = imagefilename.Substring(pos + 1);
-           _reader.Open(_filename,_xmlDoc, imagetype);
+           // As in Extractaspfd, a path takes precedence over the stream that stream and text input hold.
+           if (string.IsNullOrEmpty(_filename) && _fileStream != null)
+               _reader.Open(_fileStream, _xmlDoc, imagetype);
+           else
+               _reader.Open(_filename,_xmlDoc, imagetype);
            bool flag = _reader.SaveImage(width, height,imagefilename,imagetype);
            return flag;
        }
@@ -243,9 +247,12 @@ namespace Metadata_SDK
            }
            int pos = imagefilename.LastIndexOf('.');
            string imagetype = imagefilename.Substring(pos + 1);
-           // Reopening on every call resets the reader against the current path and document
-           // before the two SVG strings are read.
-           _reader.Open(_filename, _xmlDoc, imagetype);
+           // Reopening on every call resets the reader against the current path (or held stream) and
+           // document before the two SVG strings are read.
+           if (string.IsNullOrEmpty(_filename) && _fileStream != null)
+               _reader.Open(_fileStream, _xmlDoc, imagetype);
+           else
+               _reader.Open(_filename, _xmlDoc, imagetype);
            mainSvg = _reader.GetMainSvg();
            svg = _reader.GetSvg();
            return true;

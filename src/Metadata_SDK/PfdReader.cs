@@ -29,6 +29,15 @@ namespace Metadata_SDK
         public abstract void Open(string filename, XmlDocument xmldoc, string filetype);
 
         /// <summary>
+        /// Opens a model given as a stream, with the icons for filetype. The HYSYS readers take the
+        /// model from their scanner, not from the file, so by default the stream is not read.
+        /// </summary>
+        public virtual void Open(System.IO.Stream file, XmlDocument xmldoc, string filetype)
+        {
+            Open(string.Empty, xmldoc, filetype);
+        }
+
+        /// <summary>
         /// Writes the diagram to file: a width x height raster image for png, jpg/jpeg, bmp, gif and
         /// tif/tiff, the standalone XAML page for xaml. Any other type, or no diagram, gives false.
         /// </summary>

@@ -103,14 +103,30 @@ namespace MetadataSDK.Tests
         [Fact]
         public void ExtractaspfdFromAPathAndFromAStream()
         {
+            string mainSvg, svg, streamSvg;
             using (SDK sdk = Load(Taxonomy.Data("column.bkp")))
+            {
                 CheckAspfd(sdk.Extractaspfd(1000, 600));
+                sdk.ExtractSvg("pfd.svg", out mainSvg, out svg);
+            }
+            // Stream and text input draw in every format too, before Extractaspfd has loaded the diagram.
+            string png = Path.ChangeExtension(Taxonomy.CopyToTemp("column.bkp"), ".png");
             using (SDK sdk = new SDK())
             using (FileStream file = File.OpenRead(Taxonomy.Data("column.bkp")))
             {
                 sdk.Initialize(file, "column.bkp");
+                Assert.True(sdk.ExtractSvg("pfd.svg", out mainSvg, out streamSvg));
+                System.Func<string, string> noIds = s => Regex.Replace(s, "[0-9a-f]{32}", "");
+                Assert.Equal(noIds(svg), noIds(streamSvg));
+                Assert.True(sdk.ExtractPFD(500, 500, png));
+                Assert.All(Inked(png), n => Assert.True(n > 100));
                 CheckAspfd(sdk.Extractaspfd(1000, 600));
                 Assert.True(file.CanRead);
+            }
+            using (SDK sdk = new SDK())
+            {
+                sdk.Initialize(File.ReadAllText(Taxonomy.Data("column.bkp")), "column.bkp", null);
+                Assert.True(sdk.ExtractPFD(500, 500, png));
             }
         }
 
