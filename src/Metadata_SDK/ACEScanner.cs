@@ -596,7 +596,7 @@ namespace Metadata_SDK
                 foreach (XmlNode node in nodelist)
                 {
                     string data = node.ParentNode.Attributes[attribname].Value;
-                    if (!description.Contains(data))
+                    if (Array.IndexOf(description.Trim().Split(','), data) < 0)
                     {
                         if (i++ > 0) description += ",";
                         description += data;
@@ -754,7 +754,7 @@ namespace Metadata_SDK
                                     ver = Int32.Parse(value.Substring(0, k));
                                 else
                                     ver = Int32.Parse(value);
-                                if (ver >= 20)
+                                if (ver >= 20 && aplus_version.ContainsKey(ver.ToString()))
                                     postf = aplus_version[ver.ToString()];
                                 else if (ver <= 8)
                                     postf = "8.5-6";
@@ -830,27 +830,6 @@ namespace Metadata_SDK
                 {
                     value = value.Trim();
                 }
-            bool updatemode = true;
-            XmlNode beforenode = null;
-            XmlNodeList oldnodes = taxroot.SelectNodes("taxon:" + element, nsmgr);
-            if (oldnodes.Count == 0)
-            {
-                beforenode = taxroot.SelectSingleNode("taxon:element[@name=" + global::MetadataSDK.XmlUtility.GetXPathString(element) + "]", nsmgr);
-                if (beforenode == null)
-                {
-                    return null;
-                }
-                updatemode = false;
-            }
-            else
-            {
-                foreach (XmlNode oldnode in oldnodes)
-                {
-                    if (oldnode.InnerText == value) return null;
-                    beforenode = oldnode;
-                }
-            }
-
             if (element == "unit-operation-type")
             {
                 if (AspenPlusMapping == null)
@@ -882,6 +861,27 @@ namespace Metadata_SDK
                 value = value.ToUpperInvariant();
             }
 
+            bool updatemode = true;
+            XmlNode beforenode = null;
+            XmlNodeList oldnodes = taxroot.SelectNodes("taxon:" + element, nsmgr);
+            if (oldnodes.Count == 0)
+            {
+                beforenode = taxroot.SelectSingleNode("taxon:element[@name=" + global::MetadataSDK.XmlUtility.GetXPathString(element) + "]", nsmgr);
+                if (beforenode == null)
+                {
+                    return null;
+                }
+                updatemode = false;
+            }
+            else
+            {
+                foreach (XmlNode oldnode in oldnodes)
+                {
+                    if (oldnode.InnerText == value) return null;
+                    beforenode = oldnode;
+                }
+            }
+
             XmlElement newel = _resultDoc.CreateElement("taxon:" + element, categoryuri);
             newel.InnerText = value;
             if (updatemode)
@@ -893,7 +893,7 @@ namespace Metadata_SDK
 
         protected bool InvalidName(string name)
         {
-            if (char.IsDigit(name[0]))
+            if (char.IsDigit(name[0]) || !XmlReader.IsName(name))
                 return true;
             if (name.IndexOfAny(badchars) >= 0)
                 return true;
@@ -910,9 +910,11 @@ namespace Metadata_SDK
 
         private string StripRtfFormat(string text)
         {
-            System.Windows.Forms.RichTextBox rt = new System.Windows.Forms.RichTextBox();
-            rt.Rtf = text;
-            return rt.Text;
+            using (System.Windows.Forms.RichTextBox rt = new System.Windows.Forms.RichTextBox())
+            {
+                rt.Rtf = text;
+                return rt.Text;
+            }
         }
 
         private string ConvMonth(string text)

@@ -21,7 +21,7 @@ namespace Metadata_SDK
         public ACETaxonomy()
         {
             // Load taxonomy
-            Assembly source = Assembly.GetCallingAssembly();
+            Assembly source = typeof(ACETaxonomy).Assembly;
             using (Stream taxonomyXml = source.GetManifestResourceStream("MetadataSDK.Taxonomy.xml"))
             {
                 using (StreamReader sr = new StreamReader(taxonomyXml))

@@ -54,10 +54,10 @@ namespace Metadata_SDK
             string word;
             do
             {
-                word = NextWord(ref base_line, ref pos);
-            } while (word!="VERSION");
+                word = GetString(ref base_line, ref pos, false);
+            } while (word!="VERSION" && word!="");
 
-            sVersion = NextWord(ref base_line, ref pos);
+            sVersion = GetString(ref base_line, ref pos, false);
 
             return sVersion;
         }
@@ -1608,7 +1608,7 @@ namespace Metadata_SDK
 
             XmlElement name = CreateElement(str_type, str);
             name.SetAttribute("Flowsheet", flowsheet);
-            if (!string.IsNullOrEmpty(_version) && Double.Parse(_version) < 32)
+            if (!string.IsNullOrEmpty(_version) && Double.Parse(_version, CultureInfo.InvariantCulture) < 32)
                 name.SetAttribute("HasValues", "False");
             else
                 name.SetAttribute("HasValues", "True");
@@ -1782,7 +1782,7 @@ namespace Metadata_SDK
         static readonly char[] badchars = new char[] { '/', '+', '(', '*', '=', '$', ',', ')', ':' };
         static public bool InvalidName(string name)
         {
-            if (Char.IsDigit(name[0]))
+            if (Char.IsDigit(name[0]) || !XmlReader.IsName(name))
                 return true;
             if (name.IndexOfAny(badchars) >= 0)
                 return true;

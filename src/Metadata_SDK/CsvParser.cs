@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 using System.Xml;
 using System.IO;
@@ -19,12 +20,13 @@ namespace Metadata_SDK
 
         public XmlDocument Open(string filename)
         {
-            _reader = new StreamReader(filename);
+            using (_reader = new StreamReader(filename))
+            {
+                _xmlDoc = new XmlDocument();
+                _xmlDoc.LoadXml("<Csv></Csv>");
 
-            _xmlDoc = new XmlDocument();
-			_xmlDoc.LoadXml("<Csv></Csv>");
-
-			Scan();
+                Scan();
+            }
 
 			return _xmlDoc;
 		}
@@ -57,7 +59,8 @@ namespace Metadata_SDK
 
         private void GetItems(int row, string line)
         {
-            string[] items = line.Split(',');
+            // Commas inside a quoted cell do not split it.
+            string[] items = Regex.Split(line, ",(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)");
 
 			if(row == 0)
 			{
@@ -77,7 +80,7 @@ namespace Metadata_SDK
 			}
 
 			XmlElement	element = _xmlDoc.CreateElement("row");
-			int			n = items.Length;
+			int			n = Math.Min(items.Length, nColumns);
 
 			for(int i=0; i<n; i++)
 			{

@@ -31,8 +31,8 @@ namespace Metadata_SDK
        private XmlDocument _xmlDoc;
        private XmlDocument _atmvoDoc;
        /// <summary>
-       /// Assigned by the Initialize overloads that take a path; stream and text input leave it
-       /// null, so Extractaspfd, ExtractPFD and ExtractSvg fall through to the stream branch.
+       /// Assigned by the Initialize overloads that take a path; stream and text input clear it,
+       /// so Extractaspfd, ExtractPFD and ExtractSvg fall through to the stream branch.
        /// </summary>
        private string _filename;
        private bool _disposed;
@@ -146,8 +146,10 @@ namespace Metadata_SDK
 		public void Initialize(Stream file, string name, string taxonomydata)
        {
            // The stream is stored before the check, so Dispose still closes it if the type is
-           // rejected.
+           // rejected. A path or annotation file of an earlier call no longer applies.
            _fileStream = file;
+           _filename = null;
+           _atmvoDoc = null;
            _taxonomy = new ACETaxonomy(taxonomydata);
            if (!SupportedApplication(file,name))
            {
@@ -158,6 +160,8 @@ namespace Metadata_SDK
        public void Initialize(Stream file, string name)
        {
            _fileStream = file;
+           _filename = null;
+           _atmvoDoc = null;
            _taxonomy = new ACETaxonomy();
            if (!SupportedApplication(file,name))
            {
@@ -175,6 +179,8 @@ namespace Metadata_SDK
 			// The text is held as UTF-8 bytes in a read-only stream, so Extractaspfd can reopen it
 			// and Dispose releases it; parsing itself receives the string.
 			_fileStream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(content), false);
+			_filename = null;
+			_atmvoDoc = null;
 			if (!SupportedApplication(content,fileName))
 			{
 				throw new NotImplementedException("This application is not supported.");
@@ -216,8 +222,8 @@ namespace Metadata_SDK
        /// <returns></returns>
        public bool ExtractPFD(int width, int height,string imagefilename)
        {
-           // Only bkp, apw, hsc and hfl create a reader, so a cme or csv file loaded first leaves
-           // _reader null and this returns false.
+           // Only bkp, apw, hsc and hfl create a reader, so for a cme or csv file _reader is null
+           // and this returns false.
            if (_reader == null) return false;
            // Takes the text after the last dot, e.g. "pfd.png" gives "png"; with no dot pos is -1
            // and the whole name becomes the type.
@@ -345,7 +351,8 @@ namespace Metadata_SDK
        private bool LoadScanner(string filetype)
        {
            // On the same extension the scanner is reused and only the reader is reset; on a
-           // different one the old scanner is unloaded before being replaced.
+           // different one the old scanner is unloaded and its reader dropped before both are
+           // replaced.
            if (_scanner != null)
            {
                if (_scanner.FileType() == filetype.ToLower())
@@ -356,7 +363,11 @@ namespace Metadata_SDK
                    }
                    return true;
                }
-               else _scanner.Unload();
+               else
+               {
+                   _scanner.Unload();
+                   _reader = null;
+               }
            }
 
            if (filetype.ToLower() == "bkp")

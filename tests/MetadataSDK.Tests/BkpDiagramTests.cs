@@ -128,6 +128,13 @@ namespace MetadataSDK.Tests
                 sdk.Initialize(File.ReadAllText(Taxonomy.Data("column.bkp")), "column.bkp", null);
                 Assert.True(sdk.ExtractPFD(500, 500, png));
             }
+            // A stream after a path draws the stream.
+            using (SDK sdk = Load(Taxonomy.Data("column.bkp")))
+            using (MemoryStream file = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(File.ReadAllText(Taxonomy.Data("column.bkp")).Replace("BTMS", "BOTTOM"))))
+            {
+                sdk.Initialize(file, "column.bkp");
+                Assert.Contains("ID=\"BOTTOM\"", sdk.Extractaspfd(1000, 600));
+            }
         }
 
         [Fact]

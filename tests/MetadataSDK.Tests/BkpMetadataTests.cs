@@ -87,6 +87,9 @@ namespace MetadataSDK.Tests
             {
                 sdk.Initialize(path, CallerTaxonomy);
                 check(sdk);
+                string mainSvg, svg;
+                Assert.True(sdk.ExtractSvg("x.svg", out mainSvg, out svg));
+                Assert.Contains("svgStreamPath", svg);
             }
             using (SDK sdk = new SDK())
             using (FileStream file = File.OpenRead(path))
@@ -113,6 +116,36 @@ namespace MetadataSDK.Tests
                 Assert.Equal("Second case", t.Text("//x:dublin/dcterms:title"));
                 Assert.Equal("Second case", sdk.GetXml().SelectSingleNode("/Root/SETUP/MAIN/TITLE/TITLE").InnerText);
             }
+        }
+
+        [Fact]
+        public void VersionsAndIdsThatNeedNoTableOrAreNoXmlNamesAreRead()
+        {
+            string model = Taxonomy.CopyToTemp("column.bkp");
+            string text = File.ReadAllText(model);
+            File.WriteAllText(model, text.Replace("VERSION 35.0", "VERSION 31.0").Replace("BLKID = P1", "BLKID = P#1")
+                .Replace("BLOCK PUMP P1", "BLOCK PUMP P#1").Replace("ID: P1", "ID: P#1"));
+            using (SDK sdk = new SDK())
+            {
+                sdk.Initialize(model);
+                Taxonomy t = new Taxonomy(sdk.ExtractData());
+                Assert.Equal(new[] { "Aspen Plus 31.0" }, t.Field("file-product-version"));
+                Assert.Equal(new[] { "C1", "P#1", "V1" }, t.Field("unit-operation-id"));
+                Assert.Equal(new[] { "0.9" }, t.Field("pump-brake-power"));
+                Assert.Contains("P#1", sdk.Extractaspfd(600, 400));
+
+                // No VERSION on the first line, or no line at all.
+                File.WriteAllText(model, text.Substring(text.IndexOf('\n') + 1));
+                sdk.Initialize(model);
+                Assert.Equal(new[] { "C1", "P1", "V1" }, new Taxonomy(sdk.ExtractData()).Field("unit-operation-id"));
+                File.WriteAllText(model, "");
+                sdk.Initialize(model);
+                Assert.Equal("Root", sdk.GetXml().DocumentElement.Name);
+            }
+            // The embedded taxonomy is found from the caller's assembly too.
+            Metadata_SDK.BkpScanner scanner = new Metadata_SDK.BkpScanner();
+            scanner.Initialization(Taxonomy.Data("column.bkp"));
+            Assert.Equal(new[] { "C1", "P1", "V1" }, new Taxonomy(new Metadata_SDK.ACETaxonomy().ExtractData(scanner, null)).Field("unit-operation-id"));
         }
 
         [Fact]

@@ -73,6 +73,23 @@ namespace MetadataSDK.Tests
                 sdk.Initialize(file, "tags.csv");
                 CheckCsv(new Taxonomy(sdk.ExtractData()));
             }
+            // A quoted comma stays in its cell and a cell past the header is left out; a case
+            // read before leaves no diagram behind.
+            string csv = Taxonomy.CopyToTemp("tags.csv");
+            File.AppendAllText(csv, "PI-300,\"Reactor pressure, top\",bar\r\nLI-400,Drum level,%,spare\r\n");
+            System.Environment.SetEnvironmentVariable("HYSYS_ROOT", Path.GetTempPath());
+            using (SDK sdk = new SDK(0, 30000))
+            {
+                sdk.Initialize(Taxonomy.Data("heater.hsc"));
+                sdk.ExtractData();
+                System.Environment.SetEnvironmentVariable("HYSYS_ROOT", null);
+                sdk.Initialize(csv);
+                Taxonomy t = new Taxonomy(sdk.ExtractData());
+                Assert.Equal(new[] { "FI-100", "TI-200", "PI-300", "LI-400" }, Texts(t, "//x:CSV/x:Item/x:Code"));
+                Assert.Equal("Reactor pressure, top", t.Text("//x:CSV/x:Item[x:Code='PI-300']/text()"));
+                Assert.False(sdk.ExtractPFD(100, 100, Path.ChangeExtension(csv, ".png")));
+                Assert.Equal("", sdk.Extractaspfd(100, 100));
+            }
         }
     }
 }
