@@ -81,22 +81,23 @@ namespace Metadata_SDK
                     XmlTextReader reader = new XmlTextReader(new StringReader(wholexml));
                     reader.WhitespaceHandling = WhitespaceHandling.None;
                     // Loads each HysysPFD or CaseDefinition element it meets. ReadOuterXml
-                    // consumes the whole element, so nodes inside it are not visited again by this
-                    // loop.
-                    while (reader.Read())
+                    // consumes the whole element and leaves the reader on the next node, which the
+                    // loop then looks at without reading past it.
+                    while (!reader.EOF)
                     {
                         switch (reader.Name)
                         {
                             case "HysysPFD":
                                 hysyspfd.LoadXml(reader.ReadOuterXml());
-                                break;
+                                continue;
                             case "CaseDefinition":
                                 xmldoc.LoadXml(reader.ReadOuterXml());
                                 // extract all file templates;
                                 XmlNode fileTemplates = xmldoc.SelectSingleNode("/CaseDefinition/ModelSummaryTemplates/Value");
                                 _fileTemplates = fileTemplates == null ? string.Empty : fileTemplates.InnerText;
-                                break;
+                                continue;
                         }
+                        reader.Read();
                     }
                     isParsed = true;
                     //force gc to free all unmanaged resources
@@ -140,15 +141,17 @@ namespace Metadata_SDK
                     files += "&";
                 files += filenames[i];
             }
-            System.Diagnostics.Process hysysClient = new System.Diagnostics.Process();
-            hysysClient.StartInfo.UseShellExecute = false;
-            hysysClient.StartInfo.FileName = HysysDir + "\\HysysXmlGenerator.exe";
-            hysysClient.StartInfo.Arguments = files;
-            hysysClient.Start();
-            if (!hysysClient.WaitForExit(120000)) //time out;
+            using (System.Diagnostics.Process hysysClient = new System.Diagnostics.Process())
             {
-                hysysClient.Kill();
-                throw new Exception("Hysys XML generation timed out.");
+                hysysClient.StartInfo.UseShellExecute = false;
+                hysysClient.StartInfo.FileName = HysysDir + "\\HysysXmlGenerator.exe";
+                hysysClient.StartInfo.Arguments = files;
+                hysysClient.Start();
+                if (!hysysClient.WaitForExit(120000)) //time out;
+                {
+                    hysysClient.Kill();
+                    throw new Exception("Hysys XML generation timed out.");
+                }
             }
         }
 
@@ -222,58 +225,61 @@ namespace Metadata_SDK
         private void FixXmlFile(string filename, int linenumber, int linepos)
         {
             string newFilename = filename + "_";
-            StreamReader sr = new StreamReader(filename);
-            StreamWriter sw = new StreamWriter(newFilename);
-            string str;
-            int i = 0;
-            string replacestr = "";
-            int strlength, k;
-            string tempstr;
-            int foundpos;
-
-            while ((str = sr.ReadLine()) != null)
+            using (StreamReader sr = new StreamReader(filename))
+            using (StreamWriter sw = new StreamWriter(newFilename))
             {
-                if (++i == linenumber)
-                {
-                    strlength = str.Length;
-                    k = linepos;
-                    while (k < strlength && str[k] != '>' && str[k] != '<') ++k;
-                    if (str[k] == '>')
-                    {
-                        k = linepos;
-                        while (k < strlength && str[k] != '>' && str[k] != ' ') ++k;
-                        tempstr = str.Substring(linepos, k - linepos);
-                        replacestr = "</" + tempstr + ">";
-                        str = str.Insert(linepos, "_");
-                    }
-                    else if (str[linepos - 1] == '<')
-                    {
-                        replacestr = str.Substring(linepos - 1, k - linepos + 2);
-                        str = str.Substring(0, linepos - 1) + "&lt;" + str.Substring(linepos);
+                string str;
+                int i = 0;
+                string replacestr = "";
+                int strlength, k;
+                string tempstr;
+                int foundpos;
 
-                    }
-                }
-                else if (replacestr != "" && str.Contains(replacestr))
+                while ((str = sr.ReadLine()) != null)
                 {
-                    // A remembered closing tag is fixed once and then cleared. A remembered escape
-                    // stays set, so every later line containing it is escaped too.
-                    if (replacestr[1] == '/')
+                    if (++i == linenumber)
                     {
-                        foundpos = str.IndexOf('/');
-                        str = str.Insert(foundpos + 1, "_");
-                        replacestr = "";
+                        strlength = str.Length;
+                        k = linepos;
+                        while (k < strlength && str[k] != '>' && str[k] != '<') ++k;
+                        // A tag whose '>' is on a later line is a tag all the same.
+                        if (k == strlength || str[k] == '>')
+                        {
+                            k = linepos;
+                            while (k < strlength && str[k] != '>' && str[k] != ' ') ++k;
+                            tempstr = str.Substring(linepos, k - linepos);
+                            replacestr = "</" + tempstr + ">";
+                            str = str.Insert(linepos, "_");
+                        }
+                        else if (str[linepos - 1] == '<')
+                        {
+                            replacestr = str.Substring(linepos - 1, k - linepos + 2);
+                            str = str.Substring(0, linepos - 1) + "&lt;" + str.Substring(linepos);
+
+                        }
                     }
-                    else
+                    else if (replacestr != "" && str.Contains(replacestr))
                     {
-                        foundpos = str.IndexOf(replacestr);
-                        str = str.Substring(0, foundpos) + "&lt;" + str.Substring(foundpos + 1);
+                        // A remembered closing tag is fixed once and then cleared. A remembered escape
+                        // stays set, so every later line containing it is escaped too.
+                        if (replacestr[1] == '/')
+                        {
+                            foundpos = str.IndexOf(replacestr);
+                            str = str.Insert(foundpos + 2, "_");
+                            replacestr = "";
+                        }
+                        else
+                        {
+                            foundpos = str.IndexOf(replacestr);
+                            str = str.Substring(0, foundpos) + "&lt;" + str.Substring(foundpos + 1);
+                        }
                     }
+                    sw.WriteLine(str);
                 }
-                sw.WriteLine(str);
+                sw.Flush();
+                sw.Close();
+                sr.Close();
             }
-            sw.Flush();
-            sw.Close();
-            sr.Close();
             FileInfo fi = new FileInfo(filename);
             fi.Delete();
             FileInfo fin = new FileInfo(newFilename);

@@ -53,7 +53,7 @@ namespace Metadata_SDK
                 _scanner.ExtractData(false, true);
 
             m_flowsheet = new Flowsheet();
-            Assembly currentAssembly = Assembly.GetCallingAssembly();
+            Assembly currentAssembly = typeof(HscPfdReader).Assembly;
             
             System.IO.Stream file = currentAssembly.GetManifestResourceStream("MetadataSDK.Hysys-Xaml.xml");
 
@@ -140,7 +140,7 @@ namespace Metadata_SDK
             else
                 iconfile = "MetadataSDK.Hysys-Xaml.xml";
 
-            Assembly currentAssembly = Assembly.GetCallingAssembly();
+            Assembly currentAssembly = typeof(HscPfdReader).Assembly;
 
             System.IO.Stream file = currentAssembly.GetManifestResourceStream(iconfile);
             m_flowsheet.IconLib.ClearModel();
@@ -568,10 +568,11 @@ namespace Metadata_SDK
                      nodeR = node.SelectSingleNode("massflow");
                     if (nodeR != null && nodeR.FirstChild != null)
                     {
-                        if (!double.TryParse(nodeR.FirstChild.Value, NumberStyles.Any, CultureInfo.InvariantCulture, out dflow))
-                            continue;
-                        stream.SetTotalFlow(dflow);
-                        stream.m_massflow = dflow;
+                        if (double.TryParse(nodeR.FirstChild.Value, NumberStyles.Any, CultureInfo.InvariantCulture, out dflow))
+                        {
+                            stream.SetTotalFlow(dflow);
+                            stream.m_massflow = dflow;
+                        }
                     }
                      nodeR = node.SelectSingleNode("massflowUnit");
                     if (nodeR != null && nodeR.FirstChild != null)
@@ -582,9 +583,8 @@ namespace Metadata_SDK
                      nodeR = node.SelectSingleNode("temperature");
                     if (nodeR != null && nodeR.FirstChild != null)
                     {
-                        if (!double.TryParse(nodeR.FirstChild.Value, NumberStyles.Any, CultureInfo.InvariantCulture, out dflow))
-                            continue;
-                        stream.m_temperature = dflow;
+                        if (double.TryParse(nodeR.FirstChild.Value, NumberStyles.Any, CultureInfo.InvariantCulture, out dflow))
+                            stream.m_temperature = dflow;
                     }
                      nodeR = node.SelectSingleNode("temperatureUnit");
                     if (nodeR != null && nodeR.FirstChild != null)
@@ -596,9 +596,8 @@ namespace Metadata_SDK
                      nodeR = node.SelectSingleNode("pressure");
                     if (nodeR != null && nodeR.FirstChild != null)
                     {
-                        if (!double.TryParse(nodeR.FirstChild.Value, NumberStyles.Any, CultureInfo.InvariantCulture, out dflow))
-                            continue;
-                        stream.m_pressure = dflow;
+                        if (double.TryParse(nodeR.FirstChild.Value, NumberStyles.Any, CultureInfo.InvariantCulture, out dflow))
+                            stream.m_pressure = dflow;
                     }
                      nodeR = node.SelectSingleNode("pressureUnit");
                     if (nodeR != null && nodeR.FirstChild != null)
@@ -610,9 +609,8 @@ namespace Metadata_SDK
                      nodeR = node.SelectSingleNode("moleflow");
                     if (nodeR != null && nodeR.FirstChild != null)
                     {
-                        if (!double.TryParse(nodeR.FirstChild.Value, NumberStyles.Any, CultureInfo.InvariantCulture, out dflow))
-                            continue;
-                        stream.m_moleflow = dflow;
+                        if (double.TryParse(nodeR.FirstChild.Value, NumberStyles.Any, CultureInfo.InvariantCulture, out dflow))
+                            stream.m_moleflow = dflow;
                     }
                      nodeR = node.SelectSingleNode("moleflowUnit");
                     if (nodeR != null && nodeR.FirstChild != null)
@@ -624,16 +622,14 @@ namespace Metadata_SDK
                      nodeR = node.SelectSingleNode("vaporfraction");
                     if (nodeR != null && nodeR.FirstChild != null)
                     {
-                        if (!double.TryParse(nodeR.FirstChild.Value, NumberStyles.Any, CultureInfo.InvariantCulture, out dflow))
-                            continue;
-                        stream.m_vaporfraction = dflow;
+                        if (double.TryParse(nodeR.FirstChild.Value, NumberStyles.Any, CultureInfo.InvariantCulture, out dflow))
+                            stream.m_vaporfraction = dflow;
                     }
                      nodeR = node.SelectSingleNode("stdliqvolflow");
                     if (nodeR != null && nodeR.FirstChild != null)
                     {
-                        if (!double.TryParse(nodeR.FirstChild.Value, NumberStyles.Any, CultureInfo.InvariantCulture, out dflow))
-                            continue;
-                        stream.m_standardvolumeflow = dflow;
+                        if (double.TryParse(nodeR.FirstChild.Value, NumberStyles.Any, CultureInfo.InvariantCulture, out dflow))
+                            stream.m_standardvolumeflow = dflow;
                     }
                      nodeR = node.SelectSingleNode("stdliqvolflowUnit");
                     if (nodeR != null && nodeR.FirstChild != null)

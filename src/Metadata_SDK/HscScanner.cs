@@ -5,7 +5,7 @@
  * overrides answer queries with path strings, and SOLRFieldsGeneration writes title, component,
  * reaction, equipment, utility and stream fields. A stream given with a name is copied to a temp
  * file whose path stays in fullfilename until DeleteTempFile removes it, on Dispose or on the next
- * such load. Parallel name tables turn internal object type names into display names.
+ * load of a path or of such a stream. Parallel name tables turn internal object type names into display names.
  */
 using System;
 using System.Collections.Generic;
@@ -50,15 +50,16 @@ namespace Metadata_SDK
 		private bool _disposed;
 
 		/// <summary>
-		/// DeleteTempFile removes nothing until the stream-plus-name overload sets this.
+		/// DeleteTempFile removes nothing unless the stream-plus-name overload loaded the current
+		/// case.
 		/// </summary>
-		private bool useStream = false;
+		protected bool useStream = false;
 
 		/// <summary>
 		/// Holds the XML text from the (content, fileName) overload; when it has children,
 		/// ExtractData parses it in place of any file.
 		/// </summary>
-		private XmlDocument XmlContent;
+		protected XmlDocument XmlContent;
 
 		/// <summary>
 		/// Set after the case is parsed, so later ExtractData calls on this instance skip parsing;
@@ -171,6 +172,10 @@ namespace Metadata_SDK
 			}
 			else
 			{
+				// The previous stream's temp copy goes; the caller's file is never deleted.
+				DeleteTempFile();
+				useStream = false;
+				XmlContent = null;
 				fullfilename = filename;
 				_isDataExtracted = false;
 				int index = filename.LastIndexOf('\\');
@@ -239,12 +244,12 @@ namespace Metadata_SDK
 		/// <summary>
 		/// Copies the stream to a temp file but leaves parsing to ExtractData, so the copy has to
 		/// outlive this call. The copy and its .tmp twin stay on disk until Dispose or the next
-		/// call of this overload.
+		/// load of a path or of a named stream.
 		/// </summary>
 		public override XmlDocument Initialization(Stream file, string name)
 		{
-			useStream = true;
 			_isDataExtracted = false;
+			XmlContent = null;
 			if (parser == null)
 			{
 				parser = new HscParser();
@@ -253,8 +258,9 @@ namespace Metadata_SDK
 			string hscfile = tmpfile.Replace(".tmp", "." + _fileExt);
 			_filename = name;
 			// Must run before fullfilename is overwritten, so that the previous stream's temp copy
-			// is the one removed.
+			// is the one removed, and before useStream is set, so that a caller's file is not.
 			DeleteTempFile();
+			useStream = true;
 			fullfilename = hscfile;
 			FileStream outfile = File.Create(hscfile);
 			byte[] buf;
@@ -304,6 +310,8 @@ namespace Metadata_SDK
 			}
 			else
 			{
+				// The parser may hold an earlier case of this scanner.
+				parser.IsParsed = false;
 				parser.Open(_xmlDoc, fullfilename);
 			}
 			_isDataExtracted = true;
@@ -855,7 +863,7 @@ namespace Metadata_SDK
 		/// "C:\Temp\tmp1A.hsc" gives "C:\Temp\tmp1A.tmp". Errors are swallowed so that Dispose and
 		/// the finalizer never throw.
 		/// </summary>
-		private void DeleteTempFile()
+		protected void DeleteTempFile()
 		{
 			if (useStream && !string.IsNullOrEmpty(fullfilename) && File.Exists(fullfilename))
 			{

@@ -66,15 +66,17 @@ namespace Metadata_SDK
             string outputFile = Path.GetTempFileName();
             var fileInputPath = Path.GetTempFileName();
             File.WriteAllText(fileInputPath, GenerateKey() + Environment.NewLine + filename);
-            info.Arguments = fileInputPath + " " + outputFile;
+            info.Arguments = "\"" + fileInputPath + "\" \"" + outputFile + "\"";
 
             try
             {
-                var process = Process.Start(info);
-                if (!process.WaitForExit(MetadataSDK.HysysExecuteTimeOut))
+                using (var process = Process.Start(info))
                 {
-                    process.Kill();
-                    throw new HysysCrashException("Hysys XML generation timed out.");
+                    if (!process.WaitForExit(MetadataSDK.HysysExecuteTimeOut))
+                    {
+                        process.Kill();
+                        throw new HysysCrashException("Hysys XML generation timed out.");
+                    }
                 }
                 StringBuilder sb = new StringBuilder();
                 sb.Append("<CaseDefinition>");
@@ -170,7 +172,7 @@ namespace Metadata_SDK
                     if (tagname == "HysysPFD")
                     {
                         XmlNodeList node = table.GetElementsByTagName("name");
-                        if (node != null && node.Count > 0)
+                        if (node != null && node.Count > 0 && !tableselement.ContainsKey(node[0].InnerText))
                         {
                             tableselement.Add(node[0].InnerText, "Main");
                         }
@@ -180,7 +182,7 @@ namespace Metadata_SDK
                     {
                         XmlNodeList fsnode = (table.ParentNode as XmlElement).GetElementsByTagName("name");
                         XmlNodeList node = table.GetElementsByTagName("name");
-                        if (fsnode != null && fsnode.Count > 0 && node != null && node.Count > 0)
+                        if (fsnode != null && fsnode.Count > 0 && node != null && node.Count > 0 && !tableselement.ContainsKey(node[0].InnerText))
                         {
                             tableselement.Add(node[0].InnerText, fsnode[0].InnerText);
                         }
@@ -203,7 +205,7 @@ namespace Metadata_SDK
                         if (tagname == "HysysPFD")
                         {
                             XmlNodeList node = block.GetElementsByTagName("name");
-                            if (node != null && node.Count > 0)
+                            if (node != null && node.Count > 0 && !tableselement.ContainsKey(node[0].InnerText))
                             {
                                 tableselement.Add(node[0].InnerText, "Main");
                             }

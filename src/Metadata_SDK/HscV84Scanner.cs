@@ -112,6 +112,9 @@ namespace Metadata_SDK
 
         public override XmlDocument Initialization(string filename)
         {
+            DeleteTempFile();
+            useStream = false;
+            XmlContent = null;
             fullfilename = filename;
             int i = filename.LastIndexOf('\\');
             _filename = filename.Substring(i + 1);

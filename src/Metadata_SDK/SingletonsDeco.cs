@@ -106,13 +106,13 @@ namespace Metadata_SDK
                         return;
                     }
 
-                    // If Dispose throws, the empty catch swallows it and the old instance stays
-                    // assigned for the next access to reuse.
+                    // If Dispose throws, the error is dropped, but the broken instance is cleared all
+                    // the same, so the next access builds a new one.
                     extractorInstance.Dispose();
 
                     extractorInstance = null;
                 }
-                catch {}
+                catch { extractorInstance = null; }
             }
         }
 
@@ -130,11 +130,14 @@ namespace Metadata_SDK
 
                     extractorInstance = null;
 
-                    // Set only after disposal succeeds; Wait4TokenReleased measures the delay from
-                    // this moment.
+                    // Wait4TokenReleased measures the delay from this moment.
                     _beginResetTime = DateTime.Now;
                 }
-                catch {}
+                catch
+                {
+                    extractorInstance = null;
+                    _beginResetTime = DateTime.Now;
+                }
             }
         }
 
@@ -166,9 +169,13 @@ namespace Metadata_SDK
                 if (disposing)
                 {
                     // Dispose managed resources.
-                    if (extractorInstance != null)
+                    lock (hysysObj)
                     {
-                        extractorInstance.Dispose();
+                        if (extractorInstance != null)
+                        {
+                            extractorInstance.Dispose();
+                            extractorInstance = null;
+                        }
                     }
                 }
 

@@ -132,6 +132,68 @@ namespace MetadataSDK.Tests
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
+        public void EachInputReplacesTheLastAndTheCallersFileIsKept(bool extractionRoute)
+        {
+            string model = Taxonomy.CopyToTemp("heater.hsc");
+            string text = File.ReadAllText(model);
+            int start = text.IndexOf("  <CaseDefinition>"), end = text.IndexOf("</CaseDefinition>") + 17;
+            string caseDefinition = text.Substring(start, end - start);
+            string pfd = text.Substring(text.IndexOf("<HysysPFD>"), text.IndexOf("</HysysPFD>") + 11 - text.IndexOf("<HysysPFD>"));
+            // CaseDefinition right after HysysPFD; stream 3's mass flow is no number.
+            string second = Path.Combine(Path.GetDirectoryName(model), "second.hsc");
+            File.WriteAllText(second, text.Remove(start, end - start).Replace("</HysysPFD>", "</HysysPFD>" + caseDefinition)
+                .Replace("Methanol feed heating", "Second case").Replace("0.3</vaporfraction>\n      <massflow>1000", "0.3</vaporfraction>\n      <massflow>n/a"));
+            using (SDK sdk = Open(extractionRoute))
+            {
+                sdk.Initialize(model);
+                sdk.ExtractData();
+                sdk.Initialize("<Root><Metadata>" + caseDefinition + "</Metadata><PFD>" + pfd + "</PFD></Root>", "heater.hsc", null);
+                sdk.ExtractData();
+                sdk.Initialize(second);
+                Assert.Equal("Second case", new Taxonomy(sdk.ExtractData()).Text("//x:dublin/dcterms:title"));
+                string mainSvg, svg;
+                sdk.ExtractSvg("x.svg", out mainSvg, out svg);
+                Assert.Contains("<value name=\"Temperature\" value=\"80\"", svg);
+
+                using (FileStream file = File.OpenRead(second))
+                    sdk.Initialize(file, "heater.hsc");
+                sdk.Initialize(model);
+                CheckCase(new Taxonomy(sdk.ExtractData()));
+                using (FileStream file = File.OpenRead(second))
+                    sdk.Initialize(file, "heater.hsc");
+                Assert.Equal("Second case", new Taxonomy(sdk.ExtractData()).Text("//x:dublin/dcterms:title"));
+                Assert.True(File.Exists(model));
+
+                // One scanner, two cases; a reader made outside the SDK finds the icons.
+                HscScanner scanner = new HscScanner("hsc");
+                scanner.Initialization(model);
+                scanner.ExtractData(true, false);
+                XmlDocument doc = scanner.Initialization(second);
+                scanner.ExtractData(true, false);
+                Assert.Equal("Second case", doc.SelectSingleNode("//CaseName").InnerText);
+                HscPfdReader reader = new HscPfdReader(scanner);
+                reader.Open(second, doc, "svg");
+                Assert.Contains("<circle", reader.GetSvg());
+            }
+        }
+
+        [Fact]
+        public void DataTablesOfTheSameNameAreListedOnce()
+        {
+            string model = Taxonomy.CopyToTemp("heater.hsc");
+            File.WriteAllText(model, File.ReadAllText(model).Replace("</HysysPFD>", "<Block><name>DT-1</name><Model>ProcessDataTableObject</Model></Block>"
+                + "<FlowSheet><name>FS1</name><DataTable><name>DT-2</name></DataTable></FlowSheet>"
+                + "<FlowSheet><name>FS2</name><DataTable><name>DT-2</name></DataTable></FlowSheet></HysysPFD>"));
+            using (SDK sdk = Open(true))
+            {
+                sdk.Initialize(model);
+                Assert.Equal(new[] { "DT-1" }, new Taxonomy(sdk.ExtractData()).Field("modeltable-id"));
+            }
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
         public void ABinaryCaseFailsAndLaterCasesAreRead(bool extractionRoute)
         {
             string binary = Taxonomy.CopyToTemp("heater.hsc", "binary.hsc");
