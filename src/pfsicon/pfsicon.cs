@@ -85,7 +85,7 @@ namespace pfsicon
             }
             else
             {
-                ret = ret + "<ScaleTransform ScaleX=\"" + iconscalex.ToString() + "\" ScaleY=\"" + iconscaley.ToString() + "\" />\r\n";
+                ret = ret + "<ScaleTransform ScaleX=\"" + iconscalex.ToString(CultureInfo.InvariantCulture) + "\" ScaleY=\"" + iconscaley.ToString(CultureInfo.InvariantCulture) + "\" />\r\n";
             }
 			
 			// Set the icon's origin
@@ -175,7 +175,7 @@ namespace pfsicon
                     {
                         scalex = -scalex;
                     }
-                    ret = ret + "<g transform=\"matrix(0 " + scalex.ToString() + " " + scaley.ToString() + " 0 " + px.ToString() + " " + py.ToString() + ")\">";
+                    ret = ret + "<g transform=\"matrix(0 " + scalex.ToString(CultureInfo.InvariantCulture) + " " + scaley.ToString(CultureInfo.InvariantCulture) + " 0 " + px.ToString() + " " + py.ToString() + ")\">";
                 }
                 else
                 {
@@ -184,7 +184,7 @@ namespace pfsicon
                         scalex = -scalex;
                         scaley = -scaley;
                     }
-                    ret = ret + "<g transform=\"matrix(" + scalex.ToString() + " 0 0 " + scaley.ToString() + " " + px.ToString() + " " + py.ToString() + ")\">";
+                    ret = ret + "<g transform=\"matrix(" + scalex.ToString(CultureInfo.InvariantCulture) + " 0 0 " + scaley.ToString(CultureInfo.InvariantCulture) + " " + px.ToString() + " " + py.ToString() + ")\">";
                 }
                 ret = ret + this.m_sCode;
                 ret = ret + "</g>";

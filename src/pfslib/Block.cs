@@ -401,7 +401,7 @@ namespace pfslib
             BlockDiagram bd = new BlockDiagram(m_ID, m_region);
             if (m_ModelName == "HIERARCHY")
             {
-                bd.UrlString = "pfs.aspx?Hierarchy=" + m_ID;
+                bd.UrlString = "pfs.aspx?Hierarchy=" + Uri.EscapeDataString(m_ID);
                 bd.Tooltip = @"Subflowsheet<br>Click to enter.";
             }
             else
@@ -499,8 +499,8 @@ namespace pfslib
                             sText += "<rect class=\"blockRect\" x=\"-1\" width=\"" + bounds.Width.ToString() + "\" height=\"" + (bounds.Height + 3).ToString() + "\"></rect>";
                             sText += "<text x=\"2\" y=\"12\" >" + lblId + "</text>";
                             sText += "</g>";
+                            writer.WriteLine(sText);
                         }
-                        writer.WriteLine(sText);
                     }
 
                 }
@@ -556,10 +556,10 @@ namespace pfslib
                         widthDvc = regionDvc.Width;
                         heightDvc = regionDvc.Height;
                     }
-                    sText = "<rect " + MetadataSDK.XmlUtility.EscapeXmlChars(nameId) + "fill=\"lightgray\"";
-                    sText = sText + " Width=\"" + regionDvc.Width.ToString() + "\" ";
-                    sText = sText + "Height=\"" + regionDvc.Height.ToString() + "\" ";
-                    sText = sText + "style=\"Stroke:#FF0066 StrokeThickness:3\"";
+                    sText = "<rect " + nameId + " fill=\"lightgray\"";
+                    sText = sText + " width=\"" + regionDvc.Width.ToString() + "\" ";
+                    sText = sText + "height=\"" + regionDvc.Height.ToString() + "\" ";
+                    sText = sText + "style=\"stroke:#FF0066;stroke-width:3\"";
                     sText = sText + " y=\"" + regionDvc.Top.ToString() + "\" ";
                     sText = sText + "x=\"" + regionDvc.Left.ToString() + "\" />";
                     writer.WriteLine(sText);
@@ -791,7 +791,7 @@ namespace pfslib
                 if (m_nTerminal == 0)
                 {
                     Rectangle bounds = m_labelBox[0];
-                    string txt = MetadataSDK.XmlUtility.EscapeXmlChars(m_ID);
+                    string txt = m_ID;
 
                     XmlElement modelLabel = aspfd.CreateElement("Label");
                     modelLabel.SetAttribute("Width", bounds.Width.ToString());
@@ -824,7 +824,7 @@ namespace pfslib
                     heightDvc = regionDvc.Height;
                 }
                 else
-                    modelRectangle.SetAttribute("Stoke", "Black");
+                    modelRectangle.SetAttribute("Stroke", "Black");
                 region.AppendChild(modelRectangle);
                 Rectangle boxDvc = m_labelBox[0];
                 XmlElement modelLabel = aspfd.CreateElement("Label");

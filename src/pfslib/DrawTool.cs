@@ -83,6 +83,8 @@ namespace pfslib
 
             Color col = (color < 0) ? m_3Dcolors[-color - 1] : m_colors[color];
 
+            if (m_curPen != null)
+                m_curPen.Dispose();
             m_curPen = new Pen(col, (float)width);
             m_curPenColor = color;
             m_curPenWidth = width;
@@ -97,6 +99,8 @@ namespace pfslib
             }
             Color col = (color < 0) ? m_3Dcolors[-color - 1] : m_colors[color];
 
+            if (m_curBrush != null)
+                m_curBrush.Dispose();
             m_curBrush = new SolidBrush(col);
             m_curBrushColor = color;
 
@@ -138,7 +142,7 @@ namespace pfslib
             byte bottom = PalRGB[c, i + 3];
 
             if (top != 0) {
-                return (byte)(top - bottom * r / rowCount);
+                return (byte)Math.Max(0, top - bottom * r / rowCount);
             }
             else {
                 return (byte)(r * 6);

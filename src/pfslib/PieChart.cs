@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Xml;
 
@@ -230,9 +231,9 @@ namespace pfslib
             double endsin = Math.Sin((angle + start) * pi) * radius;
 
             return "<path stroke=\"#" + colorname.Substring(2) + "\" fill=\"#" + colorname.Substring(2) +
-                "\" fill-opacity=\"1\" d=\"M 0 0 L" + startRagin.ToString()
-                + " " + startsin.ToString() + " A " + radius + " " + radius + " "
-                + angle + " 0 1 " + endRagin.ToString() + " " + endsin.ToString() + "\"/>";
+                "\" fill-opacity=\"1\" d=\"M 0 0 L" + startRagin.ToString(CultureInfo.InvariantCulture)
+                + " " + startsin.ToString(CultureInfo.InvariantCulture) + " A " + radius + " " + radius + " "
+                + angle.ToString(CultureInfo.InvariantCulture) + " 0 1 " + endRagin.ToString(CultureInfo.InvariantCulture) + " " + endsin.ToString(CultureInfo.InvariantCulture) + "\"/>";
         }
 
         private String GenPie(int radius, double start, double end, String colorname)

@@ -5,6 +5,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using System.Globalization;
 using System.IO;
 using System.Xml;
 using System.Linq;
@@ -511,12 +512,12 @@ set {
       //<metadata><simulatedvalue><value name="Temperature" value="25.0" unit="C"/></simulatedvalue></metadata>
       writer.WriteLine("<metadata>");
       writer.WriteLine("<simulatedvalue>");
-      writer.WriteLine("<value name=\"Temperature\" value=\"" + this.m_temperature + "\" unit=\"" + XmlUtility.EscapeXmlChars(this.m_temperatureunit) + "\"/>");
-      writer.WriteLine("<value name=\"Pressure\" value=\"" + this.m_pressure + "\" unit=\"" + XmlUtility.EscapeXmlChars(this.m_pressureunit) + "\"/>");
-      writer.WriteLine("<value name=\"Moleflow\" value=\"" + this.m_moleflow + "\" unit=\"" + XmlUtility.EscapeXmlChars(this.m_moleflowunit) + "\"/>");
-      writer.WriteLine("<value name=\"Massflow\" value=\"" + this.m_massflow + "\" unit=\"" + XmlUtility.EscapeXmlChars(this.m_massflowunit) + "\"/>");
-      writer.WriteLine("<value name=\"Standardvolumeflow\" value=\"" + this.m_standardvolumeflow + "\" unit=\"" + XmlUtility.EscapeXmlChars(this.m_standardvolumeflowunit) + "\"/>");
-      writer.WriteLine("<value name=\"Vapor Fraction\" value=\"" + this.m_vaporfraction + "\"/>");
+      writer.WriteLine("<value name=\"Temperature\" value=\"" + this.m_temperature.ToString(CultureInfo.InvariantCulture) + "\" unit=\"" + XmlUtility.EscapeXmlChars(this.m_temperatureunit) + "\"/>");
+      writer.WriteLine("<value name=\"Pressure\" value=\"" + this.m_pressure.ToString(CultureInfo.InvariantCulture) + "\" unit=\"" + XmlUtility.EscapeXmlChars(this.m_pressureunit) + "\"/>");
+      writer.WriteLine("<value name=\"Moleflow\" value=\"" + this.m_moleflow.ToString(CultureInfo.InvariantCulture) + "\" unit=\"" + XmlUtility.EscapeXmlChars(this.m_moleflowunit) + "\"/>");
+      writer.WriteLine("<value name=\"Massflow\" value=\"" + this.m_massflow.ToString(CultureInfo.InvariantCulture) + "\" unit=\"" + XmlUtility.EscapeXmlChars(this.m_massflowunit) + "\"/>");
+      writer.WriteLine("<value name=\"Standardvolumeflow\" value=\"" + this.m_standardvolumeflow.ToString(CultureInfo.InvariantCulture) + "\" unit=\"" + XmlUtility.EscapeXmlChars(this.m_standardvolumeflowunit) + "\"/>");
+      writer.WriteLine("<value name=\"Vapor Fraction\" value=\"" + this.m_vaporfraction.ToString(CultureInfo.InvariantCulture) + "\"/>");
       writer.WriteLine("</simulatedvalue>");
       //<mass><![CDATA[<svg>...</svg>]]></mass>
       writer.WriteLine("<mass><![CDATA[");
@@ -541,9 +542,9 @@ set {
       if (leg.Count > 0) {
         String sdashes = "";
         if (m_flowspeed > 0)
-          sdashes = "stroke-dasharray=\"" + m_flowspeed.ToString() + " 1;\" ";
+          sdashes = "stroke-dasharray=\"" + m_flowspeed.ToString() + " 1\" ";
         else
-          sdashes = "stroke-dasharray=\"5 2;\" ";
+          sdashes = "stroke-dasharray=\"5 2\" ";
 
         // General - build path
         String strPath = "d=\"";
@@ -737,7 +738,7 @@ set {
       {
         Rectangle r = m_labelBox[m_nIndex];
         if (r.Width > 0 && r.Height > 0)
-          writer.WriteLine("<rect class=\"streamRect\" transform=\"matrix(1 0 0 1 " + r.Left + " " + r.Top + ")\" width=\"" + r.Width.ToString() + "\"></rect>");
+          writer.WriteLine("<rect class=\"streamRect\" transform=\"matrix(1 0 0 1 " + r.Left + " " + r.Top + ")\" width=\"" + r.Width.ToString() + "\" height=\"" + r.Height.ToString() + "\"></rect>");
 
         if (m_bLabelLocationSet) {
           writer.WriteLine("<text transform=\"matrix(1 0 0 1 " + r.Left + " " + r.Top + ")\" x=\"2\" y=\"12\">" + XmlUtility.EscapeXmlChars(m_ID) + "</text>");
@@ -841,7 +842,7 @@ set {
       Vector prev = (Vector)route[i--];
       float dx = Math.Abs(last.m_X - prev.m_X);
       float dy = Math.Abs(last.m_Y - prev.m_Y);
-      while ((dx + dy < 0.1) && i > 0) {
+      while ((dx + dy < 0.1) && i >= 0) {
         last = prev;
         prev = (Vector)route[i--];
 
@@ -1162,8 +1163,8 @@ set {
       }    // for
       if (bNeedOneReroute) {
         float xpre = 0, xpre2 = 0, ypre = 0;
-        int count = m_Route[0].Count;
-        for (int i = 0; i < count; i++) {
+        // Each corner inserted moves the later points on, so the bound is read on every pass.
+        for (int i = 0; i < m_Route[0].Count; i++) {
           Vector v = (Vector)m_Route[0].ToArray()[i];
           float xcur = v.m_X, ycur = v.m_Y;
           if (i > 0 && Math.Abs(xcur - xpre) > 0.00001 && Math.Abs(ycur - ypre) > 0.00001) {

@@ -87,6 +87,22 @@ namespace MetadataSDK.Tests
                 Assert.Equal(5, Regex.Matches(svg, "class=\"svgStreamPath\"").Count);
                 Assert.Contains("<value name=\"Temperature\" value=\"30.2\" unit=\"C\"/>", svg);
                 Assert.Contains("path=\"Streams.S2.Output.STR_MAIN.TEMP.MIXED\"", svg);
+
+                // Numbers in the markup take a decimal point under a culture with a decimal comma too.
+                System.Globalization.CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+                System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+                try
+                {
+                    string germanMain, german;
+                    sdk.ExtractSvg("pfd.svg", out germanMain, out german);
+                    string[] numbers = Regex.Matches(germanMain + german, "matrix\\([^)]*\\)| d=\"[^\"]*\"|value=\"[^\"]*\"").Cast<Match>().Select(m => m.Value).ToArray();
+                    Assert.Contains("value=\"30.2\"", numbers);
+                    Assert.Empty(numbers.Where(n => n.Contains(",")));
+                }
+                finally
+                {
+                    System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+                }
             }
         }
 
@@ -176,6 +192,26 @@ namespace MetadataSDK.Tests
                 Assert.Equal("0", icon("FEED").GetAttribute("Angle"));
                 Assert.Equal("90", icon("BTMS").GetAttribute("Angle"));
                 Assert.Equal("0", icon("DIST").GetAttribute("Angle"));
+            }
+        }
+
+        [Fact]
+        public void ARouteThatNeedsARerouteGetsCornersForEveryDiagonal()
+        {
+            string model = Taxonomy.CopyToTemp("column.bkp");
+            string text = File.ReadAllText(model);
+            int s2 = text.IndexOf("ID: S2");
+            text = text.Substring(0, s2) + new Regex("Flag 0\r\n").Replace(text.Substring(s2), "Flag 0\r\nNeedReroute\r\n", 1);
+            File.WriteAllText(model, text.Replace("x 0 2.3 0 0\r\nx 0 3.7 0 0", "x 0 2.3 0 0\r\nx 0 2.8 0.5 0\r\nx 0 3.2 1 0\r\nx 0 3.7 0 0"));
+            using (SDK sdk = Load(model))
+            {
+                XmlDocument aspfd = new XmlDocument();
+                aspfd.LoadXml(sdk.Extractaspfd(1000, 600));
+                int[][] points = aspfd.SelectSingleNode("//Stream[@Name='S2']/Polyline/@Points").Value.Trim().Split(' ')
+                    .Select(p => p.Split(',').Select(int.Parse).ToArray()).ToArray();
+                Assert.Equal(7, points.Length);
+                for (int i = 1; i < points.Length; i++)
+                    Assert.True(points[i][0] == points[i - 1][0] || points[i][1] == points[i - 1][1], "diagonal at point " + i);
             }
         }
 

@@ -178,6 +178,27 @@ namespace MetadataSDK.Tests
         }
 
         [Fact]
+        public void AnIconlessSubflowsheetIsDrawnAsARectangle()
+        {
+            string model = Taxonomy.CopyToTemp("heater.hsc");
+            File.WriteAllText(model, File.ReadAllText(model).Replace("</HysysPFD>", "<Block><name>TPL-1</name><Model>TemplateOpObject</Model><Icon>None</Icon>"
+                + "<X>300</X><Y>100</Y><LabelX>300</LabelX><LabelY>140</LabelY><Width>40</Width><Height>40</Height><FlowSheetName>TPL1</FlowSheetName></Block>"
+                + "<FlowSheet><name>TPL1</name></FlowSheet></HysysPFD>"));
+            using (SDK sdk = Open(false))
+            {
+                sdk.Initialize(model);
+                string mainSvg, svg;
+                Assert.True(sdk.ExtractSvg("pfd.svg", out mainSvg, out svg));
+                XmlDocument rect = new XmlDocument();
+                rect.LoadXml(System.Text.RegularExpressions.Regex.Match(svg, "<rect [^>]*lightgray[^>]*>").Value);
+                Assert.Equal("TPL1BLOCK", rect.DocumentElement.GetAttribute("Name"));
+                Assert.True(int.Parse(rect.DocumentElement.GetAttribute("width")) > 0);
+                Assert.True(int.Parse(rect.DocumentElement.GetAttribute("height")) > 0);
+                Assert.Equal("stroke:#FF0066;stroke-width:3", rect.DocumentElement.GetAttribute("style"));
+            }
+        }
+
+        [Fact]
         public void DataTablesOfTheSameNameAreListedOnce()
         {
             string model = Taxonomy.CopyToTemp("heater.hsc");
