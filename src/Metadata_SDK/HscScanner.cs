@@ -5,7 +5,8 @@
  * overrides answer queries with path strings, and SOLRFieldsGeneration writes title, component,
  * reaction, equipment, utility and stream fields. A stream given with a name is copied to a temp
  * file whose path stays in fullfilename until DeleteTempFile removes it, on Dispose or on the next
- * load of a path or of such a stream. Parallel name tables turn internal object type names into display names.
+ * load of a path or of such a stream. Parallel name tables turn internal object type names into
+ * display names.
  */
 using System;
 using System.Collections.Generic;

@@ -177,13 +177,20 @@ namespace MetadataSDK.Tests
             }
         }
 
+        /// <summary>A copy of the test case with more elements at the end of its HysysPFD.</summary>
+        private static string CaseWith(string pfd)
+        {
+            string model = Taxonomy.CopyToTemp("heater.hsc");
+            File.WriteAllText(model, File.ReadAllText(model).Replace("</HysysPFD>", pfd + "</HysysPFD>"));
+            return model;
+        }
+
         [Fact]
         public void AnIconlessSubflowsheetIsDrawnAsARectangle()
         {
-            string model = Taxonomy.CopyToTemp("heater.hsc");
-            File.WriteAllText(model, File.ReadAllText(model).Replace("</HysysPFD>", "<Block><name>TPL-1</name><Model>TemplateOpObject</Model><Icon>None</Icon>"
+            string model = CaseWith("<Block><name>TPL-1</name><Model>TemplateOpObject</Model><Icon>None</Icon>"
                 + "<X>300</X><Y>100</Y><LabelX>300</LabelX><LabelY>140</LabelY><Width>40</Width><Height>40</Height><FlowSheetName>TPL1</FlowSheetName></Block>"
-                + "<FlowSheet><name>TPL1</name></FlowSheet></HysysPFD>"));
+                + "<FlowSheet><name>TPL1</name></FlowSheet>");
             using (SDK sdk = Open(false))
             {
                 sdk.Initialize(model);
@@ -201,10 +208,9 @@ namespace MetadataSDK.Tests
         [Fact]
         public void DataTablesOfTheSameNameAreListedOnce()
         {
-            string model = Taxonomy.CopyToTemp("heater.hsc");
-            File.WriteAllText(model, File.ReadAllText(model).Replace("</HysysPFD>", "<Block><name>DT-1</name><Model>ProcessDataTableObject</Model></Block>"
+            string model = CaseWith("<Block><name>DT-1</name><Model>ProcessDataTableObject</Model></Block>"
                 + "<FlowSheet><name>FS1</name><DataTable><name>DT-2</name></DataTable></FlowSheet>"
-                + "<FlowSheet><name>FS2</name><DataTable><name>DT-2</name></DataTable></FlowSheet></HysysPFD>"));
+                + "<FlowSheet><name>FS2</name><DataTable><name>DT-2</name></DataTable></FlowSheet>");
             using (SDK sdk = Open(true))
             {
                 sdk.Initialize(model);
