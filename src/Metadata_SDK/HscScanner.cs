@@ -279,8 +279,8 @@ namespace Metadata_SDK
 		}
 
 		/// <summary>
-		/// LoadXml throws XmlException on malformed text. fullfilename is left unchanged, but
-		/// ExtractData uses XmlContent first anyway.
+		/// LoadXml throws XmlException on malformed text. The text has no file, so fullfilename is
+		/// cleared once the previous stream's temp copy is gone.
 		/// </summary>
 		public override XmlDocument Initialization(string content, string fileName)
 		{
@@ -288,6 +288,9 @@ namespace Metadata_SDK
 			{
 				parser = new HscParser();
 			}
+			DeleteTempFile();
+			useStream = false;
+			fullfilename = null;
 			_filename = fileName;
 			_isDataExtracted = false;
 			XmlContent = new XmlDocument();

@@ -426,7 +426,9 @@ namespace Metadata_SDK
             {
                 ExtractAndCreateDCNode(dcdUb, "title", "/CaseDefinition/CaseDescription/CaseName");
                 ExtractAndCreateDCNode(dcdUb, "description", "/CaseDefinition/CaseDescription/CaseNotes");
-                ExtractFileModifiedTimeNode(dcdUb, "modified", fullfilename);
+                // XML text has no file, so no modified time.
+                if (fullfilename != null)
+                    ExtractFileModifiedTimeNode(dcdUb, "modified", fullfilename);
             }
 
             ExtractAndCreateFieldNode(null, _attributesNode, "file-product-version", "CaseDescription/BuildNumber", false, 0, 21);

@@ -148,7 +148,7 @@ namespace MetadataSDK.Tests
                 sdk.Initialize(model);
                 sdk.ExtractData();
                 sdk.Initialize("<Root><Metadata>" + caseDefinition + "</Metadata><PFD>" + pfd + "</PFD></Root>", "heater.hsc", null);
-                sdk.ExtractData();
+                Assert.Null(new Taxonomy(sdk.ExtractData()).Text("//x:dublin/dcterms:modified"));
                 sdk.Initialize(second);
                 Assert.Equal("Second case", new Taxonomy(sdk.ExtractData()).Text("//x:dublin/dcterms:title"));
                 string mainSvg, svg;
