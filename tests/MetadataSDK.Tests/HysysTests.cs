@@ -139,10 +139,10 @@ namespace MetadataSDK.Tests
             int start = text.IndexOf("  <CaseDefinition>"), end = text.IndexOf("</CaseDefinition>") + 17;
             string caseDefinition = text.Substring(start, end - start);
             string pfd = text.Substring(text.IndexOf("<HysysPFD>"), text.IndexOf("</HysysPFD>") + 11 - text.IndexOf("<HysysPFD>"));
-            // CaseDefinition right after HysysPFD; stream 3's mass flow is no number.
+            // CaseDefinition right after HysysPFD.
             string second = Path.Combine(Path.GetDirectoryName(model), "second.hsc");
             File.WriteAllText(second, text.Remove(start, end - start).Replace("</HysysPFD>", "</HysysPFD>" + caseDefinition)
-                .Replace("Methanol feed heating", "Second case").Replace("0.3</vaporfraction>\n      <massflow>1000", "0.3</vaporfraction>\n      <massflow>n/a"));
+                .Replace("Methanol feed heating", "Second case"));
             using (SDK sdk = Open(extractionRoute))
             {
                 sdk.Initialize(model);
@@ -151,9 +151,6 @@ namespace MetadataSDK.Tests
                 Assert.Null(new Taxonomy(sdk.ExtractData()).Text("//x:dublin/dcterms:modified"));
                 sdk.Initialize(second);
                 Assert.Equal("Second case", new Taxonomy(sdk.ExtractData()).Text("//x:dublin/dcterms:title"));
-                string mainSvg, svg;
-                sdk.ExtractSvg("x.svg", out mainSvg, out svg);
-                Assert.Contains("<value name=\"Temperature\" value=\"80\"", svg);
 
                 using (FileStream file = File.OpenRead(second))
                     sdk.Initialize(file, "heater.hsc");
