@@ -74,7 +74,7 @@ namespace Metadata_SDK
                                                  }
                                              };
 
-                timer = new System.Threading.Timer(callBack, (object)null, MetadataSDK.HysysExecuteTimeOut, Timeout.Infinite);
+                timer = new System.Threading.Timer(callBack, null, MetadataSDK.HysysExecuteTimeOut, Timeout.Infinite);
                 
                 if (hysysParser.GetXml(filename, out wholexml))
                 {

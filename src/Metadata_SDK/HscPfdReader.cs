@@ -278,7 +278,7 @@ namespace Metadata_SDK
 
                     if (height == 0 && width == 0)
                     {
-                        height = (float)(((CustomTable)block).RowCount)/2.2f;
+                        height = ((CustomTable)block).RowCount/2.2f;
                         width = 8;
                     }
                     ((CustomTable)block).SetScale(2);
@@ -694,8 +694,8 @@ namespace Metadata_SDK
                         XmlNodeList pointlist = signalNodeList[signalCount].SelectNodes("Point");
                         foreach(XmlNode pointnode in pointlist)
                         {
-                            float fx1 = float.Parse(pointnode.SelectSingleNode("X").FirstChild.Value, CultureInfo.InvariantCulture.NumberFormat)/(float)defaultscale;
-                            float fy1 = float.Parse(pointnode.SelectSingleNode("Y").FirstChild.Value, CultureInfo.InvariantCulture.NumberFormat)/(float)defaultscale;
+                            float fx1 = float.Parse(pointnode.SelectSingleNode("X").FirstChild.Value, CultureInfo.InvariantCulture.NumberFormat)/defaultscale;
+                            float fy1 = float.Parse(pointnode.SelectSingleNode("Y").FirstChild.Value, CultureInfo.InvariantCulture.NumberFormat)/defaultscale;
                             if( Math.Abs(fx1 - fx) < 0.01)
                             {
                                 nozzle_connection = 1; // nozzle is horizotal

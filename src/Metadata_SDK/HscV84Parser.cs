@@ -234,7 +234,7 @@ namespace Metadata_SDK
 
             //create model tables
             XmlDocument doc = new XmlDocument();
-            XmlElement tables = (XmlElement)doc.CreateElement("MODELTABLES");
+            XmlElement tables = doc.CreateElement("MODELTABLES");
 
             foreach (XmlElement table in tablelist)
             {
@@ -253,7 +253,7 @@ namespace Metadata_SDK
                     continue;
                 }
 
-                XmlElement rows = (XmlElement)doc.CreateElement("Rows");
+                XmlElement rows = doc.CreateElement("Rows");
                 foreach (XmlElement trow in targetRows)
                 {
                     XmlElement prow = doc.CreateElement("Row");

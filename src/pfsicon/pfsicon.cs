@@ -79,8 +79,8 @@ namespace pfsicon
                 {
                     width = rect.Height;
                 }
-                double scalex = (double)width / (double)((xr - xl) * 100) * iconscalex;
-                double scaley = (double)width / (double)((xr - xl) * 100) * iconscaley;
+                double scalex = width / (double)((xr - xl) * 100) * iconscalex;
+                double scaley = width / (double)((xr - xl) * 100) * iconscaley;
                 ret = ret + "<ScaleTransform ScaleX=\"" + scalex.ToString(CultureInfo.InvariantCulture.NumberFormat)+ "\" ScaleY=\""+scaley.ToString(CultureInfo.InvariantCulture.NumberFormat)+"\" />\r\n";
             }
             else
@@ -130,8 +130,8 @@ namespace pfsicon
                     width = rect.Height;
                 }
 
-                scalex = (double)width / (double)(((xr-xl)*100)) * iconscalex;
-                scaley = (double)width / (double)(((xr - xl) * 100)) * iconscaley;
+                scalex = width / (double)(((xr-xl)*100)) * iconscalex;
+                scaley = width / (double)(((xr - xl) * 100)) * iconscaley;
 
                 icon.SetAttribute("ScaleX", scalex.ToString(CultureInfo.InvariantCulture));
                 icon.SetAttribute("ScaleY", scaley.ToString(CultureInfo.InvariantCulture));
@@ -162,8 +162,8 @@ namespace pfsicon
                     width = rect.Height;
                 }
 
-                double scalex = (double)width / (double)((xr - xl) * 100) * iconscalex;
-                double scaley= (double)width / (double)((xr - xl) * 100) * iconscaley;
+                double scalex = width / (double)((xr - xl) * 100) * iconscalex;
+                double scaley= width / (double)((xr - xl) * 100) * iconscaley;
 
                 if (angle == Rotation.r90 || angle == Rotation.r270)
                 {
@@ -218,20 +218,20 @@ namespace pfsicon
 				else if (child.Name=="Dimension")
 				{
 					float xl, xr, yt, yb;
-					xl = (float)float.Parse(child.Attributes["Left"].Value, CultureInfo.InvariantCulture.NumberFormat);
-					xr = (float)float.Parse(child.Attributes["Right"].Value, CultureInfo.InvariantCulture.NumberFormat);
-					yt = (float)float.Parse(child.Attributes["Top"].Value, CultureInfo.InvariantCulture.NumberFormat);
-					yb = (float)float.Parse(child.Attributes["Bottom"].Value, CultureInfo.InvariantCulture.NumberFormat);
+					xl = float.Parse(child.Attributes["Left"].Value, CultureInfo.InvariantCulture.NumberFormat);
+					xr = float.Parse(child.Attributes["Right"].Value, CultureInfo.InvariantCulture.NumberFormat);
+					yt = float.Parse(child.Attributes["Top"].Value, CultureInfo.InvariantCulture.NumberFormat);
+					yb = float.Parse(child.Attributes["Bottom"].Value, CultureInfo.InvariantCulture.NumberFormat);
 					m_curIconPhase.SetField(xl,xr,yt,yb);
 
 				}
 				else if (child.Name=="Range")
 				{
 					float minx,maxx,maxy,miny;
-					minx=(float)float.Parse(child.Attributes["MinX"].Value, CultureInfo.InvariantCulture.NumberFormat)/10;
-					maxx=(float)float.Parse(child.Attributes["MaxX"].Value, CultureInfo.InvariantCulture.NumberFormat)/10;
-					maxy=(float)float.Parse(child.Attributes["MaxY"].Value, CultureInfo.InvariantCulture.NumberFormat)/10;
-					miny=(float)float.Parse(child.Attributes["MinY"].Value, CultureInfo.InvariantCulture.NumberFormat)/10;
+					minx=float.Parse(child.Attributes["MinX"].Value, CultureInfo.InvariantCulture.NumberFormat)/10;
+					maxx=float.Parse(child.Attributes["MaxX"].Value, CultureInfo.InvariantCulture.NumberFormat)/10;
+					maxy=float.Parse(child.Attributes["MaxY"].Value, CultureInfo.InvariantCulture.NumberFormat)/10;
+					miny=float.Parse(child.Attributes["MinY"].Value, CultureInfo.InvariantCulture.NumberFormat)/10;
 					m_curIconPhase.SetField(minx,maxx,maxy,miny);
 				}
 				else if (child.Name=="Port")
@@ -247,12 +247,12 @@ namespace pfsicon
 							ch = Char.ToUpper(ch);
 						ioport.Attribute = ch;
 					}
-					float x = (float)float.Parse(child.Attributes["x"].Value, CultureInfo.InvariantCulture.NumberFormat);
-					float y = (float)float.Parse(child.Attributes["y"].Value, CultureInfo.InvariantCulture.NumberFormat);
+					float x = float.Parse(child.Attributes["x"].Value, CultureInfo.InvariantCulture.NumberFormat);
+					float y = float.Parse(child.Attributes["y"].Value, CultureInfo.InvariantCulture.NumberFormat);
 					if (child.Attributes["x2"]!=null)
 					{
-						float x2 = (float)float.Parse(child.Attributes["x2"].Value, CultureInfo.InvariantCulture.NumberFormat);
-						float y2 = (float)float.Parse(child.Attributes["y2"].Value, CultureInfo.InvariantCulture.NumberFormat);
+						float x2 = float.Parse(child.Attributes["x2"].Value, CultureInfo.InvariantCulture.NumberFormat);
+						float y2 = float.Parse(child.Attributes["y2"].Value, CultureInfo.InvariantCulture.NumberFormat);
 						ioport.Range(x,y,x2,y2);
 					}
 					else
@@ -515,8 +515,8 @@ namespace pfsicon
 
 			if (m_scale!=0)
 			{
-				m_xr = m_xl + (float)m_scale*m_width;
-				m_yb = m_yt - (float)m_scale*m_height;
+				m_xr = m_xl + m_scale*m_width;
+				m_yb = m_yt - m_scale*m_height;
 			}
 			else
 			{
@@ -580,7 +580,7 @@ namespace pfsicon
 			float scale;
 			if ((yt-yb)/(xr-xl)>(scale = (float)(m_yt-m_yb)/(m_xr-m_xl)))
 			{
-				float f1 = (float)m_scale * (yt-yb) / (m_yt-m_yb);
+				float f1 = m_scale * (yt-yb) / (m_yt-m_yb);
 				m_scale = f1;
 				m_yt = yt;
 				m_yb = yb;
@@ -602,7 +602,7 @@ namespace pfsicon
 		}
 		internal void CalcCoefficient()
 		{
-			m_coeff.SetCoeff((double)m_width/(double)(m_xr-m_xl),(double)m_width*(double)m_xl/(m_xr-m_xl),(double)m_height/(double)(m_yb-m_yt),(double)m_height*(double)m_yt/(m_yb-m_yt));
+			m_coeff.SetCoeff(m_width/(double)(m_xr-m_xl),m_width*(double)m_xl/(m_xr-m_xl),m_height/(double)(m_yb-m_yt),m_height*(double)m_yt/(m_yb-m_yt));
 		}
         internal void SetCoefficient(Rectangle rect, float xl,float yt,float xr,float yb)
 		{
@@ -652,9 +652,9 @@ namespace pfsicon
 
 			//Set scale;
 			float fscale1,fscale2;
-			float dy = (yt-yb)*(float)m_width*(float)0.5 / m_height;
+			float dy = (yt-yb)*m_width*(float)0.5 / m_height;
 			fscale1 = (float)dy*2 / m_width;
-			float dx = (xr-xl)*(float)m_height*(float)0.5 / m_width;
+			float dx = (xr-xl)*m_height*(float)0.5 / m_width;
 			fscale2 = (float)dx*2 / m_height;
 			if (fscale1>fscale2)
 			{
@@ -676,8 +676,8 @@ namespace pfsicon
 			if (flip==3||flip==4||flip==6||flip==7)
 			{
 				//Rotate
-				m_winXl = (int)(-rect.Left)+(m_width-m_height)/2;
-				m_winYt = (int)(-rect.Top)-(m_width-m_height)/2;
+				m_winXl = -rect.Left+(m_width-m_height)/2;
+				m_winYt = -rect.Top-(m_width-m_height)/2;
 			}
 			else
 			{

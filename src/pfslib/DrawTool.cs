@@ -65,7 +65,7 @@ namespace pfslib
             float dG = RGB3D[1,1] - RGB3D[0,1];
             float dB = RGB3D[1,2] - RGB3D[0,2]; ;
             for (int j = 0; j < m_N3Dcolors; j++) {
-                float rr = (float)(m_N3Dcolors-1-j) / (float)(m_N3Dcolors - 1);
+                float rr = (float)(m_N3Dcolors-1-j) / (m_N3Dcolors - 1);
                 float rr2 = (float)Math.Sqrt((double)(1.0f- rr*rr));
                 rr2 = (1.0f - rr + rr2) * 0.5f;
                 int r = (int)(dR * rr2 + RGB3D[0, 0]);
@@ -85,7 +85,7 @@ namespace pfslib
 
             if (m_curPen != null)
                 m_curPen.Dispose();
-            m_curPen = new Pen(col, (float)width);
+            m_curPen = new Pen(col, width);
             m_curPenColor = color;
             m_curPenWidth = width;
             return m_curPen;
