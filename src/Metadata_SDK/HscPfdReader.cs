@@ -559,11 +559,11 @@ namespace Metadata_SDK
                     {
                         string phase = nodeR.FirstChild.Value;
                         if(phase == "1")
-                            stream.m_phase = 1;
+                            stream.m_phase = Stream.PHASE_VAPOR;
                         else if(phase == "0")
-                            stream.m_phase = 2;
+                            stream.m_phase = Stream.PHASE_LIQUID;
                         else
-                            stream.m_phase = 3;
+                            stream.m_phase = Stream.PHASE_MIXED;
                     }
                      nodeR = node.SelectSingleNode("massflow");
                     if (nodeR != null && nodeR.FirstChild != null)

@@ -446,7 +446,7 @@ namespace pfslib
                                 if (modelName == "EnergyStreamObject")
                                 {
                                     Stream strm = newBlock as Stream;
-                                    strm.m_nStrClass = 1;
+                                    strm.m_nStrClass = Stream.CLASS_ENERGY;
                                     strm.ShowFlowRate = false;
                                 }                              
                             }
@@ -821,15 +821,15 @@ namespace pfslib
                             string stprop = COMPTYPE != null ? COMPTYPE.InnerText : "";
                             if (stprop == "VAPOR")
                             {
-                                s.m_phase = 1;
+                                s.m_phase = Stream.PHASE_VAPOR;
                             }
                             else if (stprop == "LIQUID")
                             {
-                                s.m_phase = 2;
+                                s.m_phase = Stream.PHASE_LIQUID;
                             }
                             else if (stprop == "MIXED")
                             {
-                                s.m_phase = 3;
+                                s.m_phase = Stream.PHASE_MIXED;
                             }
                             if (MASSFLMX != null)
                             {
@@ -991,7 +991,7 @@ namespace pfslib
                     Stream s = (Stream)SearchBlock(tagName, ObjectTypeEnum.Stream);
                     if (s != null)
                     {
-                        s.m_phase = 4;
+                        s.m_phase = Stream.PHASE_INPUT;
                         double[] d = new double[1];
                         s.m_flowrate = d;
 

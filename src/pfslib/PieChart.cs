@@ -224,7 +224,7 @@ namespace pfslib
         /// <returns></returns>
         private string GensvgPie(int radius, double start, double angle, string colorname)
         {
-            double pi = 3.141592653589793 / 180;
+            double pi = Math.PI / 180;
             double startRagin = Math.Cos(start * pi) * radius;
             double startsin = Math.Sin(start * pi) * radius;
             double endRagin = Math.Cos((angle + start) * pi) * radius;
@@ -239,7 +239,7 @@ namespace pfslib
         private String GenPie(int radius, double start, double end, String colorname)
         {
             String strRadius = radius.ToString();
-            double pi = 3.141592653589793;
+            double pi = Math.PI;
             double startRagin = start * pi / 180;
             double endRagin = end * pi / 180;
             int startx = (int)(Math.Cos(startRagin) * radius);
@@ -261,7 +261,7 @@ namespace pfslib
         private String GenPieData(int radius, double start, double end)
         {
             String strRadius = radius.ToString();
-            double pi = 3.141592653589793;
+            double pi = Math.PI;
             double startRagin = start * pi / 180;
             double endRagin = end * pi / 180;
             int startx = (int)(Math.Cos(startRagin) * radius);

@@ -1,5 +1,6 @@
 using MetadataSDK;
 using MetadataSDK.pfsicon;
+using MetadataSDK.pfslib;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -203,13 +204,13 @@ set {
           if (m_bShowFlowRate && m_flowspeed > 0) {
             if (env.m_flowsheet.m_bSmallSize) {
               string clr;
-              if (m_phase == 1)
+              if (m_phase == PHASE_VAPOR)
                 clr = "Red";
-              else if (m_phase == 2)
+              else if (m_phase == PHASE_LIQUID)
                 clr = "Blue";
-              else if (m_phase == 3)
+              else if (m_phase == PHASE_MIXED)
                 clr = "Green";
-              else if (m_phase == 4)
+              else if (m_phase == PHASE_INPUT)
                 clr = "Purple";
               else
                 clr = "Black";
@@ -218,7 +219,7 @@ set {
               streamStyle += "\" StrokeDashArray=\"" + m_flowspeed.ToString() + " 1\" >";
             }
           } else if ((m_nStrClass != 0) && (m_nStrClass != 3)) {
-            streamStyle += "\" Stroke=\"" + (m_nStrClass == 1 ? "Orange" : "Silver") + "\" >";
+            streamStyle += "\" Stroke=\"" + (m_nStrClass == CLASS_ENERGY ? "Orange" : "Silver") + "\" >";
           } else {
             streamStyle += "\" >";
           }
@@ -339,7 +340,7 @@ set {
         {
           string streamStyle = "";
           if (m_Route[m_nIndex].Count > 0) {
-            if (m_bShowFlowRate && m_flowspeed > 0 || m_nStrClass == 1)
+            if (m_bShowFlowRate && m_flowspeed > 0 || m_nStrClass == CLASS_ENERGY)
               gd.SetAttribute("Style", "StreamNoAnim");
             else if (m_nStrClass == 3)
               gd.SetAttribute("Style", "ControlSignal");
@@ -349,13 +350,13 @@ set {
             if (m_bShowFlowRate && m_flowspeed > 0) {
               if (env.m_flowsheet.m_bSmallSize) {
                 string clr;
-                if (m_phase == 1)
+                if (m_phase == PHASE_VAPOR)
                   clr = "Red";
-                else if (m_phase == 2)
+                else if (m_phase == PHASE_LIQUID)
                   clr = "Blue";
-                else if (m_phase == 3)
+                else if (m_phase == PHASE_MIXED)
                   clr = "Green";
-                else if (m_phase == 4)
+                else if (m_phase == PHASE_INPUT)
                   clr = "Purple";
                 else
                   clr = "Black";
@@ -364,7 +365,7 @@ set {
                 gd.SetAttribute("StrokeDashArray", m_flowspeed.ToString() + " 1");
               }
             } else if (m_nStrClass != 0 && m_nStrClass != 3) {
-              gd.SetAttribute("Stroke", m_nStrClass == 1 ? "Orange" : "Silver");
+              gd.SetAttribute("Stroke", m_nStrClass == CLASS_ENERGY ? "Orange" : "Silver");
             }
             foreach (Vector v in m_Route[m_nIndex]) {
               streamStyle += v.GenXaml();
@@ -384,10 +385,10 @@ set {
                 string start2 = string.Empty;
                 string end2 = string.Empty;
                 switch (m_phase) {
-                  case 1: start2 = "#880000"; end2 = "#FF8888"; break;
-                  case 2: start2 = "#000088"; end2 = "#8888FF"; break;
-                  case 3: start2 = "#008800"; end2 = "#88FF88"; break;
-                  case 4: start2 = "#880088"; end2 = "#FF88FF"; break;
+                  case PHASE_VAPOR: start2 = "#880000"; end2 = "#FF8888"; break;
+                  case PHASE_LIQUID: start2 = "#000088"; end2 = "#8888FF"; break;
+                  case PHASE_MIXED: start2 = "#008800"; end2 = "#88FF88"; break;
+                  case PHASE_INPUT: start2 = "#880088"; end2 = "#FF88FF"; break;
                   default: start2 = "#000000"; end2 = "#888888"; break;
                 }
                 XmlElement GradientStop1 = aspfd.CreateElement("GradientStop"); GradientStop1.SetAttribute("Color", start2); GradientStop1.SetAttribute("Offset", "0.0"); GradientStops.AppendChild(GradientStop1);
@@ -490,17 +491,17 @@ set {
     }   
   internal override void GenSvg(Pfsenv env, StreamWriter writer, Dictionary<string, string> mcomposition) {
       String color = "#000000";
-      if (m_phase == 1)
+      if (m_phase == PHASE_VAPOR)
         color = "#880000";
-      else if (m_phase == 2)
+      else if (m_phase == PHASE_LIQUID)
         color = "#000088";
-      else if (m_phase == 3)
+      else if (m_phase == PHASE_MIXED)
         color = "#008800";
-      else if (m_phase == 4)
+      else if (m_phase == PHASE_INPUT)
         color = "#880088";
-      else if (m_nStrClass == 1)
+      else if (m_nStrClass == CLASS_ENERGY)
         color = "orange";       //rgb(255,165,0)
-      else if (m_nStrClass == 2)
+      else if (m_nStrClass == CLASS_WORK)
         color = "silver";     	//rgb(192,192,192)
 
       String modelname = String.IsNullOrEmpty(this.m_ModelName) ? "Stream" : this.m_ModelName;
@@ -561,7 +562,7 @@ set {
         writer.WriteLine("<path class=\"svgStreamPathArea\" " + sdashes + strPath + "\" />");
         writer.WriteLine("<path class=\"svgStreamPath\" " + sdashes + strPath + "\" />");
 
-        if ((m_bHysysBlock && m_SinkBlock != null) || (!m_bHysysBlock && m_nTerminal != 2)) {
+        if ((m_bHysysBlock && m_SinkBlock != null) || (!m_bHysysBlock && m_nTerminal != (int)Side.Prod)) {
           Vector v = leg[leg.Count - 1] as Vector;
           int i = 1;
           for (; i < leg.Count; i++) {
@@ -697,17 +698,17 @@ set {
     }   
   internal override void GenMainSvg(Pfsenv env, StreamWriter writer) {
       String color = "#000000";
-      if (m_phase == 1)
+      if (m_phase == PHASE_VAPOR)
         color = "#880000";
-      else if (m_phase == 2)
+      else if (m_phase == PHASE_LIQUID)
         color = "#000088";
-      else if (m_phase == 3)
+      else if (m_phase == PHASE_MIXED)
         color = "#008800";
-      else if (m_phase == 4)
+      else if (m_phase == PHASE_INPUT)
         color = "#880088";
-      else if (m_nStrClass == 1)
+      else if (m_nStrClass == CLASS_ENERGY)
         color = "orange";       //rgb(255,165,0)
-      else if (m_nStrClass == 2)
+      else if (m_nStrClass == CLASS_WORK)
         color = "silver";     	//rgb(192,192,192)
 
       writer.WriteLine("<g style=\"fill:none;stroke:" + color + ";\">");
@@ -787,13 +788,13 @@ set {
       writer.WriteLine("<LinearGradientBrush.GradientStops>");
 
       str = "<GradientStop Color=\"";
-      if (m_phase == 1)
+      if (m_phase == PHASE_VAPOR)
         str += "#880000";
-      else if (m_phase == 2)
+      else if (m_phase == PHASE_LIQUID)
         str += "#000088";
-      else if (m_phase == 3)
+      else if (m_phase == PHASE_MIXED)
         str += "#008800";
-      else if (m_phase == 4)
+      else if (m_phase == PHASE_INPUT)
         str += "#880088";
       else
         str += "#000000";
@@ -801,13 +802,13 @@ set {
       writer.WriteLine(str);
 
       str = "<GradientStop Color=\"";
-      if (m_phase == 1)
+      if (m_phase == PHASE_VAPOR)
         str += "#FF8888";
-      else if (m_phase == 2)
+      else if (m_phase == PHASE_LIQUID)
         str += "#8888FF";
-      else if (m_phase == 3)
+      else if (m_phase == PHASE_MIXED)
         str += "#88FF88";
-      else if (m_phase == 4)
+      else if (m_phase == PHASE_INPUT)
         str += "#FF88FF";
       else
         str += "#888888";
@@ -831,7 +832,7 @@ set {
       if (!env.IsLabelVisible())
         return;
 
-      if (m_nTerminal == 2)
+      if (m_nTerminal == (int)Side.Prod)
         return;
 
       int i = route.Count - 1;
@@ -1132,7 +1133,7 @@ set {
               }
             } else {
               if (nFileVersion == 0 && j == 0 && attrib == 'r') {
-                if ((m_nTerminal == 1 && i == 1) || (m_nTerminal != 1 && i == 0)) {
+                if ((m_nTerminal == (int)Side.Feed && i == 1) || (m_nTerminal != (int)Side.Feed && i == 0)) {
                   m_bx[0] = x;
                   m_by[0] = y;
                 }
