@@ -759,11 +759,9 @@ namespace Metadata_SDK
                     var tabElement = CreateElement("Tab", tabName);
                     oRoot.AppendChild(tabElement);
 
-                    var tabAttr = tabElement;
-
                     #endregion
 
-                    if (tabAttr == null)
+                    if (tabElement == null)
                         continue;
 
                     #region reading and creating columns info
@@ -792,7 +790,7 @@ namespace Metadata_SDK
                             }
                         }
 
-                        tabAttr.AppendChild(lsColumnAttrs);
+                        tabElement.AppendChild(lsColumnAttrs);
                     }
 
                     #endregion
@@ -837,7 +835,7 @@ namespace Metadata_SDK
                             }
                         }
 
-                        tabAttr.AppendChild(rowsAttr);
+                        tabElement.AppendChild(rowsAttr);
                     }
 
                     #endregion
@@ -1338,7 +1336,6 @@ namespace Metadata_SDK
 
             foreach (KeyValuePair<String, BkpFormat> item in _formats)
             {
-                String key = item.Key;
                 BkpFormat format = item.Value;
                 int count1 = format.Items;
                 String name;
@@ -1362,7 +1359,6 @@ namespace Metadata_SDK
             int linecount = 0;
             foreach (KeyValuePair<string, BkpUnit> item in _units)
             {
-                string key = item.Key;
                 BkpUnit unit = item.Value;
                 if (unit.Referenced)
                 {
@@ -1707,10 +1703,7 @@ namespace Metadata_SDK
                     break;
 
                 XmlElement pElement = CreateElement(prev, "");
-                if (_curRoot == null)
-                    AddToRoot(pElement);
-                else
-                    AddToRoot(pElement);
+                AddToRoot(pElement);
                 _curRoot = pElement;
             }
         }
@@ -2028,8 +2021,8 @@ namespace Metadata_SDK
                 else
                 {
                     if (count++ > 0)
-                        str.Append(new[] { ' ' });
-                    str.Append(word.ToArray());
+                        str.Append(' ');
+                    str.Append(word);
                 }
             }
             return str.ToString();
@@ -2101,7 +2094,6 @@ namespace Metadata_SDK
                     return ("");
 
                 int start = pos;
-                var ch = line[pos];
 
                 if (bGrouped && line[pos] == '(')
                 {
@@ -2223,7 +2215,7 @@ namespace Metadata_SDK
 
                 return line.Substring(start, pos - start);
             }
-            catch (System.Exception ex)
+            catch (System.Exception)
             {
 
             }

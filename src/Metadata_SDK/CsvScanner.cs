@@ -56,8 +56,7 @@ namespace Metadata_SDK
 		public override int ItemCount(string keyword, string context)
 		{
 			int count = 1;
-			string c = keyword;
-			switch (c)
+			switch (keyword)
 			{
 				case "Item":
                     count = ObjectsCount("row/@TEXT");
@@ -73,8 +72,7 @@ namespace Metadata_SDK
             string path = "";
             string text = global::MetadataSDK.XmlUtility.GetXPathString(context);
 
-            string c = keyword;
-			switch (c)
+			switch (keyword)
             {
                 case "Item":
                     path = "Cached::" + index.ToString();

@@ -110,8 +110,6 @@ namespace Metadata_SDK
             m_flowsheet.CalcResult2(0);
             m_flowsheet.ConnectPorts();
 
-            if (hysysPFDDoc != null)
-                hysysPFDDoc = null;
             file.Dispose();
         }
 
@@ -191,8 +189,6 @@ namespace Metadata_SDK
             m_flowsheet.CalcResult1();
             m_flowsheet.CalcResult2(0);
 
-            if (hysysPFDDoc != null)
-                hysysPFDDoc = null;
             file.Dispose();
         }
 
@@ -297,7 +293,7 @@ namespace Metadata_SDK
             bool iscs = false;
             if (!string.IsNullOrEmpty(block.m_SubflowsheetName))
                 iscs = (pfddoc.SelectSingleNode("//FlowSheet[not(restricted) and name=" + XmlUtility.GetXPathString(block.m_SubflowsheetName)
-                    + "]") != null) ? true : false;
+                    + "]") != null);
 
 
 
@@ -577,8 +573,7 @@ namespace Metadata_SDK
                      nodeR = node.SelectSingleNode("massflowUnit");
                     if (nodeR != null && nodeR.FirstChild != null)
                     {
-                        string unit = nodeR.FirstChild.Value;
-                        stream.m_massflowunit = unit;
+                        stream.m_massflowunit = nodeR.FirstChild.Value;
                     }
                      nodeR = node.SelectSingleNode("temperature");
                     if (nodeR != null && nodeR.FirstChild != null)
@@ -589,8 +584,7 @@ namespace Metadata_SDK
                      nodeR = node.SelectSingleNode("temperatureUnit");
                     if (nodeR != null && nodeR.FirstChild != null)
                     {
-                        string unit = nodeR.FirstChild.Value;
-                        stream.m_temperatureunit = unit;
+                        stream.m_temperatureunit = nodeR.FirstChild.Value;
                     }
 
                      nodeR = node.SelectSingleNode("pressure");
@@ -602,8 +596,7 @@ namespace Metadata_SDK
                      nodeR = node.SelectSingleNode("pressureUnit");
                     if (nodeR != null && nodeR.FirstChild != null)
                     {
-                        string unit = nodeR.FirstChild.Value;
-                        stream.m_pressureunit = unit;
+                        stream.m_pressureunit = nodeR.FirstChild.Value;
                     }
 
                      nodeR = node.SelectSingleNode("moleflow");
@@ -615,8 +608,7 @@ namespace Metadata_SDK
                      nodeR = node.SelectSingleNode("moleflowUnit");
                     if (nodeR != null && nodeR.FirstChild != null)
                     {
-                        string unit = nodeR.FirstChild.Value;
-                        stream.m_moleflowunit = unit;
+                        stream.m_moleflowunit = nodeR.FirstChild.Value;
                     }
 
                      nodeR = node.SelectSingleNode("vaporfraction");
@@ -634,8 +626,7 @@ namespace Metadata_SDK
                      nodeR = node.SelectSingleNode("stdliqvolflowUnit");
                     if (nodeR != null && nodeR.FirstChild != null)
                     {
-                        string unit = nodeR.FirstChild.Value;
-                        stream.m_standardvolumeflowunit = unit;
+                        stream.m_standardvolumeflowunit = nodeR.FirstChild.Value;
                     }
 
                 }
@@ -726,8 +717,7 @@ namespace Metadata_SDK
 
         private string GetNodeValue (XmlNode node)
         {
-            string val = node.InnerText;
-            return val;
+            return node.InnerText;
         }
         private float GetNodeFloatValue(XmlNode node)
         {

@@ -165,8 +165,7 @@ namespace Metadata_SDK
 				string xfile = filename.Substring(0, filename.Length-4) + ".xml";
 				if (File.Exists(xfile))
 				{
-					XmlDocument doc = new XmlDocument();
-					return doc;
+					return new XmlDocument();
 				}
 				else
 					return null;
@@ -184,10 +183,6 @@ namespace Metadata_SDK
 				if(parser == null)
 				{
 					parser = new HscParser();
-				}
-				if(_xmlDoc != null)
-				{
-					_xmlDoc = null;
 				}
 				_xmlDoc = new XmlDocument();
 				return _xmlDoc;

@@ -369,7 +369,6 @@ namespace Metadata_SDK
                     CompList.Add(tempStr);
             }
             String checkStr;
-            string resultStr;
             int i;
 
             for (i = 0; i < processtype.Length; i++)
@@ -380,8 +379,7 @@ namespace Metadata_SDK
                     checkStr = ("," + comp + ",");
                     if (tempStr.Contains(checkStr))
                     {
-                        resultStr = processtype[i];
-                        return resultStr;
+                        return processtype[i];
                     }
                 }
             }
@@ -595,8 +593,7 @@ namespace Metadata_SDK
                     {
                         recip = "centrifugal";
                     }
-                    var type = recip;
-                    CreateFieldNode(taxroot, "compressor-type", type);
+                    CreateFieldNode(taxroot, "compressor-type", recip);
                     break;
                 case "HeatExchanger":
                     ExtractAndCreateFieldNode(null, taxroot, "heat-exchanger-min-temperature-approach",

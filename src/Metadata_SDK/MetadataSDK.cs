@@ -192,22 +192,18 @@ namespace Metadata_SDK
        /// <returns></returns>
        public string ExtractData()
        {
-           string res = "";
            // _atmvoDoc is null when no annotation file sat beside the model, and the taxonomy
            // receives it as is.
-           res = _taxonomy.ExtractData(_scanner,_atmvoDoc);
-           return res;
+           return _taxonomy.ExtractData(_scanner,_atmvoDoc);
        }
 
        public string ExtractData(string filename)
        {
-           string res = "";
            // Replaces any classification data set by Initialize with a default taxonomy and
            // reparses with the scanner already loaded, so an Initialize call must come first.
            _taxonomy = new ACETaxonomy();
            _xmlDoc = _scanner.Initialization(filename);
-           res = _taxonomy.ExtractData(_scanner, _atmvoDoc);
-           return res;
+           return _taxonomy.ExtractData(_scanner, _atmvoDoc);
        }
 
        public string FileProductVersion()
@@ -234,8 +230,7 @@ namespace Metadata_SDK
                _reader.Open(_fileStream, _xmlDoc, imagetype);
            else
                _reader.Open(_filename,_xmlDoc, imagetype);
-           bool flag = _reader.SaveImage(width, height,imagefilename,imagetype);
-           return flag;
+           return _reader.SaveImage(width, height,imagefilename,imagetype);
        }
 
        /// <summary>

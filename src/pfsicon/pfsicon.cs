@@ -788,7 +788,6 @@ namespace pfsicon
                 doc.XmlResolver = null;
                 doc.LoadXml(reader.ReadToEnd());
                 LoadXml(doc.DocumentElement);
-                doc = null;
             }
         }
 

@@ -877,8 +877,7 @@ namespace pfslib
             }
             else
             {
-                SizeF strSize = new SizeF();
-                strSize = g.MeasureString(m_ID, env.m_curFont);
+                SizeF strSize = g.MeasureString(m_ID, env.m_curFont);
                 lx = strSize.Width / 2;
                 ly = strSize.Height / 4;
             }
@@ -1025,7 +1024,7 @@ namespace pfslib
             if (leftp > 0)
             {
                 m_scale = Flowsheet.GetFloat(buff, ref leftp);
-                string s = Flowsheet.GetString(buff, ref leftp);
+                Flowsheet.GetString(buff, ref leftp);
                 int val = Flowsheet.GetInt(buff, ref leftp);
                 switch (val)
                 {

@@ -102,8 +102,7 @@ namespace pfslib
             }
             else
             {
-                SizeF size = new SizeF();
-                size = g.MeasureString(this.m_ID, env.m_curFont);
+                SizeF size = g.MeasureString(this.m_ID, env.m_curFont);
                 width = size.Width / 2;
                 height = size.Height / 4;
             }

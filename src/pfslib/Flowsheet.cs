@@ -800,8 +800,7 @@ namespace pfslib
                     Stream s = (Stream)SearchBlock(tagName, ObjectTypeEnum.Stream);
                     if (s != null)
                     {
-                        double[] d = new double[1];
-                        s.m_flowrate = d;
+                        s.m_flowrate = new double[1];
                         // Stream Conditions
                         {
                             XmlNode COMPTYPE = nd.SelectSingleNode("value[@Name='COMPTYPE']/@Value");
@@ -833,8 +832,7 @@ namespace pfslib
                             }
                             if (MASSFLMX != null)
                             {
-                                double doubleVal = StringToDouble(MASSFLMX.InnerText);
-                                s.m_totalFlow = doubleVal;
+                                s.m_totalFlow = StringToDouble(MASSFLMX.InnerText);
                             }
                             if (MASSFLMXunit != null)
                             {
@@ -842,8 +840,7 @@ namespace pfslib
                             }
                             if (TEMP != null)
                             {
-                                double doubleVal = StringToDouble(TEMP.InnerText);
-                                s.m_temperature = doubleVal;
+                                s.m_temperature = StringToDouble(TEMP.InnerText);
                             }
                             if (TEMPunit != null)
                             {
@@ -851,8 +848,7 @@ namespace pfslib
                             }
                             if (PRES != null)
                             {
-                                double doubleVal = StringToDouble(PRES.InnerText);
-                                s.m_pressure = doubleVal;
+                                s.m_pressure = StringToDouble(PRES.InnerText);
                             }
                             if (PRESunit != null)
                             {
@@ -860,8 +856,7 @@ namespace pfslib
                             }
                             if (MOLEFLMX != null)
                             {
-                                double doubleVal = StringToDouble(MOLEFLMX.InnerText);
-                                s.m_moleflow = doubleVal;
+                                s.m_moleflow = StringToDouble(MOLEFLMX.InnerText);
                             }
                             if (MOLEFLMXunit != null)
                             {
@@ -869,8 +864,7 @@ namespace pfslib
                             }
                             if (MASSFLMX != null)
                             {
-                                double doubleVal = StringToDouble(MASSFLMX.InnerText);
-                                s.m_massflow = doubleVal;
+                                s.m_massflow = StringToDouble(MASSFLMX.InnerText);
                             }
                             if (MASSFLMXunit != null)
                             {
@@ -878,8 +872,7 @@ namespace pfslib
                             }
                             if (VOLFLMX != null)
                             {
-                                double doubleVal = StringToDouble(VOLFLMX.InnerText);
-                                s.m_standardvolumeflow = doubleVal;
+                                s.m_standardvolumeflow = StringToDouble(VOLFLMX.InnerText);
                             }
                             if (VOLFLMXunit != null)
                             {
@@ -887,8 +880,7 @@ namespace pfslib
                             }
                             if (VFRAC != null)
                             {
-                                double doubleVal = StringToDouble(VFRAC.InnerText);
-                                s.m_vaporfraction = doubleVal;
+                                s.m_vaporfraction = StringToDouble(VFRAC.InnerText);
                             }
                         }
                         // Composition
@@ -903,8 +895,7 @@ namespace pfslib
                                 int ith = m_components.IndexOf(cd.Attributes["Component"].Value);
                                 if (ith >= 0)
                                 {
-                                    double doubleVal = StringToDouble(cd.Attributes["Value"].Value);
-                                    s.m_flowcomposition[ith] = doubleVal;
+                                    s.m_flowcomposition[ith] = StringToDouble(cd.Attributes["Value"].Value);
                                 }
                             }
                         }
@@ -919,8 +910,7 @@ namespace pfslib
                                 int ith = m_components.IndexOf(cd.Attributes["Component"].Value);
                                 if (ith >= 0)
                                 {
-                                    double doubleVal = StringToDouble(cd.Attributes["Value"].Value);
-                                    s.m_flowcomposition[ith] = doubleVal / total;
+                                    s.m_flowcomposition[ith] = StringToDouble(cd.Attributes["Value"].Value) / total;
                                 }
                             }
                         }
@@ -933,8 +923,7 @@ namespace pfslib
                                 int ith = m_components.IndexOf(cd.Attributes["Component"].Value);
                                 if (ith >= 0)
                                 {
-                                    double doubleVal = StringToDouble(cd.Attributes["Value"].Value);
-                                    s.m_flowcomposition_mass[ith] = doubleVal;
+                                    s.m_flowcomposition_mass[ith] = StringToDouble(cd.Attributes["Value"].Value);
                                 }
                             }
                         }
@@ -949,8 +938,7 @@ namespace pfslib
                                 int ith = m_components.IndexOf(cd.Attributes["Component"].Value);
                                 if (ith >= 0)
                                 {
-                                    double doubleVal = StringToDouble(cd.Attributes["Value"].Value);
-                                    s.m_flowcomposition_mass[ith] = doubleVal / total;
+                                    s.m_flowcomposition_mass[ith] = StringToDouble(cd.Attributes["Value"].Value) / total;
                                 }
                             }
                         }
@@ -992,8 +980,7 @@ namespace pfslib
                     if (s != null)
                     {
                         s.m_phase = Stream.PHASE_INPUT;
-                        double[] d = new double[1];
-                        s.m_flowrate = d;
+                        s.m_flowrate = new double[1];
 
                         bool molefraction = false;
                         bool massfraction = false;

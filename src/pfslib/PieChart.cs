@@ -28,7 +28,7 @@ namespace pfslib
 
         public bool IsVisible
         {
-            get { return (m_depth > 0 ? true : false); }
+            get { return m_depth > 0; }
         }
 
         public int PieCount

@@ -1166,7 +1166,7 @@ set {
         float xpre = 0, xpre2 = 0, ypre = 0;
         // Each corner inserted moves the later points on, so the bound is read on every pass.
         for (int i = 0; i < m_Route[0].Count; i++) {
-          Vector v = (Vector)m_Route[0].ToArray()[i];
+          Vector v = (Vector)m_Route[0][i];
           float xcur = v.m_X, ycur = v.m_Y;
           if (i > 0 && Math.Abs(xcur - xpre) > 0.00001 && Math.Abs(ycur - ypre) > 0.00001) {
             if (i > 1) {
