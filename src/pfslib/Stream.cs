@@ -200,82 +200,72 @@ set {
           strpoints += v.GenXaml();
         }
         streamStyle += strpoints;
-        {
-          if (m_bShowFlowRate && m_flowspeed > 0) {
-            if (env.m_flowsheet.m_bSmallSize) {
-              string clr;
-              if (m_phase == PHASE_VAPOR)
-                clr = "Red";
-              else if (m_phase == PHASE_LIQUID)
-                clr = "Blue";
-              else if (m_phase == PHASE_MIXED)
-                clr = "Green";
-              else if (m_phase == PHASE_INPUT)
-                clr = "Purple";
-              else
-                clr = "Black";
-              streamStyle += "\" Stroke=\"" + clr + "\" >";
-            } else {
-              streamStyle += "\" StrokeDashArray=\"" + m_flowspeed.ToString() + " 1\" >";
-            }
-          } else if ((m_nStrClass != 0) && (m_nStrClass != 3)) {
-            streamStyle += "\" Stroke=\"" + (m_nStrClass == CLASS_ENERGY ? "Orange" : "Silver") + "\" >";
+        if (m_bShowFlowRate && m_flowspeed > 0) {
+          if (env.m_flowsheet.m_bSmallSize) {
+            string clr;
+            if (m_phase == PHASE_VAPOR)
+              clr = "Red";
+            else if (m_phase == PHASE_LIQUID)
+              clr = "Blue";
+            else if (m_phase == PHASE_MIXED)
+              clr = "Green";
+            else if (m_phase == PHASE_INPUT)
+              clr = "Purple";
+            else
+              clr = "Black";
+            streamStyle += "\" Stroke=\"" + clr + "\" >";
           } else {
-            streamStyle += "\" >";
+            streamStyle += "\" StrokeDashArray=\"" + m_flowspeed.ToString() + " 1\" >";
           }
-          writer.WriteLine(streamStyle);
-          if (!env.m_flowsheet.m_bSmallSize) {
-            if (m_nStrClass == 0 && m_phase >= 0)
-              GetStroke(writer);
+        } else if ((m_nStrClass != 0) && (m_nStrClass != 3)) {
+          streamStyle += "\" Stroke=\"" + (m_nStrClass == CLASS_ENERGY ? "Orange" : "Silver") + "\" >";
+        } else {
+          streamStyle += "\" >";
+        }
+        writer.WriteLine(streamStyle);
+        if (!env.m_flowsheet.m_bSmallSize) {
+          if (m_nStrClass == 0 && m_phase >= 0)
+            GetStroke(writer);
+        }
+        if (m_bShowFlowRate && m_flowspeed > 0) {
+          int animSpeed = (m_flowspeed + 1);
+          writer.WriteLine("<Polyline.Triggers>");
+          writer.WriteLine("<EventTrigger RoutedEvent=\"Polyline.Loaded\">");
+          writer.WriteLine("<EventTrigger.Actions>");
+          writer.WriteLine("<BeginStoryboard>");
+          writer.WriteLine("<Storyboard>");
+          writer.WriteLine("<DoubleAnimation Storyboard.TargetProperty=\"(Polyline.StrokeDashOffset)\" From=\"" + animSpeed.ToString() + "\" To=\"0\" Duration=\"0:0:1\" RepeatBehavior=\"Forever\" />");
+          writer.WriteLine("</Storyboard>");
+          writer.WriteLine("</BeginStoryboard>");
+          writer.WriteLine("</EventTrigger.Actions>");
+          writer.WriteLine("</EventTrigger>");
+          writer.WriteLine("</Polyline.Triggers>");
+        }
+        writer.WriteLine("</Polyline>");
+        if (!env.m_flowsheet.m_bSmallSize) {
+          String str1 = m_ID;
+          String str2 = String.Empty;
+          if (m_totalFlow > 0) {
+            str1 += " (Flow ";
+            str2 = this.LegendFlowFormat(m_totalFlow);
+            String unit;
+            if (m_bHysysBlock)
+              unit = "kg/s";
+            else
+              unit = flowunit;
+            str1 += m_totalFlow.ToString(str2) + " " + unit;
+            str1 += ")";
           }
-          {
-            if (m_bShowFlowRate && m_flowspeed > 0) {
-              int animSpeed = (m_flowspeed + 1);
-              writer.WriteLine("<Polyline.Triggers>");
-              writer.WriteLine("<EventTrigger RoutedEvent=\"Polyline.Loaded\">");
-              writer.WriteLine("<EventTrigger.Actions>");
-              writer.WriteLine("<BeginStoryboard>");
-              writer.WriteLine("<Storyboard>");
-              writer.WriteLine("<DoubleAnimation Storyboard.TargetProperty=\"(Polyline.StrokeDashOffset)\" From=\"" + animSpeed.ToString() + "\" To=\"0\" Duration=\"0:0:1\" RepeatBehavior=\"Forever\" />");
-              writer.WriteLine("</Storyboard>");
-              writer.WriteLine("</BeginStoryboard>");
-              writer.WriteLine("</EventTrigger.Actions>");
-              writer.WriteLine("</EventTrigger>");
-              writer.WriteLine("</Polyline.Triggers>");
-            }
-            writer.WriteLine("</Polyline>");
-            {
-              if (!env.m_flowsheet.m_bSmallSize) {
-                String str1 = m_ID;
-                String str2 = String.Empty;
-                if (m_totalFlow > 0) {
-                  str1 += " (Flow ";
-                  str2 = this.LegendFlowFormat(m_totalFlow);
-                  String unit;
-                  if (m_bHysysBlock)
-                    unit = "kg/s";
-                  else
-                    unit = flowunit;
-                  str1 += m_totalFlow.ToString(str2) + " " + unit;
-                  str1 += ")";
-                }
-                writer.WriteLine("<Polyline Style=\"{StaticResource StreamOverlay}\" " + strpoints + "\" ToolTip=\"" + XmlUtility.EscapeXmlChars(str1) + "\"/>");
-              }
-            }
-          }
+          writer.WriteLine("<Polyline Style=\"{StaticResource StreamOverlay}\" " + strpoints + "\" ToolTip=\"" + XmlUtility.EscapeXmlChars(str1) + "\"/>");
         }
       }
-      {
-        {
-          Rectangle r = m_labelBox[m_nIndex];
-          streamStyle = "<Rectangle Width=\"" + r.Width.ToString() + "\" Height=\"" + r.Height.ToString() + "\" Style=\"{StaticResource LabelBox}\" Canvas.Top=\"" + r.Top.ToString() + "\" Canvas.Left=\"" + r.Left.ToString() + "\" />";
-          writer.WriteLine(streamStyle);
-          streamStyle = "<TextBlock Width=\"" + r.Width.ToString() + "\" Height=\"" + r.Height.ToString()
-            + "\" Canvas.Top=\"" + r.Top.ToString() + "\" Canvas.Left=\"" + r.Left.ToString() + "\" TextAlignment=\"Center\">" + XmlUtility.EscapeXmlChars(m_ID) + "</TextBlock>";
-          writer.WriteLine(streamStyle);
-        }
-        { if (bIndependent) writer.WriteLine("</Canvas>"); }
-      }
+      Rectangle r = m_labelBox[m_nIndex];
+      streamStyle = "<Rectangle Width=\"" + r.Width.ToString() + "\" Height=\"" + r.Height.ToString() + "\" Style=\"{StaticResource LabelBox}\" Canvas.Top=\"" + r.Top.ToString() + "\" Canvas.Left=\"" + r.Left.ToString() + "\" />";
+      writer.WriteLine(streamStyle);
+      streamStyle = "<TextBlock Width=\"" + r.Width.ToString() + "\" Height=\"" + r.Height.ToString()
+        + "\" Canvas.Top=\"" + r.Top.ToString() + "\" Canvas.Left=\"" + r.Left.ToString() + "\" TextAlignment=\"Center\">" + XmlUtility.EscapeXmlChars(m_ID) + "</TextBlock>";
+      writer.WriteLine(streamStyle);
+      if (bIndependent) writer.WriteLine("</Canvas>");
     }     
   internal override void GenXaml(Pfsenv env, StreamWriter writer, bool bStandAlone) {
       if (bStandAlone) {
@@ -284,7 +274,7 @@ set {
         writer.WriteLine("<yy:Stream StreamID=\"" + XmlUtility.EscapeXmlChars(m_ID) + "\" ");
       }
       writer.WriteLine(">");
-      { GenXaml2(env, writer, false); }
+      GenXaml2(env, writer, false);
       if (bStandAlone) {
         writer.WriteLine("</Canvas>");
       } else {
@@ -308,186 +298,153 @@ set {
 
       currentStreams.AppendChild(streamnode);
 
-      { if (m_bHysysBlock && m_icon != null) {
-          int xt = 0;
-          int yt = 0;
-          int top = 0;
-          int bot = 0;
-          int x;
-          int y;
-          env.WcToDvc(m_bx[0], m_by[0], out x, out y);
-          Rectangle pos = new Rectangle();
-          env.WcToDvcDelta(m_xLeft, out xt);
-          env.WcToDvcDelta(m_yTop, out yt);
-          env.WcToDvcDelta(m_xRight - m_xLeft, out top);
-          env.WcToDvcDelta(m_yTop - m_yBottom, out bot);
-          pos.X = -xt;
-          pos.Y = -yt;
-          pos.Width = top;
-          pos.Height = bot;
-          double scaleX = (m_RotateMirrorState.MirrorState == Mirror.MirrorY ? -m_scale : m_scale);
-          double scaleY = (m_RotateMirrorState.MirrorState == Mirror.MirrorX ? -m_scale : m_scale);
-          if (m_bHysysBlock) { // process hysys scales 
-            scaleX *= m_HysysScaleX;
-            scaleY *= m_HysysScaleY;
-          }
-          XmlElement e = env.m_iconlib.Genaspfd(aspfd, m_icon, x, y, pos, scaleX, scaleY, m_RotateMirrorState.RotateState);
-          streamnode.AppendChild(e);
+      if (m_bHysysBlock && m_icon != null) {
+        int xt = 0;
+        int yt = 0;
+        int top = 0;
+        int bot = 0;
+        int x;
+        int y;
+        env.WcToDvc(m_bx[0], m_by[0], out x, out y);
+        Rectangle pos = new Rectangle();
+        env.WcToDvcDelta(m_xLeft, out xt);
+        env.WcToDvcDelta(m_yTop, out yt);
+        env.WcToDvcDelta(m_xRight - m_xLeft, out top);
+        env.WcToDvcDelta(m_yTop - m_yBottom, out bot);
+        pos.X = -xt;
+        pos.Y = -yt;
+        pos.Width = top;
+        pos.Height = bot;
+        double scaleX = (m_RotateMirrorState.MirrorState == Mirror.MirrorY ? -m_scale : m_scale);
+        double scaleY = (m_RotateMirrorState.MirrorState == Mirror.MirrorX ? -m_scale : m_scale);
+        if (m_bHysysBlock) { // process hysys scales 
+          scaleX *= m_HysysScaleX;
+          scaleY *= m_HysysScaleY;
         }
-        }
-      {
-        XmlElement gd = aspfd.CreateElement("Polyline"); streamnode.AppendChild(gd);
-        {
-          string streamStyle = "";
-          if (m_Route[m_nIndex].Count > 0) {
-            if (m_bShowFlowRate && m_flowspeed > 0 || m_nStrClass == CLASS_ENERGY)
-              gd.SetAttribute("Style", "StreamNoAnim");
-            else if (m_nStrClass == 3)
-              gd.SetAttribute("Style", "ControlSignal");
+        XmlElement e = env.m_iconlib.Genaspfd(aspfd, m_icon, x, y, pos, scaleX, scaleY, m_RotateMirrorState.RotateState);
+        streamnode.AppendChild(e);
+      }
+      XmlElement gd = aspfd.CreateElement("Polyline"); streamnode.AppendChild(gd);
+      string streamStyle = "";
+      if (m_Route[m_nIndex].Count > 0) {
+        if (m_bShowFlowRate && m_flowspeed > 0 || m_nStrClass == CLASS_ENERGY)
+          gd.SetAttribute("Style", "StreamNoAnim");
+        else if (m_nStrClass == 3)
+          gd.SetAttribute("Style", "ControlSignal");
+        else
+          gd.SetAttribute("Style", "Stream");
+
+        if (m_bShowFlowRate && m_flowspeed > 0) {
+          if (env.m_flowsheet.m_bSmallSize) {
+            string clr;
+            if (m_phase == PHASE_VAPOR)
+              clr = "Red";
+            else if (m_phase == PHASE_LIQUID)
+              clr = "Blue";
+            else if (m_phase == PHASE_MIXED)
+              clr = "Green";
+            else if (m_phase == PHASE_INPUT)
+              clr = "Purple";
             else
-              gd.SetAttribute("Style", "Stream");
-
-            if (m_bShowFlowRate && m_flowspeed > 0) {
-              if (env.m_flowsheet.m_bSmallSize) {
-                string clr;
-                if (m_phase == PHASE_VAPOR)
-                  clr = "Red";
-                else if (m_phase == PHASE_LIQUID)
-                  clr = "Blue";
-                else if (m_phase == PHASE_MIXED)
-                  clr = "Green";
-                else if (m_phase == PHASE_INPUT)
-                  clr = "Purple";
-                else
-                  clr = "Black";
-                gd.SetAttribute("Stroke", clr);
-              } else {
-                gd.SetAttribute("StrokeDashArray", m_flowspeed.ToString() + " 1");
-              }
-            } else if (m_nStrClass != 0 && m_nStrClass != 3) {
-              gd.SetAttribute("Stroke", m_nStrClass == CLASS_ENERGY ? "Orange" : "Silver");
-            }
-            foreach (Vector v in m_Route[m_nIndex]) {
-              streamStyle += v.GenXaml();
-            }
-            gd.SetAttribute("Points", streamStyle);
-
-            XmlElement stroke = aspfd.CreateElement("Stroke"); gd.AppendChild(stroke);
-            {
-              Vector start = (m_Route[m_nIndex][0] as Vector);
-              Vector end = (m_Route[m_nIndex][m_Route[m_nIndex].Count - 1] as Vector);
-              int startx = start.m_X < end.m_X ? 0 : 1;
-              int starty = start.m_Y > end.m_Y ? 0 : 1;
-              stroke.SetAttribute("StartPoint", startx.ToString() + "," + starty.ToString());
-              stroke.SetAttribute("EndPoint", (1 - startx).ToString() + "," + (1 - starty).ToString());
-              XmlElement GradientStops = aspfd.CreateElement("GradientStops"); stroke.AppendChild(GradientStops);
-              {
-                string start2 = string.Empty;
-                string end2 = string.Empty;
-                switch (m_phase) {
-                  case PHASE_VAPOR: start2 = "#880000"; end2 = "#FF8888"; break;
-                  case PHASE_LIQUID: start2 = "#000088"; end2 = "#8888FF"; break;
-                  case PHASE_MIXED: start2 = "#008800"; end2 = "#88FF88"; break;
-                  case PHASE_INPUT: start2 = "#880088"; end2 = "#FF88FF"; break;
-                  default: start2 = "#000000"; end2 = "#888888"; break;
-                }
-                XmlElement GradientStop1 = aspfd.CreateElement("GradientStop"); GradientStop1.SetAttribute("Color", start2); GradientStop1.SetAttribute("Offset", "0.0"); GradientStops.AppendChild(GradientStop1);
-                XmlElement GradientStop2 = aspfd.CreateElement("GradientStop"); GradientStop2.SetAttribute("Color", end2); GradientStop2.SetAttribute("Offset", "1.0"); GradientStops.AppendChild(GradientStop2);
-              }
-            }
+              clr = "Black";
+            gd.SetAttribute("Stroke", clr);
+          } else {
+            gd.SetAttribute("StrokeDashArray", m_flowspeed.ToString() + " 1");
           }
-          {
-            {
-              if (!env.m_flowsheet.m_bSmallSize) {
-                String str1 = string.Empty;
-                String format = string.Empty;
-                if (m_totalFlow > 0) {
-                  format = this.LegendFlowFormat(m_totalFlow);
-                  string unit = m_bHysysBlock ? "kg/s" : flowunit;
-                  str1 = "Flow " + m_totalFlow.ToString(format) + " " + unit;
-                  gd.SetAttribute("ToolTip", string.Format("{0} ({1})", m_ID, str1));
-                } else
-                  gd.SetAttribute("ToolTip", m_ID);
-              }
-              Rectangle r = m_labelBox[m_nIndex];
-              {
-                if (r.Width > 0) {
-                  XmlElement gd2 = aspfd.CreateElement("Rectangle"); gd.AppendChild(gd2);
-                  gd2.SetAttribute("Width", r.Width.ToString());
-                  gd2.SetAttribute("Height", r.Height.ToString());
-                  gd2.SetAttribute("Top", r.Top.ToString());
-                  gd2.SetAttribute("Left", r.Left.ToString());
-                  gd2.SetAttribute("Content", this.m_ID);
-                  if (this.m_bHysysBlock) { // transparent label background
-                    gd2.SetAttribute("Stroke", "Transparent");
-                    gd2.SetAttribute("Fill", "Transparent");
-                  }
-                }
-                {
-                  // Now composition info
-                  XmlElement gdComp = aspfd.CreateElement("Composition"); streamnode.AppendChild(gdComp);
-                  {
-                    if (m_flowrate != null && m_flowspeed > 0) {
-                      XmlElement gdComp2 = aspfd.CreateElement("Mass"); gdComp.AppendChild(gdComp2);
-                      XmlElement gdComp3 = aspfd.CreateElement("Chart"); gdComp2.AppendChild(gdComp3);
-                      var pie = this.GetPieChart(env.m_flowsheet, 1, 20, true);
-                      int x, y;
-                      env.WcToDvc(m_bx[m_nIndex], m_by[m_nIndex], out x, out y);
+        } else if (m_nStrClass != 0 && m_nStrClass != 3) {
+          gd.SetAttribute("Stroke", m_nStrClass == CLASS_ENERGY ? "Orange" : "Silver");
+        }
+        foreach (Vector v in m_Route[m_nIndex]) {
+          streamStyle += v.GenXaml();
+        }
+        gd.SetAttribute("Points", streamStyle);
 
-                      if (pie != null && pie.IsVisible)
-                        pie.Genaspfd(aspfd, gdComp3, x, y, 20, env, ref mcomposition);
-
-                      XmlElement gdComp4 = aspfd.CreateElement("Mole"); gdComp.AppendChild(gdComp4);
-                      XmlElement gdComp5 = aspfd.CreateElement("Chart"); gdComp4.AppendChild(gdComp5);
-                      pie = this.GetPieChart(env.m_flowsheet, 1, 20, false);
-                      if (pie != null && pie.IsVisible)
-                        pie.Genaspfd(aspfd, gdComp5, x, y, 20, env, ref mcomposition);
-                    }
-                  }
-                  {
-                    XmlElement gdSim = aspfd.CreateElement("SimulatedValue"); streamnode.AppendChild(gdSim);
-                    {
-                      XmlElement gdVal = aspfd.CreateElement("Value"); gdSim.AppendChild(gdVal);
-                      gdVal.SetAttribute("Name", "Temperature");
-                      gdVal.SetAttribute("Value", this.m_temperature.ToString());
-                      gdVal.SetAttribute("Unit", this.m_temperatureunit);
-                      {
-                        gdVal = aspfd.CreateElement("Value"); gdSim.AppendChild(gdVal);
-                        gdVal.SetAttribute("Name", "Pressure");
-                        gdVal.SetAttribute("Value", this.m_pressure.ToString());
-                        gdVal.SetAttribute("Unit", this.m_pressureunit);
-                        {
-                          gdVal = aspfd.CreateElement("Value"); gdSim.AppendChild(gdVal);
-                          gdVal.SetAttribute("Name", "Moleflow");
-                          gdVal.SetAttribute("Value", this.m_moleflow.ToString());
-                          gdVal.SetAttribute("Unit", this.m_moleflowunit);
-                          {
-                            gdVal = aspfd.CreateElement("Value"); gdSim.AppendChild(gdVal);
-                            gdVal.SetAttribute("Name", "Massflow");
-                            gdVal.SetAttribute("Value", this.m_massflow.ToString());
-                            gdVal.SetAttribute("Unit", this.m_massflowunit);
-                            {
-                              gdVal = aspfd.CreateElement("Value"); gdSim.AppendChild(gdVal);
-                              gdVal.SetAttribute("Name", "Standardvolumeflow");
-                              gdVal.SetAttribute("Value", this.m_standardvolumeflow.ToString());
-                              gdVal.SetAttribute("Unit", this.m_standardvolumeflowunit);
-                              {
-                                gdVal = aspfd.CreateElement("Value"); gdSim.AppendChild(gdVal);
-                                gdVal.SetAttribute("Name", "Vapor Fraction");
-                                gdVal.SetAttribute("Value", this.m_vaporfraction.ToString());
-                              }
-                            }
-                          }
-                        }
-                      }
-                    }
-                  }                  
-                }
-              }
-            }
-          }
+        XmlElement stroke = aspfd.CreateElement("Stroke"); gd.AppendChild(stroke);
+        Vector start = (m_Route[m_nIndex][0] as Vector);
+        Vector end = (m_Route[m_nIndex][m_Route[m_nIndex].Count - 1] as Vector);
+        int startx = start.m_X < end.m_X ? 0 : 1;
+        int starty = start.m_Y > end.m_Y ? 0 : 1;
+        stroke.SetAttribute("StartPoint", startx.ToString() + "," + starty.ToString());
+        stroke.SetAttribute("EndPoint", (1 - startx).ToString() + "," + (1 - starty).ToString());
+        XmlElement GradientStops = aspfd.CreateElement("GradientStops"); stroke.AppendChild(GradientStops);
+        string start2 = string.Empty;
+        string end2 = string.Empty;
+        switch (m_phase) {
+          case PHASE_VAPOR: start2 = "#880000"; end2 = "#FF8888"; break;
+          case PHASE_LIQUID: start2 = "#000088"; end2 = "#8888FF"; break;
+          case PHASE_MIXED: start2 = "#008800"; end2 = "#88FF88"; break;
+          case PHASE_INPUT: start2 = "#880088"; end2 = "#FF88FF"; break;
+          default: start2 = "#000000"; end2 = "#888888"; break;
+        }
+        XmlElement GradientStop1 = aspfd.CreateElement("GradientStop"); GradientStop1.SetAttribute("Color", start2); GradientStop1.SetAttribute("Offset", "0.0"); GradientStops.AppendChild(GradientStop1);
+        XmlElement GradientStop2 = aspfd.CreateElement("GradientStop"); GradientStop2.SetAttribute("Color", end2); GradientStop2.SetAttribute("Offset", "1.0"); GradientStops.AppendChild(GradientStop2);
+      }
+      if (!env.m_flowsheet.m_bSmallSize) {
+        String str1 = string.Empty;
+        String format = string.Empty;
+        if (m_totalFlow > 0) {
+          format = this.LegendFlowFormat(m_totalFlow);
+          string unit = m_bHysysBlock ? "kg/s" : flowunit;
+          str1 = "Flow " + m_totalFlow.ToString(format) + " " + unit;
+          gd.SetAttribute("ToolTip", string.Format("{0} ({1})", m_ID, str1));
+        } else
+          gd.SetAttribute("ToolTip", m_ID);
+      }
+      Rectangle r = m_labelBox[m_nIndex];
+      if (r.Width > 0) {
+        XmlElement gd2 = aspfd.CreateElement("Rectangle"); gd.AppendChild(gd2);
+        gd2.SetAttribute("Width", r.Width.ToString());
+        gd2.SetAttribute("Height", r.Height.ToString());
+        gd2.SetAttribute("Top", r.Top.ToString());
+        gd2.SetAttribute("Left", r.Left.ToString());
+        gd2.SetAttribute("Content", this.m_ID);
+        if (this.m_bHysysBlock) { // transparent label background
+          gd2.SetAttribute("Stroke", "Transparent");
+          gd2.SetAttribute("Fill", "Transparent");
         }
       }
+      // Now composition info
+      XmlElement gdComp = aspfd.CreateElement("Composition"); streamnode.AppendChild(gdComp);
+      if (m_flowrate != null && m_flowspeed > 0) {
+        XmlElement gdComp2 = aspfd.CreateElement("Mass"); gdComp.AppendChild(gdComp2);
+        XmlElement gdComp3 = aspfd.CreateElement("Chart"); gdComp2.AppendChild(gdComp3);
+        var pie = this.GetPieChart(env.m_flowsheet, 1, 20, true);
+        int x, y;
+        env.WcToDvc(m_bx[m_nIndex], m_by[m_nIndex], out x, out y);
+
+        if (pie != null && pie.IsVisible)
+          pie.Genaspfd(aspfd, gdComp3, x, y, 20, env, ref mcomposition);
+
+        XmlElement gdComp4 = aspfd.CreateElement("Mole"); gdComp.AppendChild(gdComp4);
+        XmlElement gdComp5 = aspfd.CreateElement("Chart"); gdComp4.AppendChild(gdComp5);
+        pie = this.GetPieChart(env.m_flowsheet, 1, 20, false);
+        if (pie != null && pie.IsVisible)
+          pie.Genaspfd(aspfd, gdComp5, x, y, 20, env, ref mcomposition);
+      }
+      XmlElement gdSim = aspfd.CreateElement("SimulatedValue"); streamnode.AppendChild(gdSim);
+      XmlElement gdVal = aspfd.CreateElement("Value"); gdSim.AppendChild(gdVal);
+      gdVal.SetAttribute("Name", "Temperature");
+      gdVal.SetAttribute("Value", this.m_temperature.ToString());
+      gdVal.SetAttribute("Unit", this.m_temperatureunit);
+      gdVal = aspfd.CreateElement("Value"); gdSim.AppendChild(gdVal);
+      gdVal.SetAttribute("Name", "Pressure");
+      gdVal.SetAttribute("Value", this.m_pressure.ToString());
+      gdVal.SetAttribute("Unit", this.m_pressureunit);
+      gdVal = aspfd.CreateElement("Value"); gdSim.AppendChild(gdVal);
+      gdVal.SetAttribute("Name", "Moleflow");
+      gdVal.SetAttribute("Value", this.m_moleflow.ToString());
+      gdVal.SetAttribute("Unit", this.m_moleflowunit);
+      gdVal = aspfd.CreateElement("Value"); gdSim.AppendChild(gdVal);
+      gdVal.SetAttribute("Name", "Massflow");
+      gdVal.SetAttribute("Value", this.m_massflow.ToString());
+      gdVal.SetAttribute("Unit", this.m_massflowunit);
+      gdVal = aspfd.CreateElement("Value"); gdSim.AppendChild(gdVal);
+      gdVal.SetAttribute("Name", "Standardvolumeflow");
+      gdVal.SetAttribute("Value", this.m_standardvolumeflow.ToString());
+      gdVal.SetAttribute("Unit", this.m_standardvolumeflowunit);
+      gdVal = aspfd.CreateElement("Value"); gdSim.AppendChild(gdVal);
+      gdVal.SetAttribute("Name", "Vapor Fraction");
+      gdVal.SetAttribute("Value", this.m_vaporfraction.ToString());
     }   
   internal override void GenSvg(Pfsenv env, StreamWriter writer, Dictionary<string, string> mcomposition) {
       String color = "#000000";
@@ -585,116 +542,70 @@ set {
           }
         }
       }
-      {
-        {
-          Rectangle r = m_labelBox[m_nIndex];
-          {
-            {
-              {
-                {
-                  {
-                    {
-                      {
-                        {
-                          {
-                            {
-                              {
-                                {
-                                  {
-                                    {
-                                      {
-                                        {
-                                          {
-                                            {
-                                              {
-                                                if (m_bHysysBlock && m_bLabelLocationSet) {
-                                                  int labelx, labely;
-                                                  env.WcToDvc(m_bx[m_nIndex], m_by[m_nIndex], out labelx, out labely);
-                                                  string xy = labelx.ToString() + " " + labely.ToString();
-                                                  string transmatr0 = "1 0 0 1 " + xy;
-                                                  string transmatr1 = "-1 0 0 1 " + xy;
-                                                  string transmatr2 = "0 -1 1 0 " + xy;
-                                                  string transmatr3 = "0 1 1 0 " + xy;
-                                                  string transmatrx = transmatr0;
-                                                  switch (m_RotateMirrorState.MirrorState) {
-                                                    case Mirror.MirrorY: switch (m_RotateMirrorState.RotateState) {
-                                                        case Rotation.None: transmatrx = transmatr1; break;
-                                                        case Rotation.r180: transmatrx = transmatr0; break;
-                                                        case Rotation.r270: transmatrx = transmatr3; break;
-                                                        case Rotation.r90: transmatrx = transmatr2; break;
-                                                      } break;
-                                                    case Mirror.None:
-                                                    case Mirror.MirrorX: switch (m_RotateMirrorState.RotateState) {
-                                                        case Rotation.None: transmatrx = transmatr0; break;
-                                                        case Rotation.r180: transmatrx = transmatr1; break;
-                                                        case Rotation.r270: transmatrx = transmatr2; break;
-                                                        case Rotation.r90: transmatrx = transmatr3; break;
-                                                      } break;
-                                                  }
-                                                  bool swap = false;
-                                                  if (m_RotateMirrorState.RotateState == Rotation.r270 || m_RotateMirrorState.RotateState == Rotation.r90) swap = true;
-                                                  float bigsize = 6f * (swap ? m_scaley : m_scalex);
-                                                  float mediumsize = 1.5f * (swap ? m_scalex : m_scaley);
-                                                  float smallw = bigsize * 0.75f;
-                                                  float smallh = mediumsize * 0.33f;
-                                                  float gap = m_SinkBlock == null ? bigsize * 0.7f : bigsize * 0.3f;
-                                                  List<PointF> l = new List<PointF>();
-                                                  l.Add(new PointF(-gap, -smallh));
-                                                  l.Add(new PointF(smallw - gap, -smallh));
-                                                  l.Add(new PointF(smallw - gap, -mediumsize));
-                                                  l.Add(new PointF(bigsize - gap, 0));
-                                                  l.Add(new PointF(smallw - gap, mediumsize));
-                                                  l.Add(new PointF(smallw - gap, smallh));
-                                                  l.Add(new PointF(-gap, smallh));
-                                                  String path = String.Empty;
-                                                  for (int i = 0; i < l.Count; i++)
-                                                    path = path + l[i].X + "," + l[i].Y + " ";
-                                                  writer.WriteLine("<polygon class=\"svgStreamLabelArrow\" fill=\"" + color + "\" points=\"" + path + "\" transform=\"matrix(" + transmatrx + ")\"/>");
-                                                }
-                                                {
-                                                  r = m_labelBox[m_nIndex];
-                                                  writer.WriteLine(
-                                                    "<g class=\"labelObject\" transform=\"translate("
-                                                    + r.Left + "," + r.Top + ")\">"
-                                                  );
-                                                  {
-                                                    if (r.Width > 0 || r.Height > 0) {
-                                                      string classname = "streamRect" + (m_bHysysBlock ? " hide" : "");
-                                                      writer.WriteLine(
-                                                        "<rect class=\"" + classname + "\" width=\""
-                                                        + r.Width.ToString()
-                                                        + "\" height=\"" + r.Height.ToString() + "\"></rect>"
-                                                      );
-                                                    }
-
-                                                    if (m_bLabelLocationSet) {
-                                                      writer.WriteLine("<text  class=\"svg\" x=\"2\" y=\"12\" >" + XmlUtility.EscapeXmlChars(m_ID) + "</text>");
-                                                    }
-                                                    writer.WriteLine("</g>");
-                                                    writer.WriteLine("</g>");
-                                                  }
-                                                }
-                                              }
-                                            }
-                                          }
-                                        }
-                                      }
-                                    }
-                                  }
-                                }
-                              }
-                            }
-                          }
-                        }
-                      }
-                    }
-                  }
-                }
-              }
-            }
-          }
+      Rectangle r = m_labelBox[m_nIndex];
+      if (m_bHysysBlock && m_bLabelLocationSet) {
+        int labelx, labely;
+        env.WcToDvc(m_bx[m_nIndex], m_by[m_nIndex], out labelx, out labely);
+        string xy = labelx.ToString() + " " + labely.ToString();
+        string transmatr0 = "1 0 0 1 " + xy;
+        string transmatr1 = "-1 0 0 1 " + xy;
+        string transmatr2 = "0 -1 1 0 " + xy;
+        string transmatr3 = "0 1 1 0 " + xy;
+        string transmatrx = transmatr0;
+        switch (m_RotateMirrorState.MirrorState) {
+          case Mirror.MirrorY: switch (m_RotateMirrorState.RotateState) {
+              case Rotation.None: transmatrx = transmatr1; break;
+              case Rotation.r180: transmatrx = transmatr0; break;
+              case Rotation.r270: transmatrx = transmatr3; break;
+              case Rotation.r90: transmatrx = transmatr2; break;
+            } break;
+          case Mirror.None:
+          case Mirror.MirrorX: switch (m_RotateMirrorState.RotateState) {
+              case Rotation.None: transmatrx = transmatr0; break;
+              case Rotation.r180: transmatrx = transmatr1; break;
+              case Rotation.r270: transmatrx = transmatr2; break;
+              case Rotation.r90: transmatrx = transmatr3; break;
+            } break;
         }
+        bool swap = false;
+        if (m_RotateMirrorState.RotateState == Rotation.r270 || m_RotateMirrorState.RotateState == Rotation.r90) swap = true;
+        float bigsize = 6f * (swap ? m_scaley : m_scalex);
+        float mediumsize = 1.5f * (swap ? m_scalex : m_scaley);
+        float smallw = bigsize * 0.75f;
+        float smallh = mediumsize * 0.33f;
+        float gap = m_SinkBlock == null ? bigsize * 0.7f : bigsize * 0.3f;
+        List<PointF> l = new List<PointF>();
+        l.Add(new PointF(-gap, -smallh));
+        l.Add(new PointF(smallw - gap, -smallh));
+        l.Add(new PointF(smallw - gap, -mediumsize));
+        l.Add(new PointF(bigsize - gap, 0));
+        l.Add(new PointF(smallw - gap, mediumsize));
+        l.Add(new PointF(smallw - gap, smallh));
+        l.Add(new PointF(-gap, smallh));
+        String path = String.Empty;
+        for (int i = 0; i < l.Count; i++)
+          path = path + l[i].X + "," + l[i].Y + " ";
+        writer.WriteLine("<polygon class=\"svgStreamLabelArrow\" fill=\"" + color + "\" points=\"" + path + "\" transform=\"matrix(" + transmatrx + ")\"/>");
       }
+      r = m_labelBox[m_nIndex];
+      writer.WriteLine(
+        "<g class=\"labelObject\" transform=\"translate("
+        + r.Left + "," + r.Top + ")\">"
+      );
+      if (r.Width > 0 || r.Height > 0) {
+        string classname = "streamRect" + (m_bHysysBlock ? " hide" : "");
+        writer.WriteLine(
+          "<rect class=\"" + classname + "\" width=\""
+          + r.Width.ToString()
+          + "\" height=\"" + r.Height.ToString() + "\"></rect>"
+        );
+      }
+
+      if (m_bLabelLocationSet) {
+        writer.WriteLine("<text  class=\"svg\" x=\"2\" y=\"12\" >" + XmlUtility.EscapeXmlChars(m_ID) + "</text>");
+      }
+      writer.WriteLine("</g>");
+      writer.WriteLine("</g>");
     }   
   internal override void GenMainSvg(Pfsenv env, StreamWriter writer) {
       String color = "#000000";
