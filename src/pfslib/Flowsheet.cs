@@ -357,19 +357,17 @@ namespace pfslib
                         {
                             if (newBlock != null)
                             {
-                                { 
-                                    string[] stNames = n.InnerText.Split(new string[] { " " }, StringSplitOptions.RemoveEmptyEntries);
-                                    for (int i = 0; i < stNames.Length; i += 2)
+                                string[] stNames = n.InnerText.Split(new string[] { " " }, StringSplitOptions.RemoveEmptyEntries);
+                                for (int i = 0; i < stNames.Length; i += 2)
+                                {
+                                    Stream newStream = (Stream)SearchBlock(stNames[i], ObjectTypeEnum.Stream);
+                                    if (newStream == null)
                                     {
-                                        Stream newStream = (Stream)SearchBlock(stNames[i], ObjectTypeEnum.Stream);
-                                        if (newStream == null)
-                                        {
-                                            newStream = new Stream();
-                                            newStream.m_ID = stNames[i];
-                                            m_objects.Add(newStream);
-                                        }
-                                        newBlock.m_inletstreams.Add(newStream);
+                                        newStream = new Stream();
+                                        newStream.m_ID = stNames[i];
+                                        m_objects.Add(newStream);
                                     }
+                                    newBlock.m_inletstreams.Add(newStream);
                                 }
                             }
                         }
@@ -377,19 +375,17 @@ namespace pfslib
                         {
                             if (newBlock != null)
                             {
+                                string[] stNames = n.InnerText.Split(new string[] { " " }, StringSplitOptions.RemoveEmptyEntries);
+                                for (int i = 0; i < stNames.Length; i += 2)
                                 {
-                                    string[] stNames = n.InnerText.Split(new string[] { " " }, StringSplitOptions.RemoveEmptyEntries);
-                                    for (int i = 0; i < stNames.Length; i += 2)
+                                    Stream newStream = (Stream)SearchBlock(stNames[i], ObjectTypeEnum.Stream);
+                                    if (newStream == null)
                                     {
-                                        Stream newStream = (Stream)SearchBlock(stNames[i], ObjectTypeEnum.Stream);
-                                        if (newStream == null)
-                                        {
-                                            newStream = new Stream();
-                                            newStream.m_ID = stNames[i];
-                                            m_objects.Add(newStream);
-                                        }
-                                        newBlock.m_outletstreams.Add(newStream);
+                                        newStream = new Stream();
+                                        newStream.m_ID = stNames[i];
+                                        m_objects.Add(newStream);
                                     }
+                                    newBlock.m_outletstreams.Add(newStream);
                                 }
                             }
                         }
