@@ -151,18 +151,18 @@ namespace pfslib
             float ybWc = 0;
             GetField(env, ref xlWc, ref ytWc, ref xrWc, ref ybWc);
 
-            int brX = 0;
-            int brY = 0;
-            env.WcToDvc(xlWc, ytWc, out brX, out brY);
+            int xlDvc = 0;
+            int ytDvc = 0;
+            env.WcToDvc(xlWc, ytWc, out xlDvc, out ytDvc);
 
-            int xl = 0;
-            int yt = 0;
-            env.WcToDvc(xrWc, ybWc, out xl, out yt);
+            int xrDvc = 0;
+            int ybDvc = 0;
+            env.WcToDvc(xrWc, ybWc, out xrDvc, out ybDvc);
 
-            this.m_region.X = brX;
-            this.m_region.Y = brY;
-            this.m_region.Width = xl - brX + 1;
-            this.m_region.Height = yt - brY + 1;
+            this.m_region.X = xlDvc;
+            this.m_region.Y = ytDvc;
+            this.m_region.Width = xrDvc - xlDvc + 1;
+            this.m_region.Height = ybDvc - ytDvc + 1;
 
             if (!m_region.IntersectsWith(env.m_rect))
             {
@@ -365,15 +365,15 @@ namespace pfslib
             float ybWc = 0;
             GetField(env, ref xlWc, ref ytWc, ref xrWc, ref ybWc);
 
-            int brX, brY, xl, yt;
+            int xlDvc, ytDvc, xrDvc, ybDvc;
 
-            env.WcToDvc(xlWc, ytWc, out brX, out brY);
-            env.WcToDvc(xrWc, ybWc, out xl, out yt);
+            env.WcToDvc(xlWc, ytWc, out xlDvc, out ytDvc);
+            env.WcToDvc(xrWc, ybWc, out xrDvc, out ybDvc);
 
-            this.m_region.X = brX;
-            this.m_region.Y = brY;
-            this.m_region.Width = xl - brX + 1;
-            this.m_region.Height = yt - brY + 1;
+            this.m_region.X = xlDvc;
+            this.m_region.Y = ytDvc;
+            this.m_region.Width = xrDvc - xlDvc + 1;
+            this.m_region.Height = ybDvc - ytDvc + 1;
         }
 
         public void DrawLabelBox(Pfsenv env)
@@ -1162,16 +1162,16 @@ namespace pfslib
         public void GetIconSize()
         {
             float xl1;
-            float yt1;
             float xr1;
+            float yt1;
             float yb1;
-            m_icon.getField(out xl1, out yt1, out xr1, out yb1);
+            m_icon.getField(out xl1, out xr1, out yt1, out yb1);
             float xl2;
             float yt;
-            ConvCoord(xl1, xr1, out xl2, out yt);
+            ConvCoord(xl1, yt1, out xl2, out yt);
             float xr2;
             float yb;
-            ConvCoord(yt1, yb1, out xr2, out yb);
+            ConvCoord(xr1, yb1, out xr2, out yb);
             m_xLeft = xl2 < xr2 ? xl2 : xr2;
             m_xRight = xl2 < xr2 ? xr2 : xl2;
             m_yTop = yt < yb ? yb : yt;

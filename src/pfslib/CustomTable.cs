@@ -62,8 +62,8 @@ namespace pfslib
             env.WcToDvc(x1, y1, out px1, out py1);
             env.WcToDvc(x2, y2, out px2, out py2);
 
-            int r = this.m_icon.m_sCode.IndexOf("height=", StringComparison.InvariantCultureIgnoreCase) + "height=".Length + 1;
-            var half = Int16.Parse(this.m_icon.m_sCode.Substring(r, 2)) / 2;
+            int heightPos = this.m_icon.m_sCode.IndexOf("height=", StringComparison.InvariantCultureIgnoreCase) + "height=".Length + 1;
+            var half = Int16.Parse(this.m_icon.m_sCode.Substring(heightPos, 2)) / 2;
             px1 -= half;
             py1 -= half;
             px2 -= half;
@@ -143,18 +143,18 @@ namespace pfslib
 
         public void AddVariable(Variable variable)
         {
-            bool flag = false;
+            bool bKnown = false;
 
             foreach (var v in this.Variables)
             {
                 if (v.CXSPath == variable.CXSPath || variable.ID == v.ID)
                 {
-                    flag = true;
+                    bKnown = true;
                     break;
                 }
             }
 
-            if (!flag)
+            if (!bKnown)
             {
                 variable.ID = GenerateID();
                 this.Variables.Add(variable);

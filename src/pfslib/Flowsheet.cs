@@ -24,7 +24,7 @@ namespace pfslib
         const float ThumbnailWidth = 164.0f;
         const float ThumbnailHeight = 106.0f;
 
-        const string SvfDefs = "<defs><linearGradient id=\"linearx\" x1=\"0%\" y1=\"0%\" x2=\"100%\" y2=\"0%\"><stop offset=\"0%\" style=\"stop-color:black;stop-opacity:1\" /><stop offset=\"45%\" style=\"stop-color:rgb(238,238,238);stop-opacity:1\" /><stop offset=\"55%\" style=\"stop-color:rgb(238,238,238);stop-opacity:1\" /><stop offset=\"100%\" style=\"stop-color:black;stop-opacity:1\" /></linearGradient><linearGradient id=\"lineary\" x1=\"0%\" y1=\"0%\" x2=\"0%\" y2=\"100%\"><stop offset=\"0%\" style=\"stop-color:black;stop-opacity:1\" /><stop offset=\"45%\" style=\"stop-color:rgb(238,238,238);stop-opacity:1\" /><stop offset=\"55%\" style=\"stop-color:rgb(238,238,238);stop-opacity:1\" /><stop offset=\"100%\" style=\"stop-color:black;stop-opacity:1\" /></linearGradient><radialGradient id=\"radial\" cx=\"50%\" cy=\"50%\" r=\"50%\" fx=\"50%\" fy=\"50%\"><stop offset=\"0%\" style=\"stop-color:rgb(238,238,238);stop-opacity:1\" /><stop offset=\"100%\" style=\"stop-color:black;stop-opacity:1\" /></radialGradient><radialGradient id=\"topradial\" cx=\"50%\" cy=\"100%\" r=\"50%\" fx=\"50%\" fy=\"100%\"><stop offset=\"0%\" style=\"stop-color:rgb(238,238,238);stop-opacity:1\" /><stop offset=\"100%\" style=\"stop-color:black;stop-opacity:1\" /></radialGradient><radialGradient id=\"bottomradial\" cx=\"50%\" cy=\"0%\" r=\"50%\" fx=\"50%\" fy=\"0%\"><stop offset=\"0%\" style=\"stop-color:rgb(238,238,238);stop-opacity:1\" /><stop offset=\"100%\" style=\"stop-color:black;stop-opacity:1\" /></radialGradient><radialGradient id=\"leftradial\" cx=\"100%\" cy=\"50%\" r=\"50%\" fx=\"100%\" fy=\"50%\"><stop offset=\"0%\" style=\"stop-color:rgb(238,238,238);stop-opacity:1\" /><stop offset=\"100%\" style=\"stop-color:black;stop-opacity:1\" /></radialGradient><radialGradient id=\"rightradial\" cx=\"0%\" cy=\"50%\" r=\"50%\" fx=\"0%\" fy=\"50%\"><stop offset=\"0%\" style=\"stop-color:rgb(238,238,238);stop-opacity:1\" /><stop offset=\"100%\" style=\"stop-color:black;stop-opacity:1\" /></radialGradient></defs>\n<style type=\"text/css\">text{stroke:black;fill:black;font-weight: 100;font-size: 12px;}.blockRect{ stroke-width: 0; }.streamRect{fill: rgb(255,255,255);stroke-width: 1;stroke: rgb(0,0,0);}.streamRect.hide{ display: none; }.svgStreamPath{stroke-width:2;}.svgStreamPathArea{stroke-width:20;stroke-opacity:0;}</style>";
+        const string SvgDefs = "<defs><linearGradient id=\"linearx\" x1=\"0%\" y1=\"0%\" x2=\"100%\" y2=\"0%\"><stop offset=\"0%\" style=\"stop-color:black;stop-opacity:1\" /><stop offset=\"45%\" style=\"stop-color:rgb(238,238,238);stop-opacity:1\" /><stop offset=\"55%\" style=\"stop-color:rgb(238,238,238);stop-opacity:1\" /><stop offset=\"100%\" style=\"stop-color:black;stop-opacity:1\" /></linearGradient><linearGradient id=\"lineary\" x1=\"0%\" y1=\"0%\" x2=\"0%\" y2=\"100%\"><stop offset=\"0%\" style=\"stop-color:black;stop-opacity:1\" /><stop offset=\"45%\" style=\"stop-color:rgb(238,238,238);stop-opacity:1\" /><stop offset=\"55%\" style=\"stop-color:rgb(238,238,238);stop-opacity:1\" /><stop offset=\"100%\" style=\"stop-color:black;stop-opacity:1\" /></linearGradient><radialGradient id=\"radial\" cx=\"50%\" cy=\"50%\" r=\"50%\" fx=\"50%\" fy=\"50%\"><stop offset=\"0%\" style=\"stop-color:rgb(238,238,238);stop-opacity:1\" /><stop offset=\"100%\" style=\"stop-color:black;stop-opacity:1\" /></radialGradient><radialGradient id=\"topradial\" cx=\"50%\" cy=\"100%\" r=\"50%\" fx=\"50%\" fy=\"100%\"><stop offset=\"0%\" style=\"stop-color:rgb(238,238,238);stop-opacity:1\" /><stop offset=\"100%\" style=\"stop-color:black;stop-opacity:1\" /></radialGradient><radialGradient id=\"bottomradial\" cx=\"50%\" cy=\"0%\" r=\"50%\" fx=\"50%\" fy=\"0%\"><stop offset=\"0%\" style=\"stop-color:rgb(238,238,238);stop-opacity:1\" /><stop offset=\"100%\" style=\"stop-color:black;stop-opacity:1\" /></radialGradient><radialGradient id=\"leftradial\" cx=\"100%\" cy=\"50%\" r=\"50%\" fx=\"100%\" fy=\"50%\"><stop offset=\"0%\" style=\"stop-color:rgb(238,238,238);stop-opacity:1\" /><stop offset=\"100%\" style=\"stop-color:black;stop-opacity:1\" /></radialGradient><radialGradient id=\"rightradial\" cx=\"0%\" cy=\"50%\" r=\"50%\" fx=\"0%\" fy=\"50%\"><stop offset=\"0%\" style=\"stop-color:rgb(238,238,238);stop-opacity:1\" /><stop offset=\"100%\" style=\"stop-color:black;stop-opacity:1\" /></radialGradient></defs>\n<style type=\"text/css\">text{stroke:black;fill:black;font-weight: 100;font-size: 12px;}.blockRect{ stroke-width: 0; }.streamRect{fill: rgb(255,255,255);stroke-width: 1;stroke: rgb(0,0,0);}.streamRect.hide{ display: none; }.svgStreamPath{stroke-width:2;}.svgStreamPathArea{stroke-width:20;stroke-opacity:0;}</style>";
 
         private bool m_bHysysFlowsheet = false;
         public bool m_bSmallSize = false;
@@ -76,10 +76,10 @@ namespace pfslib
         public float m_width;
         public float m_height;
 
-        private string[] color1 = new string[] {
+        private string[] phaseColors = new string[] {
             "#880000", "#000088", "#008800", "Orange", "Silver", "#000000", "#880088"};
 
-        private string[] color2 = new string[] {
+        private string[] phaseLightColors = new string[] {
             "#FF8888", "#8888FF", "#88FF88", "Orange", "Silver", "#888888", "#FF88FF"};
 
         public Flowsheet()
@@ -1219,7 +1219,7 @@ namespace pfslib
             var viewbox = " width=\"" + vw + "\" height=\"" + vh + "\" viewBox=\"0 0 " + vw + " " + vh + "\" enable-background=\"new 0 0  " + vw + " " + vh + "\" ";
 
             sw.WriteLine("<svg version=\"1.1\"" + viewbox + "style=\"fill:none;stroke:black;stroke-width:0.1%;\" xmlns=\"http://www.w3.org/2000/svg\">");
-            sw.WriteLine(SvfDefs);
+            sw.WriteLine(SvgDefs);
             sw.WriteLine("<g transform=\"" + matrix + "\">");
             if (m_objects != null)
             {
@@ -1239,7 +1239,7 @@ namespace pfslib
             sw.WriteLine("<div id=\"pfdsvg\" style=\"overflow-x:auto; overflow-y:auto;\">");
             sw.WriteLine("<svg version=\"1.1\" width=\"" + m_width + "\" height=\"" + m_height + "\" style=\"fill:none;stroke:black;stroke-width:0.1%;\" xmlns=\"http://www.w3.org/2000/svg\">");
             sw.WriteLine("<metadata></metadata>");
-            sw.WriteLine(SvfDefs);
+            sw.WriteLine(SvgDefs);
             sw.WriteLine("<g id=\"Main\" transform=\"" + matrix + "\" data-width=\"" + m_width + "\" data-height=\"" + m_height + "\">");
             if (m_objects != null)
             {
@@ -2040,26 +2040,26 @@ namespace pfslib
             XmlElement el3 = aspfd.CreateElement("GradientStops");
             el2.AppendChild(el3);
             XmlElement el4 = aspfd.CreateElement("GradientStop");
-            el4.SetAttribute("Color", color1[type]);
+            el4.SetAttribute("Color", phaseColors[type]);
             el4.SetAttribute("Offset", "0.0");
             el3.AppendChild(el4);
             el4 = aspfd.CreateElement("GradientStop");
-            el4.SetAttribute("Color", color2[type]);
+            el4.SetAttribute("Color", phaseLightColors[type]);
             el4.SetAttribute("Offset", "1.0");
             el3.AppendChild(el4);
         }
 
-        void GensvgLegendLine(TextWriter writer, ref int yindex, string text, int type, int line1, int line2)
+        void GensvgLegendLine(TextWriter writer, ref int yindex, string text, int type, int dash, int gap)
         {
             if (type < 0)
             {
                 type = (int)StreamPhase.UNKNOWN;
             }
 
-            var color = color1[type];
+            var color = phaseColors[type];
 
             writer.WriteLine("<line x1=\"0\" y1=\"" + yindex + "\" x2=\"50\" y2=\"" + yindex + "\" style=\"stroke-dasharray: " +
-                             line1 + ", " + line2 + "; stroke: " + color + "; stroke-width: 2;\" />");
+                             dash + ", " + gap + "; stroke: " + color + "; stroke-width: 2;\" />");
 
 
             var y = yindex + 4;
@@ -2217,9 +2217,9 @@ namespace pfslib
             sw.WriteLine("<Polyline.Stroke>");
             sw.WriteLine("<LinearGradientBrush StartPoint=\"0,0\" EndPoint=\"1,1\">");
             sw.WriteLine("<LinearGradientBrush.GradientStops>");
-            sw.WriteLine("<GradientStop Color=\"" + color1[type] +
+            sw.WriteLine("<GradientStop Color=\"" + phaseColors[type] +
                             "\" Offset=\"0.0\" />");
-            sw.WriteLine("<GradientStop Color=\"" + color2[type] +
+            sw.WriteLine("<GradientStop Color=\"" + phaseLightColors[type] +
                             "\" Offset=\"1.0\" />");
             sw.WriteLine("</LinearGradientBrush.GradientStops>");
             sw.WriteLine("</LinearGradientBrush>");
@@ -2548,8 +2548,8 @@ namespace pfslib
             {
                 return;
             }
-            double temp = 0.0;
-            double minTemp = 1e30;
+            double maxFlow = 0.0;
+            double minFlow = 1e30;
             foreach (Pfsobj pfs in m_objects)
             {
                 if (pfs is Stream)
@@ -2558,21 +2558,21 @@ namespace pfslib
                     if (stream.m_flowrate != null)
                     {
                         double val = (compo == 0) ? stream.m_totalFlow : stream.m_flowrate[compo - 1];
-                        if (val > temp)
+                        if (val > maxFlow)
                         {
-                            temp = val;
+                            maxFlow = val;
                             m_maxStream = stream;
                         }
-                        if (val > 0.0 && val < minTemp)
+                        if (val > 0.0 && val < minFlow)
                         {
-                            minTemp = val;
+                            minFlow = val;
                             m_minStream = stream;
                         }
                     }
                 }
             }
-            m_maxStreamFlow = temp;
-            m_minStreamFlow = minTemp;
+            m_maxStreamFlow = maxFlow;
+            m_minStreamFlow = minFlow;
             foreach (Flowsheet subsheet in m_subflowsheets)
             {
                 subsheet.CalcResult(compo);
@@ -3085,16 +3085,16 @@ namespace pfslib
                     {
                         continue;
                     }
-                    bool bNew = false;
+                    bool bKnown = false;
                     foreach (string sectionTag in m_sections)
                     {
                         if (sectionTag == sectionName)
                         {
-                            bNew = true;
+                            bKnown = true;
                             break;
                         }
                     }
-                    if (bNew == false)
+                    if (bKnown == false)
                     {
                         m_sections.Add(sectionName);
                     }

@@ -224,34 +224,34 @@ namespace pfslib
         /// <returns></returns>
         private string GensvgPie(int radius, double start, double angle, string colorname)
         {
-            double pi = Math.PI / 180;
-            double startRagin = Math.Cos(start * pi) * radius;
-            double startsin = Math.Sin(start * pi) * radius;
-            double endRagin = Math.Cos((angle + start) * pi) * radius;
-            double endsin = Math.Sin((angle + start) * pi) * radius;
+            double radian = Math.PI / 180;
+            double startx = Math.Cos(start * radian) * radius;
+            double starty = Math.Sin(start * radian) * radius;
+            double endx = Math.Cos((angle + start) * radian) * radius;
+            double endy = Math.Sin((angle + start) * radian) * radius;
 
             return "<path stroke=\"#" + colorname.Substring(2) + "\" fill=\"#" + colorname.Substring(2) +
-                "\" fill-opacity=\"1\" d=\"M 0 0 L" + startRagin.ToString(CultureInfo.InvariantCulture)
-                + " " + startsin.ToString(CultureInfo.InvariantCulture) + " A " + radius + " " + radius + " "
-                + angle.ToString(CultureInfo.InvariantCulture) + " 0 1 " + endRagin.ToString(CultureInfo.InvariantCulture) + " " + endsin.ToString(CultureInfo.InvariantCulture) + "\"/>";
+                "\" fill-opacity=\"1\" d=\"M 0 0 L" + startx.ToString(CultureInfo.InvariantCulture)
+                + " " + starty.ToString(CultureInfo.InvariantCulture) + " A " + radius + " " + radius + " "
+                + angle.ToString(CultureInfo.InvariantCulture) + " 0 1 " + endx.ToString(CultureInfo.InvariantCulture) + " " + endy.ToString(CultureInfo.InvariantCulture) + "\"/>";
         }
 
         private String GenPie(int radius, double start, double end, String colorname)
         {
             String strRadius = radius.ToString();
             double pi = Math.PI;
-            double startRagin = start * pi / 180;
-            double endRagin = end * pi / 180;
-            int startx = (int)(Math.Cos(startRagin) * radius);
-            int starty = -(int)(Math.Sin(startRagin) * radius);
+            double startRadian = start * pi / 180;
+            double endRadian = end * pi / 180;
+            int startx = (int)(Math.Cos(startRadian) * radius);
+            int starty = -(int)(Math.Sin(startRadian) * radius);
 
-            int endx = (int)(Math.Cos(endRagin) * radius);
-            int endy = -(int)(Math.Sin(endRagin) * radius);
+            int endx = (int)(Math.Cos(endRadian) * radius);
+            int endy = -(int)(Math.Sin(endRadian) * radius);
 
-            String speical = (start - end) > 180 ? "1" : "0";
+            String largeArc = (start - end) > 180 ? "1" : "0";
 
             String data = "<Pie Fill=\"#" + colorname + "\" Data=\"M 0,0 L " + startx.ToString() + "," + starty.ToString() +
-                " A " + strRadius + "," + strRadius + " 0 " + speical + " 1 " + endx.ToString() + "," + endy.ToString() + " Z\" />\r\n";
+                " A " + strRadius + "," + strRadius + " 0 " + largeArc + " 1 " + endx.ToString() + "," + endy.ToString() + " Z\" />\r\n";
 
             return data;
         }
@@ -262,17 +262,17 @@ namespace pfslib
         {
             String strRadius = radius.ToString();
             double pi = Math.PI;
-            double startRagin = start * pi / 180;
-            double endRagin = end * pi / 180;
-            int startx = (int)(Math.Cos(startRagin) * radius);
-            int starty = -(int)(Math.Sin(startRagin) * radius);
+            double startRadian = start * pi / 180;
+            double endRadian = end * pi / 180;
+            int startx = (int)(Math.Cos(startRadian) * radius);
+            int starty = -(int)(Math.Sin(startRadian) * radius);
 
-            int endx = (int)(Math.Cos(endRagin) * radius);
-            int endy = -(int)(Math.Sin(endRagin) * radius);
+            int endx = (int)(Math.Cos(endRadian) * radius);
+            int endy = -(int)(Math.Sin(endRadian) * radius);
 
-            String speical = (start - end) > 180 ? "1" : "0";
+            String largeArc = (start - end) > 180 ? "1" : "0";
             String data = "M 0,0 L " + startx.ToString() + "," + starty.ToString() +
-                    " A " + strRadius + "," + strRadius + " 0 " + speical + " 1 " +
+                    " A " + strRadius + "," + strRadius + " 0 " + largeArc + " 1 " +
                     endx.ToString() + "," + endy.ToString() + " Z";
 
             return data;

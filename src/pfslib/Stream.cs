@@ -243,20 +243,20 @@ set {
         }
         writer.WriteLine("</Polyline>");
         if (!env.m_flowsheet.m_bSmallSize) {
-          String str1 = m_ID;
-          String str2 = String.Empty;
+          String tooltip = m_ID;
+          String format = String.Empty;
           if (m_totalFlow > 0) {
-            str1 += " (Flow ";
-            str2 = this.LegendFlowFormat(m_totalFlow);
+            tooltip += " (Flow ";
+            format = this.LegendFlowFormat(m_totalFlow);
             String unit;
             if (m_bHysysBlock)
               unit = "kg/s";
             else
               unit = flowunit;
-            str1 += m_totalFlow.ToString(str2) + " " + unit;
-            str1 += ")";
+            tooltip += m_totalFlow.ToString(format) + " " + unit;
+            tooltip += ")";
           }
-          writer.WriteLine("<Polyline Style=\"{StaticResource StreamOverlay}\" " + strpoints + "\" ToolTip=\"" + XmlUtility.EscapeXmlChars(str1) + "\"/>");
+          writer.WriteLine("<Polyline Style=\"{StaticResource StreamOverlay}\" " + strpoints + "\" ToolTip=\"" + XmlUtility.EscapeXmlChars(tooltip) + "\"/>");
         }
       }
       Rectangle r = m_labelBox[m_nIndex];
@@ -299,22 +299,22 @@ set {
       currentStreams.AppendChild(streamnode);
 
       if (m_bHysysBlock && m_icon != null) {
-        int xt = 0;
-        int yt = 0;
-        int top = 0;
-        int bot = 0;
+        int xLdvc = 0;
+        int yTdvc = 0;
+        int widthDvc = 0;
+        int heightDvc = 0;
         int x;
         int y;
         env.WcToDvc(m_bx[0], m_by[0], out x, out y);
         Rectangle pos = new Rectangle();
-        env.WcToDvcDelta(m_xLeft, out xt);
-        env.WcToDvcDelta(m_yTop, out yt);
-        env.WcToDvcDelta(m_xRight - m_xLeft, out top);
-        env.WcToDvcDelta(m_yTop - m_yBottom, out bot);
-        pos.X = -xt;
-        pos.Y = -yt;
-        pos.Width = top;
-        pos.Height = bot;
+        env.WcToDvcDelta(m_xLeft, out xLdvc);
+        env.WcToDvcDelta(m_yTop, out yTdvc);
+        env.WcToDvcDelta(m_xRight - m_xLeft, out widthDvc);
+        env.WcToDvcDelta(m_yTop - m_yBottom, out heightDvc);
+        pos.X = -xLdvc;
+        pos.Y = -yTdvc;
+        pos.Width = widthDvc;
+        pos.Height = heightDvc;
         double scaleX = (m_RotateMirrorState.MirrorState == Mirror.MirrorY ? -m_scale : m_scale);
         double scaleY = (m_RotateMirrorState.MirrorState == Mirror.MirrorX ? -m_scale : m_scale);
         if (m_bHysysBlock) { // process hysys scales 
@@ -380,13 +380,13 @@ set {
         XmlElement GradientStop2 = aspfd.CreateElement("GradientStop"); GradientStop2.SetAttribute("Color", end2); GradientStop2.SetAttribute("Offset", "1.0"); GradientStops.AppendChild(GradientStop2);
       }
       if (!env.m_flowsheet.m_bSmallSize) {
-        String str1 = string.Empty;
+        String flow = string.Empty;
         String format = string.Empty;
         if (m_totalFlow > 0) {
           format = this.LegendFlowFormat(m_totalFlow);
           string unit = m_bHysysBlock ? "kg/s" : flowunit;
-          str1 = "Flow " + m_totalFlow.ToString(format) + " " + unit;
-          gd.SetAttribute("ToolTip", string.Format("{0} ({1})", m_ID, str1));
+          flow = "Flow " + m_totalFlow.ToString(format) + " " + unit;
+          gd.SetAttribute("ToolTip", string.Format("{0} ({1})", m_ID, flow));
         } else
           gd.SetAttribute("ToolTip", m_ID);
       }
