@@ -507,8 +507,8 @@ namespace Metadata_SDK
             string suffix = "</xsl:template></xsl:stylesheet>";
             XslCompiledTransform myXslTrans = new XslCompiledTransform();
             StringReader sr = new StringReader(prefix + xsl + suffix);
-            XmlReader css = XmlReader.Create(sr);
-            myXslTrans.Load(css);
+            XmlReader xslReader = XmlReader.Create(sr);
+            myXslTrans.Load(xslReader);
             string res = "";
             using (MemoryStream ms = new MemoryStream())
             {

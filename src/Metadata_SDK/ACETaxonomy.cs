@@ -112,9 +112,9 @@ namespace Metadata_SDK
             {
                 if ((isNode is XmlElement) && (isNode.Attributes["deleted"] != null))
                 {
-                    XmlNode delNode = isNode.NextSibling;
+                    XmlNode nextNode = isNode.NextSibling;
                     node.RemoveChild(isNode);
-                    isNode = delNode;
+                    isNode = nextNode;
                 }
                 else
                     isNode = isNode.NextSibling;

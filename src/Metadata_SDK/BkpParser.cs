@@ -519,9 +519,9 @@ namespace Metadata_SDK
                                                 foreach (var secondLvlCon in allSecondLvlMatchingContainers)
                                                 {
                                                     var substream = secondLvlCon.Attributes["Substream"] != null ? secondLvlCon.Attributes["Substream"].Value : string.Empty;
-                                                    var conponent = secondLvlCon.Attributes["Component"] != null ? secondLvlCon.Attributes["Component"].Value : string.Empty;
+                                                    var component = secondLvlCon.Attributes["Component"] != null ? secondLvlCon.Attributes["Component"].Value : string.Empty;
 
-                                                    if (substream != splittedVarSetName[3] || conponent != splittedVarSetName[4])
+                                                    if (substream != splittedVarSetName[3] || component != splittedVarSetName[4])
                                                         continue;
 
                                                     sValue = secondLvlCon.Attributes["Value"] != null ? secondLvlCon.Attributes["Value"].Value : string.Empty;
@@ -1566,11 +1566,11 @@ namespace Metadata_SDK
                         }
                         else if (mainComps != null)
                         {
-                            var _x_n = _xmlDoc.CreateElement("Element");
-                            var _x_dbname1 = _xmlDoc.CreateElement("DBNAME1");
-                            _x_dbname1.InnerText = finalValue;
-                            _x_n.AppendChild(_x_dbname1);
-                            mainComps.AppendChild(_x_n);
+                            var newElement = _xmlDoc.CreateElement("Element");
+                            var newDbname1 = _xmlDoc.CreateElement("DBNAME1");
+                            newDbname1.InnerText = finalValue;
+                            newElement.AppendChild(newDbname1);
+                            mainComps.AppendChild(newElement);
                         }
 
                         lsetformat.AddItem(name);
@@ -2030,14 +2030,14 @@ namespace Metadata_SDK
 
         String NextText(ref String line, ref int pos)
         {
-            var srtBuilder = new StringBuilder();
+            var strBuilder = new StringBuilder();
 
             for (; pos < line.Length; )
             {
                 if (line[pos] == '\\')
                     break;
                 if (line[pos] != '"')
-                    srtBuilder.Append(line[pos]);
+                    strBuilder.Append(line[pos]);
                 if (++pos == line.Length)
                 {
                     line = _reader.ReadLine();
@@ -2047,7 +2047,7 @@ namespace Metadata_SDK
                 }
             }
 
-            return srtBuilder.ToString();
+            return strBuilder.ToString();
         }
 
         String NextWord(ref String line, ref int pos)

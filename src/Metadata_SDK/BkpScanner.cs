@@ -416,8 +416,8 @@ namespace Metadata_SDK
                 eqname = _resultDoc.DocumentElement.SelectNodes("//x:Stream/*/child::text()", nsmgr);
                 foreach (XmlNode ename in eqname)
                 {
-                    string eqid = ename.InnerText;
-                    CreateFieldNode(_attributesNode, "stream-id", eqid);
+                    string streamid = ename.InnerText;
+                    CreateFieldNode(_attributesNode, "stream-id", streamid);
                 }
             }
             else
@@ -425,8 +425,8 @@ namespace Metadata_SDK
                 eqname = _xmlDoc.DocumentElement.SelectNodes("/Root/Results/STREAM");
                 foreach (XmlNode node in eqname)
                 {
-                    string eqid = node.Attributes["Name"].Value;
-                    CreateFieldNode(_attributesNode, "stream-id", eqid);
+                    string streamid = node.Attributes["Name"].Value;
+                    CreateFieldNode(_attributesNode, "stream-id", streamid);
                 }
             }
 		}

@@ -12,27 +12,27 @@ namespace Metadata_SDK
 
 		public override XmlDocument Initialization(string filename)
 		{
-			CsvParser	parse = new CsvParser();
+			CsvParser	parser = new CsvParser();
 
-			_xmlDoc = parse.Open(filename);
+			_xmlDoc = parser.Open(filename);
             
 			return _xmlDoc;
 		}
 
         public override XmlDocument Initialization(Stream file)
         {
-            CsvParser parse = new CsvParser();
+            CsvParser parser = new CsvParser();
 
-            _xmlDoc = parse.Open(file);
+            _xmlDoc = parser.Open(file);
 
             return _xmlDoc;
         }
 
         public override XmlDocument Initialization(Stream file, string name)
         {
-            CsvParser parse = new CsvParser();
+            CsvParser parser = new CsvParser();
 
-            _xmlDoc = parse.Open(file);
+            _xmlDoc = parser.Open(file);
             _filename = name;
 
             return _xmlDoc;

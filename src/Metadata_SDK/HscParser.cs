@@ -54,14 +54,14 @@ namespace Metadata_SDK
                 return;
             }
 
-            System.Exception be = null;
+            System.Exception error = null;
             //due to hysys problem, a timer is used to reset hysys server if .Net call to hysys server failed
             System.Threading.Timer timer = null;
 
             try
             {
                 string wholexml = string.Empty;
-                HysysPfdExtractor.PfdFromFileExtractor hysysParser = SingletonsDeco.GetInstance().HysysExtractor;
+                HysysPfdExtractor.PfdFromFileExtractor extractor = SingletonsDeco.GetInstance().HysysExtractor;
 
                 // The period is Infinite, so the timer fires only once, after
                 // MetadataSDK.HysysExecuteTimeOut; it resets the extractor only if parsing has not
@@ -76,7 +76,7 @@ namespace Metadata_SDK
 
                 timer = new System.Threading.Timer(callBack, null, MetadataSDK.HysysExecuteTimeOut, Timeout.Infinite);
                 
-                if (hysysParser.GetXml(filename, out wholexml))
+                if (extractor.GetXml(filename, out wholexml))
                 {
                     XmlTextReader reader = new XmlTextReader(new StringReader(wholexml));
                     reader.WhitespaceHandling = WhitespaceHandling.None;
@@ -106,7 +106,7 @@ namespace Metadata_SDK
             }
             catch (System.Exception e)
             {
-                be = e;
+                error = e;
             }
             finally
             {
@@ -123,7 +123,7 @@ namespace Metadata_SDK
             {
                 //reset hysys in any case if parsing failed
                 SingletonsDeco.GetInstance().ResetHysys();
-                throw new HysysCrashException("Get Xml content failed", be);
+                throw new HysysCrashException("Get Xml content failed", error);
             }
         }
 

@@ -62,7 +62,7 @@ namespace Metadata_SDK
             XmlDocument hysysPFDDoc = scanner.HysysPFD;
 
             m_flowsheet.ExtractHysysFlowsheet(hysysPFDDoc, "Main", "");
-            bool flag = false;
+            bool bComponentsLoaded = false;
             XmlNodeList nodeList = hysysPFDDoc.SelectNodes("//FlowSheet[not(restricted)]/name");
             for (int index = 0; index <= nodeList.Count; index++)
             {
@@ -95,14 +95,14 @@ namespace Metadata_SDK
                         ParseFSO(flowsheet, blockNode, hysysPFDDoc);
                     }
                     if (hysysPFDDoc != null && LoadStreamRoute(flowsheet, hysysPFDDoc))
-                        flag = true;
+                        bComponentsLoaded = true;
 
                     flowsheet.ResizeHysysBlocks();
                     flowsheet.CalcSize();
                 }
             }
             
-            if (flag)
+            if (bComponentsLoaded)
                 m_flowsheet.FilterMinorComponents();
 
             m_flowsheet.CalcResult(0);
@@ -143,7 +143,7 @@ namespace Metadata_SDK
             System.IO.Stream file = currentAssembly.GetManifestResourceStream(iconfile);
             m_flowsheet.IconLib.ClearModel();
             m_flowsheet.IconLib.LoadStream(file);
-            bool flag = false;
+            bool bComponentsLoaded = false;
             XmlNodeList nodeList = hysysPFDDoc.SelectNodes("//FlowSheet[not(restricted)]/name");
             for (int index = 0; index <= nodeList.Count; index++)
             {
@@ -176,13 +176,13 @@ namespace Metadata_SDK
                         ParseFSO(flowsheet, blockNode, hysysPFDDoc);
                     }
                     if (hysysPFDDoc != null && LoadStreamRoute(flowsheet, hysysPFDDoc))
-                        flag = true;
+                        bComponentsLoaded = true;
 
                     flowsheet.ResizeHysysBlocks();
                     flowsheet.CalcSize();
                 }
             }
-            if (flag)
+            if (bComponentsLoaded)
                 m_flowsheet.FilterMinorComponents();
 
             m_flowsheet.CalcResult(0);
@@ -290,9 +290,9 @@ namespace Metadata_SDK
                 return;
             block.m_IconName = icon;
             block.SetPosition(x, y);
-            bool iscs = false;
+            bool bSubflowsheet = false;
             if (!string.IsNullOrEmpty(block.m_SubflowsheetName))
-                iscs = (pfddoc.SelectSingleNode("//FlowSheet[not(restricted) and name=" + XmlUtility.GetXPathString(block.m_SubflowsheetName)
+                bSubflowsheet = (pfddoc.SelectSingleNode("//FlowSheet[not(restricted) and name=" + XmlUtility.GetXPathString(block.m_SubflowsheetName)
                     + "]") != null);
 
 
@@ -328,9 +328,9 @@ namespace Metadata_SDK
             if (modelName.StartsWith("Dynamic"))
                 modelName = modelName.Replace("Dynamic", "");
             if (modelName == "TemplateOp")
-                iscs = true;
+                bSubflowsheet = true;
             if (modelName.EndsWith("FCCOp"))
-                iscs = true;
+                bSubflowsheet = true;
             block.m_IconName = icon;
             XmlNode attrnode = null;
             bool bRotated = false;
@@ -380,7 +380,7 @@ namespace Metadata_SDK
             if (hysnode == null)
                 scalex = scaley = 0;
 
-            block.SetHysysIcon(m_flowsheet.IconLib, modelName, scalex, scaley, iscs, bRotated);
+            block.SetHysysIcon(m_flowsheet.IconLib, modelName, scalex, scaley, bSubflowsheet, bRotated);
 
             if (csw != 0)
             {

@@ -419,14 +419,14 @@ namespace Metadata_SDK
         /// </summary>
         protected override void SOLRFieldsGeneration()
         {
-            XmlNode dcdUb = _resultDoc.DocumentElement.SelectSingleNode("//x:dublin", nsmgr);
-            if (dcdUb != null)
+            XmlNode dublin = _resultDoc.DocumentElement.SelectSingleNode("//x:dublin", nsmgr);
+            if (dublin != null)
             {
-                ExtractAndCreateDCNode(dcdUb, "title", "/CaseDefinition/CaseDescription/CaseName");
-                ExtractAndCreateDCNode(dcdUb, "description", "/CaseDefinition/CaseDescription/CaseNotes");
+                ExtractAndCreateDCNode(dublin, "title", "/CaseDefinition/CaseDescription/CaseName");
+                ExtractAndCreateDCNode(dublin, "description", "/CaseDefinition/CaseDescription/CaseNotes");
                 // XML text has no file, so no modified time.
                 if (fullfilename != null)
-                    ExtractFileModifiedTimeNode(dcdUb, "modified", fullfilename);
+                    ExtractFileModifiedTimeNode(dublin, "modified", fullfilename);
             }
 
             ExtractAndCreateFieldNode(null, _attributesNode, "file-product-version", "CaseDescription/BuildNumber", false, 0, 21);
@@ -471,11 +471,11 @@ namespace Metadata_SDK
                 // Iterates the children of the Equipment element itself, so only EquipmentID
                 // elements nested under that type are paired with it. Each id adds a
                 // unit-operation-id field and the type-specific block fields.
-                foreach (XmlNode eqpagenode in node.ParentNode)
+                foreach (XmlNode childnode in node.ParentNode)
                 {
-                    if (eqpagenode.Name == "EquipmentID")
+                    if (childnode.Name == "EquipmentID")
                     {
-                        String equipmentID = eqpagenode.InnerText;
+                        String equipmentID = childnode.InnerText;
                         CreateFieldNode(_attributesNode, "unit-operation-id", equipmentID);
                         ExtractBlockResults(_attributesNode, equipmentType, equipmentID);
                     }

@@ -44,7 +44,7 @@ namespace Metadata_SDK
    	/// <summary>
    	/// When non-empty, LoadScanner copies it into each newly created scanner's HysysDirectory.
    	/// </summary>
-   	private string _xamlToPngProcessFolder;
+   	private string _hysysDirectory;
 
    	public static int HysysResetDelaySecond
    	{
@@ -88,7 +88,7 @@ namespace Metadata_SDK
    		/// </summary>
    		public MetadataSDK(int delaySecond, int excuteTimeOut, string xmal2PngProcessFolder):this(delaySecond,excuteTimeOut)
    		{
-   			_xamlToPngProcessFolder = xmal2PngProcessFolder;
+   			_hysysDirectory = xmal2PngProcessFolder;
    		}
 
        
@@ -410,9 +410,9 @@ namespace Metadata_SDK
                return false;
            }
 
-			if (!string.IsNullOrEmpty(_xamlToPngProcessFolder))
+			if (!string.IsNullOrEmpty(_hysysDirectory))
 			{
-				_scanner.HysysDirectory = _xamlToPngProcessFolder;
+				_scanner.HysysDirectory = _hysysDirectory;
 			}
 
 			return true;
