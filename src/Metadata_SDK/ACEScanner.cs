@@ -956,8 +956,7 @@ namespace Metadata_SDK
                     time = time.Substring(0, z);
                 }
 
-                string result = sarr[2] + "-" + sarr[0] + "-" + sarr[1] + "T" + time + "Z";
-                return result;
+                return sarr[2] + "-" + sarr[0] + "-" + sarr[1] + "T" + time + "Z";
             }
             else
             {
@@ -966,8 +965,7 @@ namespace Metadata_SDK
                 if (sarr[i] == "") i++;
                 if (sarr[i].Length == 1)
                     sarr[i] = "0" + sarr[i];
-                string result = sarr[i + 2] + "-" + ConvMonth(sarr[1]) + "-" + sarr[i] + "T" + sarr[i + 1] + "Z";
-                return result;
+                return sarr[i + 2] + "-" + ConvMonth(sarr[1]) + "-" + sarr[i] + "T" + sarr[i + 1] + "Z";
             }
         }
 

@@ -795,8 +795,7 @@ namespace Metadata_SDK
 			int pos = path.IndexOf(prefix);
 			if (pos < 0)
 				return "";
-			path = path.Substring(pos + prefix.Length);
-			return path;
+			return path.Substring(pos + prefix.Length);
 		}
 		
 		/// <summary>

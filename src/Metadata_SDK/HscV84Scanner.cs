@@ -647,8 +647,7 @@ namespace Metadata_SDK
             int p1 = path.IndexOf(prefix);
             if (p1 < 0)
                 return "";
-            path = path.Substring(p1 + prefix.Length);
-            return path;
+            return path.Substring(p1 + prefix.Length);
 
         }
 

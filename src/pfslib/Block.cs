@@ -547,7 +547,7 @@ namespace pfslib
                 }
                 else
                 {
-                    string nameId = String.Empty; ;
+                    string nameId = String.Empty;
                     if (m_bHysysSubflowsheet)
                     {
                         nameId = "Name=\"" + MetadataSDK.XmlUtility.EscapeXmlChars(NormalizedName(m_SubflowsheetName)) + "BLOCK\"";

@@ -63,7 +63,7 @@ namespace pfslib
             m_3Dcolors = new Color[m_N3Dcolors];
             float dR = RGB3D[1,0] - RGB3D[0,0];
             float dG = RGB3D[1,1] - RGB3D[0,1];
-            float dB = RGB3D[1,2] - RGB3D[0,2]; ;
+            float dB = RGB3D[1,2] - RGB3D[0,2];
             for (int j = 0; j < m_N3Dcolors; j++) {
                 float rr = (float)(m_N3Dcolors-1-j) / (m_N3Dcolors - 1);
                 float rr2 = (float)Math.Sqrt((double)(1.0f- rr*rr));

@@ -160,7 +160,7 @@ namespace pfslib
         public string DisplayName
         {
             // replace '-' and '.' with '_'
-            get { string nameB4 = m_displayname.Replace('-', '_'); return (nameB4.Replace('.', '_')); }
+            get { return m_displayname.Replace('-', '_').Replace('.', '_'); }
             set { m_displayname = value; }
         }
         public string Filename

@@ -250,10 +250,8 @@ namespace pfslib
 
             String largeArc = (start - end) > 180 ? "1" : "0";
 
-            String data = "<Pie Fill=\"#" + colorname + "\" Data=\"M 0,0 L " + startx.ToString() + "," + starty.ToString() +
+            return "<Pie Fill=\"#" + colorname + "\" Data=\"M 0,0 L " + startx.ToString() + "," + starty.ToString() +
                 " A " + strRadius + "," + strRadius + " 0 " + largeArc + " 1 " + endx.ToString() + "," + endy.ToString() + " Z\" />\r\n";
-
-            return data;
         }
 
         /** Build the path data of a single pie slice.
@@ -271,11 +269,9 @@ namespace pfslib
             int endy = -(int)(Math.Sin(endRadian) * radius);
 
             String largeArc = (start - end) > 180 ? "1" : "0";
-            String data = "M 0,0 L " + startx.ToString() + "," + starty.ToString() +
+            return "M 0,0 L " + startx.ToString() + "," + starty.ToString() +
                     " A " + strRadius + "," + strRadius + " 0 " + largeArc + " 1 " +
                     endx.ToString() + "," + endy.ToString() + " Z";
-
-            return data;
         }
     }
 }
