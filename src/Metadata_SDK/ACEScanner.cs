@@ -268,7 +268,6 @@ namespace Metadata_SDK
 
         protected void FacetGeneration()
         {
-            XmlNode categoryroot = _resultDoc.DocumentElement.SelectSingleNode("//taxon:taxonomy", nsmgr);
             _attributesNode = _resultDoc.DocumentElement.SelectSingleNode("//taxon:doc-attributes", nsmgr);
 
             // Derive process type

@@ -18,7 +18,7 @@ namespace pfslib
 		PointF m_center;
 		internal Rectangle m_region = Rectangle.Empty;
         public ObjectTypeEnum m_class = ObjectTypeEnum.Base;
-		private bool m_bHightlighted = false;
+		private bool m_bHighlighted = false;
         protected XmlNode m_node = null;
 
         public Pfsobj()

@@ -587,7 +587,6 @@ set {
           path = path + l[i].X + "," + l[i].Y + " ";
         writer.WriteLine("<polygon class=\"svgStreamLabelArrow\" fill=\"" + color + "\" points=\"" + path + "\" transform=\"matrix(" + transmatrx + ")\"/>");
       }
-      r = m_labelBox[m_nIndex];
       writer.WriteLine(
         "<g class=\"labelObject\" transform=\"translate("
         + r.Left + "," + r.Top + ")\">"
