@@ -458,10 +458,10 @@ namespace Metadata_SDK
             }
             else if (CheckFlag(ref path, "HysysPFD::"))
             {
-                HscScanner _h = this as HscScanner;
-                if (_h != null)
+                HscScanner hsc = this as HscScanner;
+                if (hsc != null)
                 {
-                    node = _h.HysysPFDXml.SelectSingleNode(path);
+                    node = hsc.HysysPFDXml.SelectSingleNode(path);
                 }
             }
             else
@@ -628,7 +628,7 @@ namespace Metadata_SDK
 
             bool toName = CheckFlag(ref xpath, "Name::");
 
-            bool boolean2 = CheckFlag(ref xpath, "Boolean::");
+            bool toBoolean = CheckFlag(ref xpath, "Boolean::");
 
             if ((searchroot == null) && !xpath.StartsWith("/"))
                 xpath = RootElement() + xpath;
@@ -638,7 +638,7 @@ namespace Metadata_SDK
                 nodelist = _xmlDoc.SelectNodes(xpath);
             else
                 nodelist = searchroot.SelectNodes(xpath);
-            if (boolean2)
+            if (toBoolean)
             {
                 string v = nodelist.Count > 0 ? "true" : "false";
                 CreateFieldNode(taxroot, element, v, datatype);

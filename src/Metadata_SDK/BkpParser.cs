@@ -1337,10 +1337,10 @@ namespace Metadata_SDK
             foreach (KeyValuePair<String, BkpFormat> item in _formats)
             {
                 BkpFormat format = item.Value;
-                int count1 = format.Items;
+                int itemcount = format.Items;
                 String name;
                 String unitcode;
-                for (int i = 0; i < count1; i++)
+                for (int i = 0; i < itemcount; i++)
                 {
                     name = format.GetItem(i, out unitcode);
                     if (_properties.ContainsKey(name))
